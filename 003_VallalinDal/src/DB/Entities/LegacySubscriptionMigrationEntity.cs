@@ -1,0 +1,14 @@
+using NHibernate.Mapping.Attributes;
+
+namespace Vallalin.Dal.DB.Entities
+{
+    /// <summary>
+    /// Table with only a sequence id.
+    /// </summary>
+    [Class(Table = "legacy_subscription_migration")]
+    public class LegacySubscriptionMigrationEntity
+    {
+        [Id(Column = "id", Name = nameof(Id), Generator = "sequence")]
+        public virtual int Id { get; set; }
+    }
+}

@@ -1,0 +1,61 @@
+using Vallalin.Common.Enums;
+using NHibernate.Mapping.Attributes;
+using System;
+
+namespace Vallalin.Dal.DB.Entities;
+
+/// <summary>
+/// Members are virtual so NHibernate can proxy the entity and its lazily loaded ApiVariable.
+/// </summary>
+[Class(Table = "sensors_range")]
+public class SensorRangeEntity
+{
+    private MonitoringRule? _rule;
+
+    [Id(0, Name = "Id", Column = "id", Generator = "sequence")]
+    public virtual int Id { get; set; }
+
+    [Property(Column = "host_id")]
+    public virtual int HostId { get; set; }
+
+    [ManyToOne(Column = "variable_id", Lazy = Laziness.Proxy)]
+    public virtual ApiVariableEntity ApiVariable { get; set; }
+
+    [Property(Column = "rule")]
+    public virtual string Rule { get; set; }
+
+    [Property(Column = "warning_min_auto")]
+    public virtual double? WarningMinAuto { get; set; }
+
+    [Property(Column = "warning_max_auto")]
+    public virtual double? WarningMaxAuto { get; set; }
+
+    [Property(Column = "critical_min_auto")]
+    public virtual double? CriticalMinAuto { get; set; }
+
+    [Property(Column = "critical_max_auto")]
+    public virtual double? CriticalMaxAuto { get; set; }
+
+    [Property(Column = "warning_min_manual")]
+    public virtual double? WarningMinManual { get; set; }
+
+    [Property(Column = "warning_max_manual")]
+    public virtual double? WarningMaxManual { get; set; }
+
+    [Property(Column = "critical_min_manual")]
+    public virtual double? CriticalMinManual { get; set; }
+
+    [Property(Column = "critical_max_manual")]
+    public virtual double? CriticalMaxManual { get; set; }
+
+    /// <summary>
+    /// Caches the parsed rule on first call, and the parse ignores case. Changing Rule afterwards
+    /// does not refresh the cached value. A null or unknown Rule throws.
+    /// </summary>
+    public virtual MonitoringRule GetRule()
+    {
+        _rule ??= Enum.Parse<MonitoringRule>(Rule, true);
+
+        return (MonitoringRule)_rule;
+    }
+}

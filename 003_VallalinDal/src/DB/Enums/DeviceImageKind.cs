@@ -1,0 +1,7 @@
+namespace Vallalin.Dal.DB.Enums;
+
+public enum DeviceImageKind
+{
+    Front,
+    Back
+}

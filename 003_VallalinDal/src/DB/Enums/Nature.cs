@@ -1,0 +1,8 @@
+namespace Vallalin.Dal.DB.Enums;
+
+public enum Nature
+{
+    STATIC,
+    DYNAMIC,
+    SIMPLE
+}

@@ -1,0 +1,9 @@
+namespace Vallalin.Dal.DB.Enums;
+
+public enum TelegramMessageStatus
+{
+    sending,
+    pending,
+    ok,
+    error
+}

@@ -1,0 +1,7 @@
+namespace torderio.Models
+{
+    public class BiosInfoResult
+    {
+        public string BiosVersion { set; get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace torderio.Models
+{
+    public class CpuUtilizationResult
+    {
+        public int CpuUtilization { set; get; }
+    }
+}

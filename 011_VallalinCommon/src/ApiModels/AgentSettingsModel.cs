@@ -1,0 +1,7 @@
+namespace Vallalin.Common.ApiModels
+{
+    public class AgentSettingsModel
+    {
+        public bool CauseAgentByName { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Vallalin.Common.ApiModels
+{
+    public class DeviceModeModel
+    {
+        [Newtonsoft.Json.JsonProperty("mode")]
+        public string Mode;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Vallalin.Common.ApiModels
+{
+    public class DeviceSettingsStorageSettingsModel
+    {
+        public bool UseRemoteStorage { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Vallalin.Common.ApiModels
+{
+    public class DiskFullInfoModel
+    {
+        public IList<DiskModel> Disks { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace Vallalin.Common.ApiModels
+{
+    public class DurationModel
+    {
+        [JsonProperty("duration")]
+        public int Duration { get; set; }
+    }
+}

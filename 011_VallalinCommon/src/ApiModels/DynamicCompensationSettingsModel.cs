@@ -1,0 +1,7 @@
+namespace Vallalin.Common.ApiModels
+{
+    public class DynamicCompensationSettingsModel
+    {
+        public int RetryTimeoutInMs { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Vallalin.Common.ApiModels
+{
+    public class ErrorModel
+    {
+        public string Error { get; set; }
+    }
+}

@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using FastReport.Utils.Json.Serialization;
+
+namespace Vallalin.Common.ApiModels.External
+{
+    /// <summary>
+    /// Объект, описывающий характеристики устройства для получения данных
+    /// </summary>
+    public class DeviceFilterModel
+    {
+        /// <summary>
+        /// Уникальный идентификатор устройства
+        /// </summary>
+        [JsonProperty("uid", true)]
+        public Guid Uid { get; set; }
+
+        /// <summary>
+        /// Список объектов, описывающих группы свойств устройства для фильтрации
+        /// </summary>
+        [JsonProperty("resultFilter", true)]
+        public IReadOnlyCollection<BlockFilterModel> ResultFilter { get; set; }
+    }
+}

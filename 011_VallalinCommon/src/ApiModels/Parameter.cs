@@ -1,0 +1,12 @@
+namespace Vallalin.Common.ApiModels
+{
+    public class Parameter
+    {
+        public Parameter(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using Vallalin.Common.Enums;
+
+namespace Vallalin.Common.ApiModels.Schedule
+{
+    public class DeviceForScheduleModel
+    {
+        public int Id { get; set; }
+        public Guid Guid { get; set; }
+        public string Name { get; set; }
+        public string SerialNumber { get; set; }
+        public string OsVersion { get; set; }
+        public OsName? OsName { get; set; }
+        public HostStatus Status { get; set; }
+        public string Ip { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Vallalin.Common.ApiModels;
+
+public class SystemLogSettingsModel
+{
+    public int LogFilesMaxAgeInHours { get; set; }
+}

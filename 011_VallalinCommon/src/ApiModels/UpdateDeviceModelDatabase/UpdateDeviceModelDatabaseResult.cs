@@ -1,0 +1,9 @@
+namespace Vallalin.Common.ApiModels.UpdateDeviceModelDatabase
+{
+    public class UpdateDeviceModelDatabaseResult
+    {
+        public bool Success { get; set; }
+
+        public string LogFileName { get; set; }
+    }
+}

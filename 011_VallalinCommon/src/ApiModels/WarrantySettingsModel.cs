@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Vallalin.Common.ApiModels
+{
+    public class WarrantySettingsModel
+    {
+        public IReadOnlyCollection<int> CallHomeWarrantyPlanIds { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Vallalin.Common.Enums;
+
+/// <summary>
+/// Explicit values keep stored numbers stable.
+/// </summary>
+public enum ActivationStatus
+{
+	Deactivated = 0,
+	Activated = 1
+}

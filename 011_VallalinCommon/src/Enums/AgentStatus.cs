@@ -1,0 +1,11 @@
+namespace Vallalin.Common.Enums;
+
+/// <summary>
+/// Higher values mean a better connection. Comparisons may depend on this order.
+/// </summary>
+public enum AgentStatus
+{
+    NOT_CONNECTED = 0,
+    CONNECTED_WITH_ERROR = 1,
+    CONNECTED = 2,
+}

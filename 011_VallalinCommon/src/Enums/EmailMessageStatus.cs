@@ -1,0 +1,11 @@
+namespace Vallalin.Common.Enums;
+
+/// <summary>
+/// Outcome of one email send attempt.
+/// </summary>
+public enum EmailMessageStatus
+{
+    NotSent,
+    Sent,
+    CanNotBeSent
+}

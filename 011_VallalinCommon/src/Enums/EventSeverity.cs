@@ -1,0 +1,12 @@
+// ReSharper disable InconsistentNaming
+namespace Vallalin.Common.Enums;
+
+/// <summary>
+/// Ordered from least to most severe.
+/// </summary>
+public enum EventSeverity
+{
+    INFO,
+    WARNING,
+    CRITICAL
+}

@@ -1,0 +1,10 @@
+namespace Vallalin.Common.Enums;
+
+/// <summary>
+/// Action a schedule performs.
+/// </summary>
+public enum ScheduleCommand
+{
+    PowerOff,
+    ExecuteScript
+}

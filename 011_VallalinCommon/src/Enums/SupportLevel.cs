@@ -1,0 +1,11 @@
+namespace Vallalin.Common.Enums;
+
+/// <summary>
+/// Support levels, lowest first.
+/// </summary>
+public enum SupportLevel
+{
+    Basic,
+    Advanced,
+    Extended
+}

@@ -1,0 +1,15 @@
+namespace Vallalin.Common.Enums;
+
+/// <summary>
+/// Код оснастки лицензий загруженных в систему
+/// </summary>
+public enum SystemEventLicenseActivationCode
+{
+    /// <summary>
+    /// How an uploaded license is applied.
+    /// </summary>
+    AddNew,
+    AddAdditional,
+    Replace,
+    LicenseInfo
+}

@@ -1,0 +1,9 @@
+namespace Vallalin.Common.Exceptions
+{
+    public class VallalinBadRequestException: VallalinException
+    {
+        public VallalinBadRequestException(string message) : base(message)
+        {
+        }
+    }
+}

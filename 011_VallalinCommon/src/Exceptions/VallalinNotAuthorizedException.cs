@@ -1,0 +1,9 @@
+namespace Vallalin.Common.Exceptions
+{
+    public class VallalinNotAuthorizedException: VallalinException
+    {
+        public VallalinNotAuthorizedException(string reason): base(reason)
+        {
+        }
+    }
+}

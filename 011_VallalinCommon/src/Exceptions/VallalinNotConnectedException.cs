@@ -1,0 +1,9 @@
+namespace Vallalin.Common.Exceptions
+{
+    public class VallalinNotConnectedException: VallalinException
+    {
+        public VallalinNotConnectedException(string reason): base(reason)
+        {
+        }
+    }
+}

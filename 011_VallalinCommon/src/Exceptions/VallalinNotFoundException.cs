@@ -1,0 +1,10 @@
+namespace Vallalin.Common.Exceptions
+{
+    public class VallalinNotFoundException: VallalinException
+    {
+        public VallalinNotFoundException(string message) : base(message)
+        {
+
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Vallalin.Common.Exceptions
+{
+    public class VallalinPermissionException: VallalinException
+    {
+        public VallalinPermissionException(string reason): base(reason)
+        {
+        }
+    }
+}

@@ -1,0 +1,56 @@
+namespace Vallalin.Common.Logging;
+
+/// <summary>
+/// Kinds of user action written to the log. These are implicit positions, so append new ones at the
+/// end rather than inserting them.
+/// </summary>
+public enum LogName
+{
+    UserLogin,
+    UserLogout,
+    UserAdd,
+    UserEdit,
+    UserDelete,
+    HostAdd,
+    HostEdit,
+    HostDelete,
+    HostServiceModeOn,
+    HostServiceModeOff,
+    HostConfigSave,
+    HostLightOn,
+    HostLightOff,
+    HostPowerOff,
+    HostPowerOn,
+    HostReload,
+    HostWebRedirect,
+    ModelSensorRangeSave,
+    SystemConfigChange,
+    SubscriptionAdded,
+    SubscriptionEdited,
+    SubscriptionDeleted,
+    GroupAdd,
+    GroupEdit,
+    GroupDeleted,
+    TaskAdd,
+    TaskEdit,
+    TaskDelete,
+    DomainLogin,
+    DomainAssign,
+    UserBlocked,
+    UserUnBlocked,
+    CatalogAdd,
+    CatalogEdit,
+    CatalogDelete,
+    AddPermission,
+    RemovePermission,
+    UpdatePermission,
+    UpdatePermissionInheritance,
+    DeviceOwnerEdit,
+    MoveHostsToCatalog,
+    ErrorCompensationEdit,
+    SmtpSettingsEdit,
+    TelegramSettingsEdit,
+    RestoreStart,
+    RestoreEnd,
+    DateTimeChanged
+}

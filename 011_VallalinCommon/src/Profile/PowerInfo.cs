@@ -1,0 +1,7 @@
+namespace Vallalin.Common.Profile
+{
+    public class PowerInfo
+    {
+        public long? MaxPowerInWatts;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Vallalin.Common.ServiceInterfaces
+{
+    public interface IVallalinVersionChecker
+    {
+        void Start();
+    }
+}
