@@ -1,0 +1,7 @@
+namespace Selrelio.OBAC.Core.Config
+{
+    public interface IIntValueAccessor
+    {
+        int GetValue(object obj);
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Selrelio.OBAC.Core.Config
+{
+    public class PermissionInfo
+    {
+        public Guid Id { get; set; }
+        public string Description { get; set; }
+    }
+}

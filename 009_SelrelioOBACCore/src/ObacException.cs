@@ -1,0 +1,11 @@
+using System;
+
+namespace Selrelio.OBAC.Core
+{
+    public class ObacException : Exception
+    {
+        public ObacException(string message) : base(message)
+        {
+        }
+    }
+}
