@@ -1,14 +1,10 @@
-using FastReport.Utils.Json.Serialization;
+using Newtonsoft.Json;
 
 namespace Vallalin.Common.ApiModels
 {
     public class KvmModel
     {
-        /// <summary>
-        /// Uses the FastReport JSON attribute, not the Newtonsoft one used elsewhere, so Newtonsoft
-        /// serialization does not apply this key name.
-        /// </summary>
-        [JsonProperty("kvmUrl", true)]
+        [JsonProperty("kvmUrl")]
         public string KvmUrl { get; set; }
     }
 }

@@ -15,5 +15,30 @@ public enum SubscriptionEvents : long
     HostActivated = 8,
     HostDeactivated = 16,
     HostParametersChanged = 32,
-    ScheduleCommandExecuted = 64
+    ScheduleCommandExecuted = 64,
+    ParameterStatusChangedToOk = 128,
+    ParameterStatusChangedToWarning = 256,
+    ParameterStatusChangedToCritical = 512,
+    CHANGED_TO_NOT_CONNECTED = 1024,
+    CHANGED_TO_NOT_AUTHORIZED = 2048,
+    CHANGED_TO_POWER_OFF = 4096,
+    CHANGED_TO_SERVICE_MODE = 8192,
+    HOST_STATUS_CHANGED_TO_COLLECTOR_FAIL = 16384,
+    HOST_STATUS_CHANGED_TO_NO_COLLECTOR_DATA = 32768,
+    INVALID_TRY_REF = 65536,
+    STATUS_NORMALIZATION = 131072,
+    MEDIA_ERROR = 262144,
+    JbodAttached = 524288,
+    JbodDetached = 1048576,
+    FirmwareUpdateEnded = 2097152,
+
+    // Names the callers use for the events above.
+    START_MONITORING = StartMonitoring,
+    HostStartMonitoring = StartMonitoring,
+    ChangeStatus = HostStatusChanged,
+    ActivationRemoteHost = HostActivated,
+    DeactivationRemoteHost = HostDeactivated,
+    ChangeParameters = HostParametersChanged,
+    Schedule = ScheduleCommandExecuted,
+    HostFirmwareUpdated = FirmwareUpdateEnded
 }

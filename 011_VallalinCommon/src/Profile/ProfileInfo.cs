@@ -16,6 +16,9 @@ namespace Vallalin.Common.Profile
         public string Name;
         public RemoteManagementInfo RemoteManagement;
         public JObject View;
+        public ModelInfo Model;
+        public CheckingRules CheckingRules;
+        public string BmcAccountProtocol;
 
         public List<ObjectBlockInfo> ObjectBlocks = new List<ObjectBlockInfo>();
         public List<ListBlockInfo> ListBlocks = new List<ListBlockInfo>();

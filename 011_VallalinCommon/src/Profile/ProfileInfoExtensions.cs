@@ -1,4 +1,3 @@
-using Vallalin.Common.Profile.Variable;
 
 namespace Vallalin.Common.Profile
 {

@@ -8,5 +8,5 @@ namespace Vallalin.Common.Types;
 /// </summary>
 public class BiosSettingsTestModeConfig
 {
-    public static readonly BiosSettingsTestMode Value = ConfigurationManager.AppSettings["BiosSettingsTestMode"] != null ? Enum.Parse<BiosSettingsTestMode>(ConfigurationManager.AppSettings["BiosSettingsTestMode"]!, true) : BiosSettingsTestMode.Disable;
+    public static readonly BiosSettingsTestMode Value = ConfigurationManager.AppSettings["BiosSettingsTestMode"] != null ? Enum.Parse<BiosSettingsTestMode>(ConfigurationManager.AppSettings["BiosSettingsTestMode"]!, true) : BiosSettingsTestMode.Disabled;
 }

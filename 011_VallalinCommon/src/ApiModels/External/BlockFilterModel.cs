@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using FastReport.Utils.Json.Serialization;
+using Newtonsoft.Json;
 
 namespace Vallalin.Common.ApiModels.External
 {
@@ -11,13 +11,13 @@ namespace Vallalin.Common.ApiModels.External
         /// <summary>
         /// Название группы свойств
         /// </summary>
-        [JsonProperty("name", true)]
+        [JsonProperty("name")]
         public string Name { get; set; }
 
         /// <summary>
         /// Список названий свойств устройства
         /// </summary>
-        [JsonProperty("variables", true)]
+        [JsonProperty("variables")]
         public IReadOnlyCollection<string> Variables { get; set; }
     }
 }

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using FastReport.Utils.Json.Serialization;
+using Newtonsoft.Json;
 
 namespace Vallalin.Common.ApiModels.External
 {
@@ -12,13 +12,13 @@ namespace Vallalin.Common.ApiModels.External
         /// <summary>
         /// Уникальный идентификатор устройства
         /// </summary>
-        [JsonProperty("uid", true)]
+        [JsonProperty("uid")]
         public Guid Uid { get; set; }
 
         /// <summary>
         /// Список объектов, описывающих группы свойств устройства для фильтрации
         /// </summary>
-        [JsonProperty("resultFilter", true)]
+        [JsonProperty("resultFilter")]
         public IReadOnlyCollection<BlockFilterModel> ResultFilter { get; set; }
     }
 }

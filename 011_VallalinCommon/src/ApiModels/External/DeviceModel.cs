@@ -1,45 +1,44 @@
 using System;
 using Vallalin.Common.Enums;
-using FastReport.Utils.Json.Serialization;
+using Newtonsoft.Json;
 
 namespace Vallalin.Common.ApiModels.External;
 
 /// <summary>
-/// API shape of a device sent to outside callers. It uses the FastReport JsonProperty attribute,
-/// not the Newtonsoft one, so the names only apply to that serializer.
+/// API shape of a device sent to outside callers, with its JSON property names.
 /// </summary>
 public class DeviceModel
 {
-    [JsonProperty( "uid", true )]
+    [JsonProperty( "uid" )]
     public Guid Uid { get; set; }
 
-    [JsonProperty( "name", true )]
+    [JsonProperty( "name" )]
     public string Name { get; set; }
 
-    [JsonProperty( "ip", true )]
+    [JsonProperty( "ip" )]
     public string Ip { get; set; }
 
-    [JsonProperty( "serialNumber", true )]
+    [JsonProperty( "serialNumber" )]
     public string SerialNumber { get; set; }
 
-    [JsonProperty( "status", true )]
+    [JsonProperty( "status" )]
     public HostStatus Status { get; set; }
 
-    [JsonProperty( "agentStatus", true )]
+    [JsonProperty( "agentStatus" )]
     public AgentStatus AgentStatus { get; set; }
 
     /// <summary>
     /// Null when no state update has been recorded for the device.
     /// </summary>
-    [JsonProperty( "lastStateUpdate", true )]
+    [JsonProperty( "lastStateUpdate" )]
     public DateTime? LastStateUpdate { get; set; }
 
-    [JsonProperty( "osVersion", true )]
+    [JsonProperty( "osVersion" )]
     public string OsVersion { get; set; }
 
-    [JsonProperty( "mac", true )]
+    [JsonProperty( "mac" )]
     public string Mac { get; set; }
 
-    [JsonProperty( "activationStatus", true )]
+    [JsonProperty( "activationStatus" )]
     public ActivationStatus ActivationStatus { get; set; }
 }

@@ -191,13 +191,13 @@ namespace Vallalin.Common.HttpClients.AgentApi
 
     public class ExecuteScriptResponse
     {
-        [FastReport.Utils.Json.Serialization.JsonProperty("ExitCode", true)]
+        [JsonProperty("ExitCode")]
         public int ExitCode { get; set; }
 
-        [FastReport.Utils.Json.Serialization.JsonProperty("Output", true)]
+        [JsonProperty("Output")]
         public string Output { get; set; }
 
-        [FastReport.Utils.Json.Serialization.JsonProperty("Error", true)]
+        [JsonProperty("Error")]
         public string Error { get; set; }
     }
 }

@@ -9,6 +9,7 @@ using Vallalin.Common.ApiModels.AgentDiscovery;
 using Vallalin.Common.HttpClients.Data.Response;
 using Vallalin.Common.Types;
 using Environment = System.Environment;
+using AgentAddResult = Vallalin.Common.HttpClients.Data.Response.AgentAddResult;
 using System.Reflection;
 using log4net;
 

@@ -1,0 +1,8 @@
+namespace Vallalin.Common.Cryptography;
+
+/// <summary>
+/// Decrypts the support token.
+/// </summary>
+public interface ISupportTokenEncryptor : IEncryptor
+{
+}

@@ -1,0 +1,15 @@
+// ReSharper disable InconsistentNaming
+namespace Vallalin.Common.Enums;
+
+/// <summary>
+/// Stored as text in the device model; parsed ignoring case.
+/// </summary>
+public enum ChassisType
+{
+    None,
+    Normal,
+    Chassis,
+    blade,
+    Gateway,
+    Embadded
+}

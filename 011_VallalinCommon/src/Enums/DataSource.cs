@@ -1,0 +1,15 @@
+// ReSharper disable InconsistentNaming
+namespace Vallalin.Common.Enums;
+
+/// <summary>
+/// Where a device model's data comes from; Real (polled) is the default.
+/// </summary>
+public enum DataSource
+{
+    Real,
+    SNMP,
+    External,
+    Api,
+    xmlrpc,
+    VallalinServerRedundancy
+}

@@ -1,0 +1,7 @@
+namespace Vallalin.Common.Utils.QRCode;
+
+public enum QrCodeFileFormat
+{
+    Png,
+    Pdf
+}
