@@ -1,5 +1,4 @@
 using Autofac;
-using Vallalin.Common.Resources;
 
 
 namespace Vallalin.Dal;
@@ -76,6 +75,20 @@ public class DalModule : Module
 
         // Repositories without a cached variant are resolved only by their concrete type.
         builder.RegisterType<Vallalin.Dal.Repositories.HostEvent.HostEventRepository>().AsSelf().SingleInstance();
+
+        builder.RegisterType<Vallalin.Dal.Repositories.HostEvent.HostEventWriteRepository>().AsSelf().SingleInstance();
+
+        builder.RegisterType<Vallalin.Dal.Repositories.HostData.HostDataRepository>().AsSelf().SingleInstance();
+
+        builder.RegisterType<Vallalin.Dal.Repositories.LicenseAgentEntity.LicenseAgentRepository>().As<Vallalin.Dal.Repositories.LicenseAgentEntity.ILicenseAgentRepository>().SingleInstance();
+
+        builder.RegisterType<Vallalin.Dal.Repositories.Variable.VariableRepository>().AsSelf().SingleInstance();
+
+        builder.RegisterType<Vallalin.Dal.Repositories.Parameter.ParameterRepository>().AsSelf().SingleInstance();
+
+        builder.RegisterType<Vallalin.Dal.Repositories.HostSensor.HostSensorRepository>().AsSelf().SingleInstance();
+
+        builder.RegisterType<Vallalin.Dal.Repositories.HostAdditionalAttribute.HostAdditionalAttributeRepository>().AsSelf().SingleInstance();
 
         builder.RegisterType<Vallalin.Dal.Repositories.DeviceModelParameter.DeviceModelParameterRepository>().AsSelf().SingleInstance();
 

@@ -20,6 +20,10 @@ namespace Vallalin.Dal.Extensions
                 Object = entity.Object,
                 AttachmentId = entity.AttachmentId,
                 Type = entity.GetEventType(),
+                Name = entity.Name,
+                Description = entity.Description,
+                InitiatorIp = entity.InitiatorIp,
+                Severity = (Vallalin.Common.Enums.EventSeverity)entity.Severity,
             };
         }
     }

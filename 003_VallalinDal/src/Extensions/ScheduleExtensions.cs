@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Vallalin.Common.ApiModels.Schedule;
-using Vallalin.Common.Commands;
 using Vallalin.Common.Enums;
 using Vallalin.Common.Extensions;
 using Vallalin.Dal.Backup.Entities.Dzbackup;

@@ -9,5 +9,6 @@ namespace Vallalin.Dal.Redis
         public static string HostRemoved = "hostRemoved";
         public static string HostUpdated = "hostUpdated";
         public static string HostUpdatedForce = "hostUpdatedForce";
+        public static string HostReferenceConfigurationUpdated = "hostReferenceConfigurationUpdated";
     }
 }

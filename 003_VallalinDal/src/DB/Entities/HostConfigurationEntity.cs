@@ -88,6 +88,16 @@ namespace Vallalin.Dal.DB.Entities
     /// Unmapped cache for GetStatus; it survives changes to Status within the same instance.
     /// </summary>
     HostStatus? _status;
+
+    /// <summary>
+    /// Like a host sensor, a configuration without a stored status counts as Ok.
+    /// </summary>
+    public virtual HostStatus GetState() => Status != null ? GetStatus() : HostStatus.Ok;
+
+    /// <summary>
+    /// Set in memory while a state is walked; not stored.
+    /// </summary>
+    public virtual bool Visited { get; set; }
     #endregion
   }
 }

@@ -187,6 +187,29 @@ namespace Vallalin.Dal.DB.Entities
 
         [Property(Column = "state_decription")]
         public virtual string StateDescription { get; set; }
+
+        [Property(Column = "os_version")]
+        public virtual string OsVersion { get; set; }
+
+        [Property(Column = "manual_serial_number")]
+        public virtual string ManualSerialNumber { get; set; }
+
+        [Property(Column = "activation_status")]
+        public virtual string ActivationStatus { get; set; }
+
+        [Property(Column = "agent_state")]
+        public virtual string AgentState { get; set; }
+
+        [Property(Column = "last_metrics")]
+        public virtual DateTime? LastMetrics { get; set; }
+
+        /// <summary>
+        /// A host whose agent never reported a state counts as not connected.
+        /// </summary>
+        public virtual AgentStatus GetAgentState()
+        {
+            return AgentState != null ? Enum.Parse<AgentStatus>(AgentState, true) : AgentStatus.NOT_CONNECTED;
+        }
         
         /// <summary>
         /// Case-insensitive parse of PositionInUnit. Returns null when the text is null or does not

@@ -52,6 +52,24 @@ namespace Vallalin.Dal.DB.Entities
         [Property(Column = "active_parameter_id")]
         public virtual bool? IsActiveParameterId { get; set; }
 
+        [Property(Column = "name")]
+        public virtual string Name { get; set; }
+
+        [Property(Column = "description")]
+        public virtual string Description { get; set; }
+
+        [Property(Column = "severity", NotNull = true)]
+        public virtual int Severity { get; set; }
+
+        [Property(Column = "severity_str")]
+        public virtual string SeverityStr { get; set; }
+
+        [Property(Column = "initiator_id")]
+        public virtual int? InitiatorId { get; set; }
+
+        [Property(Column = "initiator_ip")]
+        public virtual string InitiatorIp { get; set; }
+
         /// <summary>
         /// The stored integer is cast straight to HostStatus with no range check. Null stays null
         /// and is not cached.

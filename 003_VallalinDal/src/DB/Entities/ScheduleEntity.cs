@@ -69,6 +69,17 @@ namespace Vallalin.Dal.DB.Entities
         [Property(Column = "firmware_update_ref")]
         public virtual string FirmwareUpdateRef { get; set; }
 
+        [Property(Column = "script_text")]
+        public virtual string ScriptText { get; set; }
+
+        [Property(Column = "script_type")]
+        public virtual string ScriptType { get; set; }
+
+        public virtual ScriptType? GetScriptType()
+        {
+            return string.IsNullOrEmpty(ScriptType) ? null : Enum.Parse<ScriptType>(ScriptType, true);
+        }
+
         /// <summary>
         /// Has no mapping attribute, so it is never stored and always starts as false when loaded.
         /// </summary>

@@ -52,6 +52,30 @@ public class SensorRangeEntity
     /// Caches the parsed rule on first call, and the parse ignores case. Changing Rule afterwards
     /// does not refresh the cached value. A null or unknown Rule throws.
     /// </summary>
+    /// <summary>
+    /// Range of the agent's variable (table variables), beside ApiVariable of a device profile.
+    /// </summary>
+    [ManyToOne(Column = "var_id", Lazy = Laziness.Proxy)]
+    public virtual VariableEntity Variable { get; set; }
+
+    /// <summary>
+    /// The limits in force: the Auto or Manual set chosen by the rule; other rules set none.
+    /// </summary>
+    public virtual double? WarningMin => GetLimit(WarningMinAuto, WarningMinManual);
+    public virtual double? WarningMax => GetLimit(WarningMaxAuto, WarningMaxManual);
+    public virtual double? CriticalMin => GetLimit(CriticalMinAuto, CriticalMinManual);
+    public virtual double? CriticalMax => GetLimit(CriticalMaxAuto, CriticalMaxManual);
+
+    public virtual bool IsSet() => WarningMin.HasValue || WarningMax.HasValue || CriticalMin.HasValue || CriticalMax.HasValue;
+
+    private double? GetLimit(double? auto, double? manual) =>
+        string.IsNullOrEmpty(Rule) ? null : GetRule() switch
+        {
+            MonitoringRule.Auto => auto,
+            MonitoringRule.Manual => manual,
+            _ => null
+        };
+
     public virtual MonitoringRule GetRule()
     {
         _rule ??= Enum.Parse<MonitoringRule>(Rule, true);

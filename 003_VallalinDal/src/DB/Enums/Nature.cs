@@ -4,5 +4,11 @@ public enum Nature
 {
     STATIC,
     DYNAMIC,
-    SIMPLE
+    SIMPLE,
+    Tag,
+    HardwareSensor,
+    Unknown,
+    INVENTORY_AND_ADDITIONAL,
+    Static = STATIC,
+    Dynamic = DYNAMIC
 }

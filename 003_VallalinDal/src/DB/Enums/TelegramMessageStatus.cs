@@ -5,5 +5,8 @@ public enum TelegramMessageStatus
     sending,
     pending,
     ok,
-    error
+    error,
+    Pending = pending,
+    Ok = ok,
+    Fail = error
 }

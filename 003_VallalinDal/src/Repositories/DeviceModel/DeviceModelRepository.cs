@@ -7,7 +7,7 @@ using Vallalin.Dal.DB;
 using Vallalin.Dal.DB.Entities;
 using NHibernate;
 using NHibernate.Linq;
-using Activity = Vallalin.Dal.Telemetry.Tracing.Activity;
+using static Vallalin.Dal.Telemetry.Tracing;
 using Telemetry.Api;
 
 namespace Vallalin.Dal.Repositories.DeviceModel
@@ -68,7 +68,7 @@ namespace Vallalin.Dal.Repositories.DeviceModel
             using (var session = _dbContext.OpenSession())
             {
                 // MaxAsync gives null on an empty table, so an empty table yields 0 here.
-                var res = await session.Query<DeviceModelEntity>().MaxAsync(x => x.Id).ConfigureAwait(false);
+                var res = await session.Query<DeviceModelEntity>().MaxAsync(x => (long?)x.Id).ConfigureAwait(false);
                 return res.GetValueOrDefault();
             }
         }

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Vallalin.Dal.DB;
 using Vallalin.Dal.DB.Entities;
 using NHibernate.Linq;
-using Activity = Vallalin.Dal.Telemetry.Tracing.Activity;
+using static Vallalin.Dal.Telemetry.Tracing;
 using Telemetry.Api;
 
 namespace Vallalin.Dal.Repositories.DeviceModelAttribute

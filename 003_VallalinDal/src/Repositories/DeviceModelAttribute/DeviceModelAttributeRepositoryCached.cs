@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using LazyCache;
 using Nito.AsyncEx;
-using Activity = Vallalin.Dal.Telemetry.Tracing.Activity;
+using static Vallalin.Dal.Telemetry.Tracing;
 using Telemetry.Api;
 using System;
 using Vallalin.Dal.DB;

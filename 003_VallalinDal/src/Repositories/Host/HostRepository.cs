@@ -4,7 +4,8 @@ using Vallalin.Common.Types;
 using Vallalin.Dal.DB;
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.Exceptions;
-using Vallalin.Dal.Telemetry.Tracing;
+using Vallalin.Dal.Extensions;
+using static Vallalin.Dal.Telemetry.Tracing;
 using NHibernate;
 using NHibernate.Linq;
 using Telemetry.Api;
@@ -129,6 +130,30 @@ public class HostRepository : IHostRepository
             .SingleOrDefaultAsync(x => x.Id == hostId && x.IsDeleted == false);
 
         return result;
+    }
+
+    /// <summary>
+    /// A host in the given activation status that carries one of the identifiers, or null.
+    /// </summary>
+    public async Task<HostEntity> GetBy(ActivationStatus activationStatus, string serialNumber, string manualSerialNumber, Guid? uid, string mac)
+    {
+        var status = activationStatus.ToString("G");
+        using var session = _context.OpenSession();
+
+        return await session.Query<HostEntity>()
+            .FirstOrDefaultAsync(x => x.IsDeleted == false && x.ActivationStatus == status &&
+                                      (x.SerialNumber != null && x.SerialNumber == serialNumber ||
+                                       x.ManualSerialNumber != null && x.ManualSerialNumber == manualSerialNumber ||
+                                       x.Mac != null && x.Mac == mac ||
+                                       x.Guid == uid));
+    }
+
+    /// <summary>
+    /// LastMetrics is written in UTC and read back without a kind.
+    /// </summary>
+    public static void AdjustUtcTimeFormat(HostEntity entity)
+    {
+        entity.LastMetrics = entity.LastMetrics?.GetUtcTime();
     }
 
     public async Task<HostEntity> FindOneWithWarranty(int hostId)

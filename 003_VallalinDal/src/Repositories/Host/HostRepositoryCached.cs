@@ -1,11 +1,9 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using Vallalin.Common.Crypt;
 using Vallalin.Common.Extensions;
 using Vallalin.Dal.DB;
-using Vallalin.Dal.DB.DTO;
 using Vallalin.Dal.DB.Entities;
-using Vallalin.Dal.Telemetry.Tracing;
+using static Vallalin.Dal.Telemetry.Tracing;
 using LazyCache;
 using Nito.AsyncEx;
 using Telemetry.Api;

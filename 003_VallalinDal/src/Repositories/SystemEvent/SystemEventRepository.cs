@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Vallalin.Common.Enums;
 using Vallalin.Common.Enums.Sort;
 using Vallalin.Common.Exceptions;
-using Vallalin.Dal.Converters;
 using Vallalin.Dal.DB;
 using Vallalin.Dal.DB.Entities;
 using Nito.AsyncEx;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Vallalin.Dal.Converters;
 using Vallalin.Dal.DB;
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.DB.Enums;

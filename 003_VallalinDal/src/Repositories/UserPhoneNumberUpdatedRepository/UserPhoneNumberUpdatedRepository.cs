@@ -1,5 +1,4 @@
 using System.Linq;
-using Vallalin.Dal.Converters;
 using Vallalin.Dal.DB;
 using Vallalin.Dal.DB.Entities;
 

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading.Tasks;
-using Vallalin.Dal.Converters;
 using Vallalin.Dal.DB;
 using Vallalin.Dal.DB.Entities;
 using Microsoft.Extensions.Logging;

@@ -1,4 +1,5 @@
 using System;
+using Vallalin.Common.Enums;
 using System.Diagnostics.CodeAnalysis;
 using Vallalin.Dal.TextTemplates.HostEvents.Alerts;
 using Vallalin.Dal.TextTemplates.HostEvents.Templates.Mustache;
@@ -1184,6 +1185,94 @@ namespace Vallalin.Dal.TextTemplates.HostEvents
         {
             var template = _repository.GetTemplate(HostEventTemplate.HostServiceModeDueToFwUpdateInterruptedDescription);
             var result = template;
+            return result;
+        }
+
+        public string GetTextFromTemplate(HostEventTemplate template) => _repository.GetTemplate(template);
+
+        public string BuildChangeStatusName() => BuildHostStatusIsChangedShortMessage();
+
+        public string BuildChangeStatusDescription(string status, string description, string parameters)
+        {
+            var template = _repository.GetTemplate(HostEventTemplate.ChangeStatusDescription);
+            // A null parameters text removes its placeholder.
+            var result = template
+                .Replace("{status}", status)
+                .Replace("{description}", description)
+                .Replace("{parameters}", parameters);
+            return result;
+        }
+
+        public string BuildChangeParametersName() => _repository.GetTemplate(HostEventTemplate.ChangeParametersName);
+
+        public string BuildStartMonitoringName() => BuildStartMonitoringShortMessage();
+
+        public string BuildStartMonitoringDescription() => BuildStartMonitoringFullMessage();
+
+        public string BuildRegisteredActivationHostName() => _repository.GetTemplate(HostEventTemplate.RegisteredActivationHostName);
+
+        public string BuildRegisteredActivationHostDescription(Guid guid, string ip, string name, string osVersion, string serialNumber) =>
+            BuildHostDescription(HostEventTemplate.RegisteredActivationHostDescription, guid, ip, name, osVersion, serialNumber);
+
+        public string BuildRegisteredDeactivationHostName() => _repository.GetTemplate(HostEventTemplate.RegisteredDeactivationHostName);
+
+        public string BuildRegisteredDeactivationHostDescription(Guid guid, string ip, string name, string osVersion, string serialNumber) =>
+            BuildHostDescription(HostEventTemplate.RegisteredDeactivationHostDescription, guid, ip, name, osVersion, serialNumber);
+
+        public string BuildRegisteredNewHostName() => _repository.GetTemplate(HostEventTemplate.RegisteredNewHostName);
+
+        public string BuildRegisteredNewHostDescription(Guid guid, string ip, string name, string osVersion, string serialNumber) =>
+            BuildHostDescription(HostEventTemplate.RegisteredNewHostDescription, guid, ip, name, osVersion, serialNumber);
+
+        private string BuildHostDescription(HostEventTemplate hostEventTemplate, Guid guid, string ip, string name, string osVersion, string serialNumber)
+        {
+            var template = _repository.GetTemplate(hostEventTemplate);
+            var result = template
+                .Replace("{guid}", guid.ToString())
+                .Replace("{ip}", ip)
+                .Replace("{name}", name)
+                .Replace("{osVersion}", osVersion)
+                .Replace("{serialNumber}", serialNumber);
+            return result;
+        }
+
+        public string BuildHostBiosSettingsUpdatedName() => _repository.GetTemplate(HostEventTemplate.HostBiosSettingsUpdatedName);
+
+        public string BuildHostBiosSettingsUpdatedDescription() => _repository.GetTemplate(HostEventTemplate.HostBiosSettingsUpdatedDescription);
+
+        public string BuildConfigurationDeviationEventDescription(string varDescription, int? varIndex, HostStatus status, object value, string referenceValue) =>
+            BuildParameterDescription(HostEventTemplate.ConfigurationDeviationEventDescription, varDescription, varIndex, status, value?.ToString(), null, referenceValue, null, null);
+
+        public string BuildConfigurationRestoreEventDescription(string varDescription, int? varIndex, HostStatus status, object value, string referenceValue) =>
+            BuildParameterDescription(HostEventTemplate.ConfigurationRestoreEventDescription, varDescription, varIndex, status, value?.ToString(), null, referenceValue, null, null);
+
+        public string BuildOutOfRangeEventDescription(string varDescription, int? varIndex, HostStatus status, string value, string previousValue, double? rangeMin, double? rangeMax) =>
+            BuildParameterDescription(HostEventTemplate.OutOfRangeEventDescription, varDescription, varIndex, status, value, previousValue, null,
+                rangeMin?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "null", rangeMax?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "null");
+
+        public string BuildRestoreToRangeEventDescription(string varDescription, int? varIndex, HostStatus status, string value, string previousValue) =>
+            BuildParameterDescription(HostEventTemplate.RestoreToRangeEventDescription, varDescription, varIndex, status, value, previousValue, null, null, null);
+
+        /// <summary>
+        /// The varIndex rule of the other parameter builders applies: a null index removes " {varIndex}".
+        /// </summary>
+        private string BuildParameterDescription(HostEventTemplate hostEventTemplate, string varDescription, int? varIndex, HostStatus status,
+            string value, string previousValue, string referenceValue, string rangeMin, string rangeMax)
+        {
+            var template = _repository.GetTemplate(hostEventTemplate);
+            var result = template
+                .Replace("{varDescription}", varDescription)
+                .Replace("{status}", status.ToString("G"))
+                .Replace("{value}", value)
+                .Replace("{previousValue}", previousValue)
+                .Replace("{referenceValue}", referenceValue)
+                .Replace("{rangeMin}", rangeMin)
+                .Replace("{rangeMax}", rangeMax);
+
+            result = varIndex.HasValue
+                ? result.Replace("{varIndex}", varIndex.Value.ToString())
+                : result.Replace(" {varIndex}", string.Empty);
+
             return result;
         }
     }

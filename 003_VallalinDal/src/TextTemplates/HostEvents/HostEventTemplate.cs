@@ -130,6 +130,24 @@ namespace Vallalin.Dal.TextTemplates.HostEvents
 		HostScheduleProfileChangedAfterFwUpdateFull,
 		HostServiceModeDueToGuidChangedDescription,
 		HostServiceModeDueToFwUpdateFailedDescription,
-		HostServiceModeDueToFwUpdateInterruptedDescription
+		HostServiceModeDueToFwUpdateInterruptedDescription,
+		HostStatusOffline,
+		HostStatusRegistered,
+		HostStatusOnline,
+		HostStatusRestoring,
+		ChangeStatusDescription,
+		ChangeParametersName,
+		RegisteredActivationHostName,
+		RegisteredActivationHostDescription,
+		RegisteredDeactivationHostName,
+		RegisteredDeactivationHostDescription,
+		RegisteredNewHostName,
+		RegisteredNewHostDescription,
+		HostBiosSettingsUpdatedName,
+		HostBiosSettingsUpdatedDescription,
+		ConfigurationDeviationEventDescription,
+		ConfigurationRestoreEventDescription,
+		OutOfRangeEventDescription,
+		RestoreToRangeEventDescription
 	}
 }

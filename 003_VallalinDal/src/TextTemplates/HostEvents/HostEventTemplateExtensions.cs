@@ -189,6 +189,24 @@ public static class HostEventTemplateExtensions
                 "HostServiceModeDueToFwUpdateFailedDescription.txt",
             HostEventTemplate.HostServiceModeDueToFwUpdateInterruptedDescription =>
                 "HostServiceModeDueToFwUpdateInterruptedDescription.txt",
+            HostEventTemplate.HostStatusOffline => "HostStatusOffline.txt",
+            HostEventTemplate.HostStatusRegistered => "HostStatusRegistered.txt",
+            HostEventTemplate.HostStatusOnline => "HostStatusOnline.txt",
+            HostEventTemplate.HostStatusRestoring => "HostStatusRestoring.txt",
+            HostEventTemplate.ChangeStatusDescription => "ChangeStatusDescription.txt",
+            HostEventTemplate.ChangeParametersName => "ChangeParametersName.txt",
+            HostEventTemplate.RegisteredActivationHostName => "RegisteredActivationHostName.txt",
+            HostEventTemplate.RegisteredActivationHostDescription => "RegisteredActivationHostDescription.txt",
+            HostEventTemplate.RegisteredDeactivationHostName => "RegisteredDeactivationHostName.txt",
+            HostEventTemplate.RegisteredDeactivationHostDescription => "RegisteredDeactivationHostDescription.txt",
+            HostEventTemplate.RegisteredNewHostName => "RegisteredNewHostName.txt",
+            HostEventTemplate.RegisteredNewHostDescription => "RegisteredNewHostDescription.txt",
+            HostEventTemplate.HostBiosSettingsUpdatedName => "HostBiosSettingsUpdatedName.txt",
+            HostEventTemplate.HostBiosSettingsUpdatedDescription => "HostBiosSettingsUpdatedDescription.txt",
+            HostEventTemplate.ConfigurationDeviationEventDescription => "ConfigurationDeviationEventDescription.txt",
+            HostEventTemplate.ConfigurationRestoreEventDescription => "ConfigurationRestoreEventDescription.txt",
+            HostEventTemplate.OutOfRangeEventDescription => "OutOfRangeEventDescription.txt",
+            HostEventTemplate.RestoreToRangeEventDescription => "RestoreToRangeEventDescription.txt",
             _ => throw new NotSupportedException($"Template {template:G} is not supported")
         };
     }

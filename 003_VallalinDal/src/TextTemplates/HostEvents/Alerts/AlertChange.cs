@@ -15,6 +15,16 @@ namespace Vallalin.Dal.TextTemplates.HostEvents.Alerts
 		Decrease = 2,
 		New = 3,
 		Change = 4,
-		Finished = 5
+		Finished = 5,
+		NotChanged = Same,
+		Unchanged = Same,
+		AddAlert = Increase,
+		RemoveAlert = Decrease,
+		Decreased = Decrease,
+		NewAlert = New,
+		Raised = New,
+		UpdatedHostInfo = Change,
+		FinishedAlert = Finished,
+		Canceled = Finished
 	}
 }
