@@ -12,6 +12,9 @@ namespace torderio
         /// </summary>
         static void Main(string[] args)
         {
+            // Logging as set in log4net.config beside the program.
+            log4net.Config.XmlConfigurator.Configure(log4net.LogManager.GetRepository(System.Reflection.Assembly.GetEntryAssembly()),
+                new System.IO.FileInfo(System.IO.Path.Combine(System.AppContext.BaseDirectory, "log4net.config")));
             // Options3450A2RAMTEST is not registered, so Run3450A2RAMTest cannot be reached from
             // the command line.
             Parser.Default.ParseArguments(args,
