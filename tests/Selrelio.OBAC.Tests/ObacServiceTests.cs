@@ -4,32 +4,30 @@ using Selrelio.OBAC.Core.Config;
 using Selrelio.OBAC.Core.Hierarchy;
 using Selrelio.OBAC.Core.Settings;
 using Selrelio.OBAC.EFCore.PgSql.Autofac;
+using Vallalin.Common.Obac;
 using Xunit;
 
 namespace Selrelio.OBAC.Tests;
 
 /// <summary>
-/// IObacService as PgSqlObacModule registers it, on the schema Vallalin.Dal migrates. Type and
-/// permission ids are those of Vallalin.Common.Obac.ObacTypes / ObacPermissions, written out
-/// because the test does not reference Vallalin.Common.
+/// IObacService as PgSqlObacModule registers it, on the schema Vallalin.Dal migrates, with the
+/// object types and permissions the product grants.
 /// </summary>
 public class ObacServiceTests : IClassFixture<ObacDatabase>
 {
-    private static readonly Guid HostType = new("d35b64d0-1000-5000-8fe3-f7ccf2100004");
-    private static readonly Guid CatalogType = new("d35b64d0-1001-5001-8fe3-f7ccf2100004");
-    private static readonly Guid Operator = new("00000001-1000-5000-8fe3-f7ccf2100004");
-    private static readonly Guid Admin = new("00000002-1000-5000-8fe3-f7ccf2100004");
+    private static readonly Guid Operator = ObacPermissions.PermissionDeviceOperator;
+    private static readonly Guid Admin = ObacPermissions.PermissionDeviceAdmin;
 
     private record Catalog(int Id, ICatalog Parent = null, bool InheritParentPermissions = true) : ICatalog
     {
-        public Guid Type => CatalogType;
+        public Guid Type => ObacTypes.Catalog;
         public IList<ICatalog> Children => new List<ICatalog>();
         public IList<IObject> Objects => new List<IObject>();
     }
 
     private record Host(int Id, ICatalog Catalog, bool InheritCatalogPermissions = true) : IObject
     {
-        public Guid Type => HostType;
+        public Guid Type => ObacTypes.Host;
     }
 
     private readonly IObacConfiguration _obac;
