@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Xml.Linq;
 using Vallalin.Common.Services.Config;
 using NHibernate;
 using NHibernate.Cfg;
@@ -18,7 +19,12 @@ public class DbContext : IDisposable
 
         HbmSerializer.Default.Validate = true;
         var stream = HbmSerializer.Default.Serialize(Assembly.GetExecutingAssembly());
-        cfg.AddInputStream(stream);
+        // Entities leave the repositories detached and callers read their associations (host.Model,
+        // model.HostType...), so no class is proxied: many-to-one references load with their owner.
+        // Collections keep their own lazy setting.
+        var mapping = XDocument.Load(stream);
+        mapping.Root!.SetAttributeValue("default-lazy", "false");
+        cfg.AddXml(mapping.ToString());
 
         cfg.Properties.Add("connection.provider", "NHibernate.Connection.DriverConnectionProvider");
         cfg.Properties.Add("dialect", "NHibernate.Dialect.PostgreSQLDialect");

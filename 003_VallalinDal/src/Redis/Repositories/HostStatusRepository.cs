@@ -20,7 +20,7 @@ namespace Vallalin.Dal.Redis.Repositories
             _redisContext = redisContext;
         }
         
-        public Task Save(HostStatusData hostStatus)
+        public async Task Save(HostStatusData hostStatus)
         {
             var tryCount = 0;
             // Up to MaxRedisTryCount attempts, retrying only on Redis timeouts.
@@ -30,14 +30,14 @@ namespace Vallalin.Dal.Redis.Repositories
                 tryCount++;
                 try
                 {
-                    _redisContext.Save($"\"{hostStatus.Id.ToString()}\"", hostStatus);
-                    return Task.CompletedTask;
+                    await _redisContext.Save($"\"{hostStatus.Id.ToString()}\"", hostStatus);
+                    return;
                 }
                 catch (RedisTimeoutException ex)
                 {
                     _log.Warn($"Error with Redis timeout for save host status {hostStatus.Id}, tryCount: {tryCount}: {ex}");
                 }
-                Task.Delay((int)(Math.Pow(2, tryCount) * 200));
+                await Task.Delay((int)(Math.Pow(2, tryCount) * 200));
             } while (tryCount < maxCount);
             
             throw new ApplicationException($"Exceeded max {maxCount} trying save data to redis by save host status");

@@ -40,13 +40,12 @@ namespace Vallalin.Dal.Repositories.HostAttribute
                 .ToListAsync();
         }
 
-        /// <summary>
-        /// Runs without a transaction or flush, so nothing here pushes the change to the database.
-        /// </summary>
         public async Task Save(HostAttributeEntity hostAttribute)
         {
             using var session = _context.OpenSession();
+            using var transaction = session.BeginTransaction();
             await session.SaveOrUpdateAsync(hostAttribute);
+            await transaction.CommitAsync();
         }
 
         public async Task Save(IList<HostAttributeEntity> hostAttributes)

@@ -62,9 +62,8 @@ namespace Vallalin.Dal.Repositories.SensorRange
         {
             using (var session = _context.OpenSession())
             {
-                // Variable is read by callers after the session closes.
                 return await session.Query<SensorRangeEntity>().Where(x => x.HostId == hostId)
-                    .Fetch(x => x.Variable).ToListAsync();
+                    .ToListAsync();
             }
         }
 
