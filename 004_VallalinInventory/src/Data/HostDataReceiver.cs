@@ -19,7 +19,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Vallalin.Common.Vallalin;
 using Vallalin.Inventory.Data.NetAppFasSource;
 using Vallalin.Inventory.Data.RaidixSource;
 

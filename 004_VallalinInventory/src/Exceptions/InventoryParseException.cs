@@ -1,3 +1,5 @@
+// The parser and transformations throw and catch this class under the name ParseException.
+global using ParseException = Vallalin.Inventory.Exceptions.InventoryParseException;
 using Vallalin.Common.Exceptions;
 
 namespace Vallalin.Inventory.Exceptions
@@ -7,11 +9,8 @@ namespace Vallalin.Inventory.Exceptions
     /// </summary>
     public class InventoryParseException : VallalinException
     {
-        /// <summary>
-        /// Passes null to the base, so no inner exception.
-        /// </summary>
-        public InventoryParseException(string reason)
-            : base(reason, null)
+        public InventoryParseException(string reason, Exception innerException = null)
+            : base(reason, innerException)
         { }
     }
 }

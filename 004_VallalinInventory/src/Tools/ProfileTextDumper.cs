@@ -5,7 +5,6 @@ using System.Text;
 using Vallalin.Common;
 using Vallalin.Common.Extensions;
 using Vallalin.Common.Profile;
-using Vallalin.Inventory.Drivers.Snmp;
 using Vallalin.Inventory.DeviceModels;
 using Vallalin.Inventory.Parsing;
 

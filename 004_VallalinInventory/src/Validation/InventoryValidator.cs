@@ -1,4 +1,3 @@
-using Vallalin.Common.Avtouto;
 using Vallalin.Common.Profile;
 using Vallalin.Inventory.Parsing;
 using Vallalin.Inventory.Tools;

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Vallalin.Common.Extensions;
 using Vallalin.Common.Ipmi;
-using Vallalin.Common.Ipmi.McGuid;
-using Vallalin.Common.Mappers;
 using Vallalin.Common.ServiceInterfaces;
 using Vallalin.Common.Stubs;
 using Vallalin.Common.Types;

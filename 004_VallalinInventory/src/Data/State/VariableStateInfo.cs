@@ -1,6 +1,7 @@
 using Vallalin.Common.Enums;
 using Vallalin.Common.Profile;
 using Vallalin.Dal.DB.Enums;
+using ValueType = Vallalin.Common.Enums.ValueType;
 using Newtonsoft.Json.Linq;
 
 namespace Vallalin.Inventory.Data.State

@@ -14,7 +14,7 @@ namespace Vallalin.Inventory.DeviceModels.VarTransformation
         /// <summary>
         /// Returns an empty array when the node or attribute is missing, never null.
         /// </summary>
-        public static ISourceTransform[] ParseSource(JObject node, TransformMode mode)
+        public static ISourceTransform[] ParseSource(JObject node, TransformMode mode = TransformMode.Source)
         {
             string attrName = mode == TransformMode.SOURCE ? SOURCE_TRANSFORM_ATTR : STATUS_TRANSFORM_ATTR;
 

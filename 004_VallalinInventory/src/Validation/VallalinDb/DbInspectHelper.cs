@@ -1,7 +1,5 @@
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Inventory.Validation.VallalinDb.Diff;
-using Vallalin.Project;
-using Vallalin.Galbetor;
 using System;
 using System.Collections.Generic;
 using System.Linq;

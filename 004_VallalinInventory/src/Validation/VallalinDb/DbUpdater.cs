@@ -11,7 +11,6 @@ using Vallalin.Dal.Repositories.IdMap;
 using Vallalin.Dal.Repositories.Host;
 using Vallalin.Dal.Repositories.SensorRange;
 using Vallalin.Inventory.Extensions;
-using Vallalin.Inventory.Helpers;
 using Vallalin.Inventory.Validation.VallalinDb.Inspections;
 using Newtonsoft.Json;
 using System;

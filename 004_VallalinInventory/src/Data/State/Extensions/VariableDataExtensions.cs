@@ -1,7 +1,6 @@
 using System;
 using Vallalin.Common.Enums;
 using Vallalin.Common.Profile;
-using Vallalin.Dal.DB.Converters;
 using Vallalin.SharedLogic.Converters;
 
 namespace Vallalin.Inventory.Data.State.Extensions;

@@ -4,7 +4,6 @@ using Vallalin.Inventory.Validation.VallalinDb.Diff;
 using Vallalin.Inventory.Validation.VallalinDb.Inspections;
 using Vallalin.Inventory.Database;
 using Vallalin.Dal.DB.Enums;
-using static Vallalin.Inventory.Validation.VallalinDb.Diff.DbDiffer;
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Common.Profile;
 
