@@ -48,6 +48,9 @@ internal class Program
         // timestamps are first handled.
         AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
 
+        // Schema migrations run before anything reads the database.
+        VallalinApp.Container.Resolve<Vallalin.Dal.DbMigration.DbMigrator>().Run();
+
         // Licences are applied before the collectors run, so the device cap is in force from the
         // first poll.
         await SetupLimitations();

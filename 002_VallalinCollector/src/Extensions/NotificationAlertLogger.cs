@@ -8,7 +8,7 @@ namespace Vallalin.Collector.Extensions;
 /// </summary>
 public static class NotificationAlertLogger
 {
-    public static string ToLogString(List<Alert> alerts, int notificationAlertId, int hostId, AlertChange change, string modelName, string deviceName, string serialNumber, DateTime? networkTime)
+    public static string ToLogString(this List<Alert> alerts, int notificationAlertId, int hostId, AlertChange change, string modelName, string deviceName, string serialNumber, DateTime? networkTime)
     {
         var sb = new StringBuilder();
 

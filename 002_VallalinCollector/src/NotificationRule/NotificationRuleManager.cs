@@ -19,7 +19,6 @@ using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.Redis;
 using Vallalin.Dal.Redis.Repositories;
 using Vallalin.Dal.Repositories;
-using Vallalin.Dal.Repositories.ConnectionSettings;
 using Vallalin.Dal.Repositories.NotificationAlert;
 using Vallalin.Dal.Repositories.Warranty;
 using Vallalin.Dal.TextTemplates.HostEvents;

@@ -1,7 +1,6 @@
 using Autofac;
 using Vallalin.Collector.NotificationRule;
 using Vallalin.Collector.Services;
-using Vallalin.Collector.Stash;
 using Vallalin.Common.Enums;
 using Vallalin.Common.Services.Config;
 using Vallalin.Dal.DB.Entities;
@@ -10,7 +9,6 @@ using Vallalin.Dal.Repositories;
 using Vallalin.Dal.Repositories.DeviceProfile;
 using Vallalin.Dal.Repositories.Host;
 using Vallalin.Dal.Repositories.HostAttribute;
-using Vallalin.Dal.Repositories.TerminalCredential;
 using Vallalin.Dal.Synchronization.Host;
 using Vallalin.Dal.TextTemplates.HostEvents;
 using Vallalin.Inventory.DeviceModels;

@@ -6,11 +6,8 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Vallalin.Collector.NotificationRule;
-using Vallalin.Collector.Polling.RemoteData;
 using Vallalin.Collector.Services;
 using Vallalin.Common.ApiModels;
-using Vallalin.Common.ApiModels.Device;
-using Vallalin.Common.ApiModels.Guest;
 using Vallalin.Common.ApiModels.Host;
 using Vallalin.Common.Enums;
 using Vallalin.Common.Exceptions;
@@ -44,7 +41,6 @@ using Vallalin.SharedLogic.Polling.Ping;
 using Vallalin.SharedLogic.Services;
 using log4net;
 using Newtonsoft.Json.Linq;
-using NReco.LambdaParser;
 using Vallalin.Common.NetApp;
 
 namespace Vallalin.Collector.Polling.CollectorTasks
