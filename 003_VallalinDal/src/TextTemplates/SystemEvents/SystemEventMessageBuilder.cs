@@ -44,6 +44,11 @@ public class SystemEventMessageBuilder
     }
 
     /// <summary>
+    /// Fills the title and the body with the same placeholder values.
+    /// </summary>
+    public SystemEventMessage Build(SystemEventCode code, Dictionary<string, string> data) => Build(code, data, data);
+
+    /// <summary>
     /// Fills one date/time template, with the same literal, order-dependent replacement as Build.
     /// </summary>
     public string BuildDateTimeSubMessage(SystemEventDateTimeCode code,
