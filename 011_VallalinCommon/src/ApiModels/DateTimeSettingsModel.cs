@@ -11,5 +11,6 @@ namespace Vallalin.Common.ApiModels
         public NtpServerModel NtpServer { get; set; } = new NtpServerModel();
 
         public DateTime DateTime { get; set; }
+        public string RunMode { get; set; }
     }
 }

@@ -18,5 +18,6 @@ namespace Vallalin.Common.ApiModels
         public bool Editable { get; set; }
         public bool CreatedByMe { get; set; }
         public List<int> UserIds { get; set; }
+        public HashSet<int> GroupIds { get; set; }
     }
 }

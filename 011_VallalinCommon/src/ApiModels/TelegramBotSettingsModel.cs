@@ -8,5 +8,6 @@ namespace Vallalin.Common.ApiModels
         public string Name { get; set; }
         public bool EnableTelegram { get; set; }
         public bool TelegramBotInstalled { get; set; }
+        public string ProxyUrl { get; set; }
     }
 }

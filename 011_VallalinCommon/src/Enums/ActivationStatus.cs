@@ -6,5 +6,6 @@ namespace Vallalin.Common.Enums;
 public enum ActivationStatus
 {
 	Deactivated = 0,
-	Activated = 1
+	Activated = 1,
+	Active = Activated
 }

@@ -6,6 +6,9 @@ namespace Vallalin.Common.Enums;
 public enum EmailMessageStatus
 {
     NotSent,
+    New = NotSent,
+    Pending = NotSent,
     Sent,
-    CanNotBeSent
+    CanNotBeSent,
+    Failed = CanNotBeSent
 }

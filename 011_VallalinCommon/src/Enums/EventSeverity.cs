@@ -7,6 +7,9 @@ namespace Vallalin.Common.Enums;
 public enum EventSeverity
 {
     INFO,
+    Info = INFO,
     WARNING,
-    CRITICAL
+    Warning = WARNING,
+    CRITICAL,
+    Critical = CRITICAL
 }

@@ -6,5 +6,9 @@ namespace Vallalin.Common.Enums;
 public enum ScheduleCommand
 {
     PowerOff,
-    ExecuteScript
+    ExecuteScript,
+    PowerOn,
+    Reload,
+    FirmwareUpdate,
+    Test
 }

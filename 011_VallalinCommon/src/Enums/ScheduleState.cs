@@ -6,6 +6,10 @@ namespace Vallalin.Common.Enums;
 public enum ScheduleState
 {
     Scheduled,
+    Active = Scheduled,
+    Ready = Scheduled,
     Executing,
-    Stopped
+    InExecution = Executing,
+    Stopped,
+    Complete = Stopped
 }

@@ -6,6 +6,11 @@ namespace Vallalin.Common.Enums;
 public enum ScheduleStatus
 {
     OK,
+    Success = OK,
     WARNING,
-    CRITICAL
+    Warning = WARNING,
+    PartialFailed = WARNING,
+    CRITICAL,
+    Error = CRITICAL,
+    Failed = CRITICAL
 }

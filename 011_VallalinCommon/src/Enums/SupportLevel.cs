@@ -7,5 +7,10 @@ public enum SupportLevel
 {
     Basic,
     Advanced,
-    Extended
+    Extended,
+    None,
+    Regular,
+    Intensive,
+    Full,
+    MaintenanceContract
 }

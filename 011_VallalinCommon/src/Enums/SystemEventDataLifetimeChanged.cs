@@ -6,6 +6,10 @@ namespace Vallalin.Common.Enums;
 public enum SystemEventDataLifetimeChanged
 {
     HostEventLifetimeChanged,
+    LifetimeEventHistoryData = HostEventLifetimeChanged,
     HostHistoricalDataLifetimeChanged,
-    SystemLogLifetimeChanged
+    LifetimeHostHistoryData = HostHistoricalDataLifetimeChanged,
+    SystemLogLifetimeChanged,
+    LogFilesMaxAge = SystemLogLifetimeChanged,
+    MobileHostCommandsDisabledChanged
 }

@@ -6,8 +6,13 @@ namespace Vallalin.Common.Enums;
 public enum SystemEventDateTimeCode
 {
     TimezoneChanged,
+    TimezoneChange = TimezoneChanged,
     NtpServerOff,
+    DisableNTPSync = NtpServerOff,
     NtpServerOn,
+    EnableNTPSync = NtpServerOn,
     NtpServerChanged,
-    TimeChanged
+    TimeServerChange = NtpServerChanged,
+    TimeChanged,
+    DateTimeChange = TimeChanged
 }

@@ -9,7 +9,10 @@ public enum SystemEventLicenseActivationCode
     /// How an uploaded license is applied.
     /// </summary>
     AddNew,
+    AddNewLicense = AddNew,
     AddAdditional,
+    AddAdditionalLicense = AddAdditional,
     Replace,
+    ReplaceLicense = Replace,
     LicenseInfo
 }

@@ -7,6 +7,20 @@ public enum ValueType
 {
     // ReSharper disable InconsistentNaming
     INTEGER,
+    Int = INTEGER,
+    Value = INTEGER,
+    Целый = INTEGER,
     STRING,
-    DOUBLE
+    String = STRING,
+    Text = STRING,
+    DOUBLE,
+    Float = DOUBLE,
+    Single = DOUBLE,
+    Вещественный = DOUBLE,
+    Number,
+    Numeric = Number,
+    Bool,
+    Boolean = Bool,
+    Undefined,
+    STRING_HOST_ATTRIBUTE
 }

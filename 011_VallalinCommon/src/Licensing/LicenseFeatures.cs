@@ -27,4 +27,11 @@ public static class LicenseFeatures
     public static string ProductVersion = "Product Version";
 
     public static string MachineId = "Machine ID";
+    public static string LicenseId = "License Id";
+    public static string SerialNumber = "Serial Number";
+    public static string DeviceCount = "Device Count";
+    public static string ExpirationDate = "Expiration Date";
+    public static string SupportExpirationDate = "Support Expiration Date";
+    public static string SupportLevel = "Support Level";
+    public static string SupportToken = "Support Token";
 }

@@ -14,6 +14,9 @@ public enum LicenseState
 	/// The current license is active.
 	/// </summary>
 	Active,
+	Applied = Active,
+	Assigned = Active,
+	Valid = Active,
 
 	/// <summary>
 	/// The current license is not active.

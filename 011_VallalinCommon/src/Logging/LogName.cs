@@ -52,5 +52,15 @@ public enum LogName
     TelegramSettingsEdit,
     RestoreStart,
     RestoreEnd,
-    DateTimeChanged
+    DateTimeChanged,
+    CatalogOperation,
+
+    // Names the callers use for the entries above.
+    PowerOnCommand = HostPowerOn,
+    PowerOffCommand = HostPowerOff,
+    ResetCommand = HostReload,
+    StartUidCommand = HostLightOn,
+    StopUidCommand = HostLightOff,
+    DeviceCatalogChanged = MoveHostsToCatalog,
+    SettingsModificationDateTime = DateTimeChanged
 }

@@ -9,6 +9,18 @@ namespace Vallalin.Common.Ntp;
 public static class Ntp
 {
     /// <summary>
+    /// Checks that the server answers within the timeout; unlike GetNetworkTime it throws when
+    /// there is no answer.
+    /// </summary>
+    public static async Task<DateTime> GetNetworkTimeForChecking(string ntpServer, int timeoutMs)
+    {
+        var request = Task.Run(() => GetNetworkTime(ntpServer));
+        if (await Task.WhenAny(request, Task.Delay(timeoutMs)).ConfigureAwait(false) != request)
+            throw new TimeoutException($"NTP server {ntpServer} did not answer in {timeoutMs} ms");
+        return await request.ConfigureAwait(false) ?? throw new InvalidOperationException($"NTP server {ntpServer} did not answer");
+    }
+
+    /// <summary>
     /// Returns the server time converted to local time, or null on any failure, including DNS
     /// failure and a receive timeout.
     /// </summary>

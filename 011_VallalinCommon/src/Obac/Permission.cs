@@ -9,6 +9,10 @@ public enum Permission
     /// Ordered from no rights to full admin.
     /// </summary>
     None,
+    Nop = None,
     DEVICE_OPERATOR,
-    DEVICE_ADMIN
+    Operator = DEVICE_OPERATOR,
+    DEVICE_ADMIN,
+    Admin = DEVICE_ADMIN,
+    Editor
 }

@@ -16,5 +16,6 @@ namespace Vallalin.Common.Profile
         public string Source;
         public ProfileInfo Profile;
         public ISourceTransform[] SourceTransformers;
+        public int? DoNotMonitorIntervalMins;
     }
 }

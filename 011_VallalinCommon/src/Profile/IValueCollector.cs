@@ -10,4 +10,8 @@ public interface IValueCollector
     /// </summary>
     Task<object> CollectValue( VariableInfo variable, HostInfo hostInfo, bool ignoreCache = false );
     void ClearCache( string hostName );
+    /// <summary>
+    /// The value as the source returned it, before the variable's transforms.
+    /// </summary>
+    Task<object> CollectOriginValue( VariableInfo variable, HostInfo hostInfo, bool ignoreCache = false );
 }

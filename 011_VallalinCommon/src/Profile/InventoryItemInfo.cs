@@ -6,6 +6,7 @@ namespace Vallalin.Common.Profile
     public class InventoryItemInfo
     {
         public int Index;
+        public string StringIndex;
         public VariableInfo Var;
         public VariableSource Source;
     }

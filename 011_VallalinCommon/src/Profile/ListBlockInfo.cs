@@ -23,6 +23,11 @@ namespace Vallalin.Common.Profile
         public Dictionary<int, Dictionary<string, InventoryItemInfo>> InventoryItems =
             new Dictionary<int, Dictionary<string, InventoryItemInfo>>();
 
+        /// <summary>
+        /// Items of the list keyed by their string index (not bounded by StartIndex/Count).
+        /// </summary>
+        public Dictionary<string, Dictionary<string, InventoryItemInfo>> InventoryItemsStr =
+            new Dictionary<string, Dictionary<string, InventoryItemInfo>>();
         public Dictionary<int, Dictionary<string, JToken>> ViewItems = new Dictionary<int, Dictionary<string, JToken>>();
 
         /// <summary>

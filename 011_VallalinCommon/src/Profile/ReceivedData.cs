@@ -15,6 +15,7 @@ namespace Vallalin.Common.Profile
 
         public string OriginStatus;
         public bool IsUndefined;
+        public Ipmi.HostIpmiSensor IpmiSensorData;
 
         /// <summary>
         /// Shallow copy: Value and OriginValue keep the same object references, and IsUndefined is

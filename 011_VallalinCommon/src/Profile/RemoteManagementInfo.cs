@@ -7,6 +7,7 @@ public class RemoteManagementInfo
 {
     public WebRemoteManagementInfo Web { get; set; }
     public SshRemoteManagementInfo Ssh { get; set; }
+    public KvmRemoteManagementInfo Kvm { get; set; }
 }
 
 public class WebRemoteManagementInfo
@@ -14,7 +15,9 @@ public class WebRemoteManagementInfo
     public enum WebProtocol
     {
         Http,
-        Https
+        http = Http,
+        Https,
+        https = Https
     }
     public WebProtocol Protocol { get; set; }
     public int Port { get; set; }

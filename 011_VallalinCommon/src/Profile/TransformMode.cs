@@ -6,5 +6,16 @@ namespace Vallalin.Common.Profile;
 public enum TransformMode
 {
     Source,
-    Status
+    SOURCE = Source,
+    Value = Source,
+    Status,
+    STATUS = Status,
+    /// <summary>
+    /// Only the value is transformed (the status is left as collected).
+    /// </summary>
+    ValueOnly,
+    /// <summary>
+    /// Only the status is transformed.
+    /// </summary>
+    StatusOnly
 }

@@ -6,6 +6,13 @@ namespace Vallalin.Common.Profile;
 public enum VariableScope
 {
     Sensor,
+    SENSORS = Sensor,
+    Monitoring = Sensor,
+    Global = Sensor,
+    Internal = Sensor,
     Inventory,
-    Dynamic
+    INVENTORY = Inventory,
+    External = Inventory,
+    Dynamic,
+    VIRTUAL = Dynamic
 }

@@ -8,5 +8,6 @@ public enum ReportFormat
     Pdf,
     Html,
     Image,
-    Excel
+    Excel,
+    Xlsx = Excel
 }

@@ -15,6 +15,12 @@ public enum AgentAddStatus
     AgentIpNotAvailable,
     AgentApiNotAvailable,
     AgentApiErrorResponse,
+    Added,
+    Reassigned,
+    InQueue,
+    Error,
+    NotAvailable = AgentIpNotAvailable,
+    ServerNotAvailable = NoConnectionWithServer,
 }
 
 /// <summary>

@@ -14,7 +14,16 @@ namespace Vallalin.Common.ApiModels.External
         [JsonProperty("measurementTime")]
         public DateTime MeasurementTime { get; set; }
         
+        [JsonProperty("guid")]
+        public Guid Guid { get; set; }
+
+        [JsonProperty("lastInventoryUpdate")]
+        public DateTime? LastInventoryUpdate { get; set; }
+
+        [JsonProperty("lastSensorsUpdate")]
+        public DateTime? LastSensorsUpdate { get; set; }
+
         [JsonProperty("blocks")]
-        public List<BlockModel> Blocks { get; set; } = new List<BlockModel>();
+        public List<BlockBaseModel> Blocks { get; set; } = new List<BlockBaseModel>();
     }
 }

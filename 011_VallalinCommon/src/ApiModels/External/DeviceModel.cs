@@ -41,4 +41,46 @@ public class DeviceModel
 
     [JsonProperty( "activationStatus" )]
     public ActivationStatus ActivationStatus { get; set; }
+
+    [JsonProperty( "guid" )]
+    public Guid Guid { get; set; }
+
+    [JsonProperty( "parentGuid" )]
+    public Guid? ParentGuid { get; set; }
+
+    [JsonProperty( "hostType" )]
+    public string HostType { get; set; }
+
+    [JsonProperty( "modelName" )]
+    public string ModelName { get; set; }
+
+    [JsonProperty( "profileName" )]
+    public string ProfileName { get; set; }
+
+    [JsonProperty( "formFactor" )]
+    public string FormFactor { get; set; }
+
+    [JsonProperty( "ip2" )]
+    public string Ip2 { get; set; }
+
+    [JsonProperty( "clusterIp" )]
+    public string ClusterIp { get; set; }
+
+    [JsonProperty( "webProxyIp" )]
+    public string WebProxyIp { get; set; }
+
+    [JsonProperty( "catalogName" )]
+    public string CatalogName { get; set; }
+
+    [JsonProperty( "rackId" )]
+    public long? RackId { get; set; }
+
+    [JsonProperty( "rackName" )]
+    public string RackName { get; set; }
+
+    [JsonProperty( "positionInRack" )]
+    public long? PositionInRack { get; set; }
+
+    [JsonProperty( "slot" )]
+    public string Slot { get; set; }
 }

@@ -12,5 +12,11 @@ namespace Vallalin.Common.ApiModels.External
         public string Units { get; set; }
         public object Value { get; set; }
         public Enums.HostStatus Status { get; set; }
+        public string VarName { get; set; }
+        public Enums.ValueType VarType { get; set; }
+        public Profile.VariableScope ScopeType { get; set; }
+        public string VarDescription { get; set; }
+        public string VarUnits { get; set; }
+        public RangeModel Ranges { get; set; }
     }
 }

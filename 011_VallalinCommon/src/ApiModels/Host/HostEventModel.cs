@@ -22,5 +22,12 @@ namespace Vallalin.Common.ApiModels.Host
         public string InitiatorIp { get; set; }
 
         public EventSeverity Severity { get; set; }
+        public int? ParentHostId { get; set; }
+        public string Sensor { get; set; }
+        public string Message { get; set; }
+        public string Object { get; set; }
+        public long? AttachmentId { get; set; }
+        public HostStatus? HostStatus { get; set; }
+        public HostStatus? Type { get; set; }
     }
 }

@@ -10,5 +10,7 @@ namespace Vallalin.Common.ApiModels.Host
         public HashSet<string> Errors { get; set; } = new HashSet<string>();
         public HashSet<string> Warnings { get; set; } = new HashSet<string>();
         public HostValidationStatus Status { get; set; }
+        public string Slot { get; set; }
+        public List<HostValidationResult> Modules { get; set; }
     }
 }

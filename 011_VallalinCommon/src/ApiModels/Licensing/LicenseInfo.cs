@@ -29,5 +29,8 @@ namespace Vallalin.Common.ApiModels.Licensing
         public DateTime? SupportExpirationDateUtc { get; set; }
         
         public string AgentName { get; set; }
+        public DateTime? ExpirationDateUtc { get; set; }
+        public uint MaxDeviceCount { get; set; }
+        public string SupportToken { get; set; }
     }
 }

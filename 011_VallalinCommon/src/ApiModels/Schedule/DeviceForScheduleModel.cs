@@ -13,5 +13,10 @@ namespace Vallalin.Common.ApiModels.Schedule
         public OsName? OsName { get; set; }
         public HostStatus Status { get; set; }
         public string Ip { get; set; }
+        public string IpAddress { get; set; }
+        public string Model { get; set; }
+        public string Type { get; set; }
+        public long? PositionInRack { get; set; }
+        public string RackName { get; set; }
     }
 }

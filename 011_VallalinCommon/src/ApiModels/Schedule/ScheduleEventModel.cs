@@ -16,5 +16,7 @@ namespace Vallalin.Common.ApiModels.Schedule
         public DateTime CreateDate { get; set; }
 
         public ScheduleStatus? Status { get; set; }
+        public DateTime? HostDate { get; set; }
+        public long? AttachmentId { get; set; }
     }
 }

@@ -32,5 +32,6 @@ namespace Vallalin.Common.ApiModels.Schedule
         public ScriptType? ScriptType { get; set; }
 
         public int DegreeOfParallelism { get; set; } = 1;
+        public string FirmwareUpdateRef { get; set; }
     }
 }

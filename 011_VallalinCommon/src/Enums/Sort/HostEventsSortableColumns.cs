@@ -20,5 +20,9 @@ public enum HostEventsSortableColumns
     InitiatorIp,
 
     [EnumMember( Value = "name" )]
-    Name
+    Name,
+    Date = CreateDate,
+    Status = Type,
+    Object,
+    Sensor
 }

@@ -14,5 +14,8 @@ public enum ScheduleEventsSortableColumns
     Status,
 
     [EnumMember( Value = "shortDescription" )]
-    ShortDescription
+    ShortDescription,
+    Date = CreateDate,
+    HostStatus = Status,
+    Description = ShortDescription
 }

@@ -5,7 +5,12 @@ namespace Vallalin.Common.ApiModels.Host.AdditionalAttribute;
 /// </summary>
 public enum FileUploadAndValidateResultStatus
 {
-    OK,
-    WARNING,
-    ERROR
+    OK = 0,
+    WARNING = 1,
+    /// <summary>
+    /// The file exists already; an ERROR result stays ERROR.
+    /// </summary>
+    ExistError = 2,
+    ERROR = 3,
+    Error = ERROR
 }

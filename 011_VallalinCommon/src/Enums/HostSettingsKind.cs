@@ -1,0 +1,7 @@
+namespace Vallalin.Common.Enums;
+
+public enum HostSettingsKind
+{
+    Bmc,
+    Bios
+}

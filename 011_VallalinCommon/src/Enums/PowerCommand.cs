@@ -1,0 +1,7 @@
+namespace Vallalin.Common.Enums;
+
+public enum PowerCommand
+{
+    On,
+    Off
+}
