@@ -1,5 +1,3 @@
-using Vallalin.Common.Attributes;
-using Vallalin.Common.DataObjects;
 using Vallalin.Common.Enums;
 using Vallalin.Common.Extensions;
 using Vallalin.Common.Profile;
