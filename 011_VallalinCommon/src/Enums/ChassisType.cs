@@ -11,5 +11,9 @@ public enum ChassisType
     Chassis,
     blade,
     Gateway,
-    Embadded
+    Embadded,
+    /// <summary>
+    /// A connection without access to the device; such hosts are not counted in a group's status.
+    /// </summary>
+    ПодключениеБезДоступа
 }
