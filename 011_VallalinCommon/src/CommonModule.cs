@@ -2,7 +2,11 @@ using Autofac;
 using Vallalin.Common.Cryptography;
 using Vallalin.Common.Events;
 using Vallalin.Common.Exceptions;
+using Vallalin.Common.Logging.Loggers;
 using Vallalin.Common.ProcessUtils;
+using Vallalin.Common.ReportGeneration;
+using Vallalin.Common.ReportGeneration.Agent;
+using Vallalin.Common.ReportGeneration.Host;
 using Vallalin.Common.Scripting;
 using Vallalin.Common.Services;
 using Vallalin.Common.Services.Config;
@@ -39,5 +43,10 @@ public class CommonModule : Module
         builder.RegisterType<ProcessRunnerEx>().As<IProcessRunnerEx>().SingleInstance();
         // A new engine per use (callers take Func<IVallalinScriptEngine>).
         builder.RegisterType<VallalinJavascriptEngine>().As<IVallalinScriptEngine>().InstancePerDependency();
+
+        builder.RegisterType<SyslogLogger>().As<IVallalinLogger>().SingleInstance();
+        builder.RegisterType<ReportGenerator>().AsSelf().SingleInstance();
+        builder.RegisterType<HostReportGenerator>().AsSelf().SingleInstance();
+        builder.RegisterType<AgentReportGenerator>().AsSelf().SingleInstance();
     }
 }

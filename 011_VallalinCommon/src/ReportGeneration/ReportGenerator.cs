@@ -22,7 +22,7 @@ namespace Vallalin.Common.ReportGeneration
             string dataName,
             string templateName,
             ReportFormat reportFormat,
-            Action<Report> handleBlocksVisibility)
+            Action<Report> handleBlocksVisibility = null)
         {
             var report = new Report();
             // Data is registered before the template loads, so the template can bind to the data
@@ -51,7 +51,7 @@ namespace Vallalin.Common.ReportGeneration
 
             // The visibility callback runs after loading and before Prepare, so it can find
             // objects and attach print handlers before the pages are built.
-            handleBlocksVisibility.Invoke(report);
+            handleBlocksVisibility?.Invoke(report);
 
             report.Prepare();
             report.Export(export, exportStream);
