@@ -10,12 +10,19 @@ public enum SubscriptionEvents : long
 {
     None = 0,
     StartMonitoring = 1,
+    HostStartMonitoring = StartMonitoring,
+    START_MONITORING = StartMonitoring,
     HostStatusChanged = 2,
+    ChangeStatus = HostStatusChanged,
     HostRegistered = 4,
     HostActivated = 8,
+    ActivationRemoteHost = HostActivated,
     HostDeactivated = 16,
+    DeactivationRemoteHost = HostDeactivated,
     HostParametersChanged = 32,
+    ChangeParameters = HostParametersChanged,
     ScheduleCommandExecuted = 64,
+    Schedule = ScheduleCommandExecuted,
     ParameterStatusChangedToOk = 128,
     ParameterStatusChangedToWarning = 256,
     ParameterStatusChangedToCritical = 512,
@@ -31,14 +38,5 @@ public enum SubscriptionEvents : long
     JbodAttached = 524288,
     JbodDetached = 1048576,
     FirmwareUpdateEnded = 2097152,
-
-    // Names the callers use for the events above.
-    START_MONITORING = StartMonitoring,
-    HostStartMonitoring = StartMonitoring,
-    ChangeStatus = HostStatusChanged,
-    ActivationRemoteHost = HostActivated,
-    DeactivationRemoteHost = HostDeactivated,
-    ChangeParameters = HostParametersChanged,
-    Schedule = ScheduleCommandExecuted,
-    HostFirmwareUpdated = FirmwareUpdateEnded
+    HostFirmwareUpdated = FirmwareUpdateEnded,
 }

@@ -61,6 +61,9 @@ namespace Vallalin.Common.Services.Config
                 }
             };
 
+            IpmiToolPath = ConfigurationManager.AppSettings["IpmiToolPath"] ?? "ipmitool";
+            IpmiCommands = new Dictionary<string, string>();
+
             // Extended logging by errors is on unless the setting explicitly says false.
             ExtLoggingByErrors =
                 bool.Parse(ConfigurationManager.AppSettings["ExtendedLoggingByErrors"] ?? "true");
