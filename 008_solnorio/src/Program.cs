@@ -20,13 +20,13 @@ namespace solnorio
             log4net.Config.XmlConfigurator.Configure(repo, new FileInfo("./log4net.config"));
         }
 
-        private static async Task Main(string[] args)
+        private static async Task<int> Main(string[] args)
         {
             SetupLogging();
 
             // Exactly one of these four verbs must be given; parse errors, unknown verbs and help
             // requests map to exit code 1 without contacting any host.
-            await Parser.Default.ParseArguments<
+            return await Parser.Default.ParseArguments<
                 OptionsSaveBmcSettings,
                 OptionsApplyBmcSettings,
                 OptionsSaveBiosSettings,
