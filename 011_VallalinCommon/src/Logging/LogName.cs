@@ -60,6 +60,5 @@ public enum LogName
     RestoreEnd,
     DateTimeChanged,
     SettingsModificationDateTime = DateTimeChanged,
-    CatalogOperation,
-
+    CatalogOperation
 }
