@@ -1,6 +1,6 @@
 using Autofac;
 using Npgsql;
-using Vallalin.Common.Cryptography;
+using Vallalin.Common;
 using Vallalin.Common.Services.Config;
 using Vallalin.Dal;
 using Vallalin.Dal.DbMigration;
@@ -9,12 +9,14 @@ using Xunit;
 namespace Vallalin.Dal.Tests;
 
 /// <summary>
-/// The container as the programs build it from DalModule, over database raltevex. The entities of
-/// eight tables name the catalog raltevex, so the tests use that database: its schema is dropped
-/// once and built again by DbMigrator, as on an empty database.
+/// The container as the programs build it from DalModule and CommonModule. The DbProperties it
+/// resolves name a database of this run's own, which DbMigrator creates empty and fills; it is
+/// dropped at the end.
 /// </summary>
 public sealed class DalContainer : IDisposable
 {
+    private readonly string _database = "dal_test_" + Guid.NewGuid().ToString("N")[..12];
+
     public IContainer Container { get; }
 
     public int FirstMigrationJournalCount { get; }
@@ -23,24 +25,17 @@ public sealed class DalContainer : IDisposable
     {
         var builder = new ContainerBuilder();
         builder.RegisterModule(new DalModule());
-        // Until a CommonModule registers it: the product's own encryptor.
-        builder.RegisterType(typeof(IEncryptor).Assembly.GetType("Vallalin.Common.Cryptography.AesEncryptor")!).As<IEncryptor>().SingleInstance();
+        builder.RegisterModule(new CommonModule());
         Container = builder.Build();
+        Container.Resolve<DbProperties>().PgDatabse = _database;
 
-        Execute("DROP SCHEMA IF EXISTS public CASCADE; DROP SCHEMA IF EXISTS obac CASCADE; CREATE SCHEMA public;");
         Container.Resolve<DbMigrator>().Run();
-        FirstMigrationJournalCount = Scalar<long>("SELECT count(*) FROM public.schemaversions") is var n ? (int)n : 0;
+        FirstMigrationJournalCount = (int)Scalar<long>("SELECT count(*) FROM schemaversions");
     }
 
     public T Resolve<T>() => Container.Resolve<T>();
 
-    public void Execute(string sql)
-    {
-        using var connection = new NpgsqlConnection(Resolve<DbProperties>().ToConnectionString());
-        connection.Open();
-        using var command = new NpgsqlCommand(sql, connection);
-        command.ExecuteNonQuery();
-    }
+    public void Execute(string sql) => Scalar<object>(sql);
 
     public T Scalar<T>(string sql)
     {
@@ -50,7 +45,17 @@ public sealed class DalContainer : IDisposable
         return (T)command.ExecuteScalar()!;
     }
 
-    public void Dispose() => Container.Dispose();
+    public void Dispose()
+    {
+        var properties = Resolve<DbProperties>();
+        Container.Dispose();
+        NpgsqlConnection.ClearAllPools();
+        properties.PgDatabse = "postgres";
+        using var connection = new NpgsqlConnection(properties.ToConnectionString());
+        connection.Open();
+        using var command = new NpgsqlCommand($"DROP DATABASE IF EXISTS {_database} WITH (FORCE)", connection);
+        command.ExecuteNonQuery();
+    }
 }
 
 [CollectionDefinition(nameof(DalContainer))]

@@ -31,7 +31,7 @@ public class DatabaseTests
 
         _dal.Resolve<DbMigrator>().Run();
 
-        Assert.Equal(2L, _dal.Scalar<long>("SELECT count(*) FROM public.schemaversions"));
+        Assert.Equal(2L, _dal.Scalar<long>("SELECT count(*) FROM schemaversions"));
     }
 
     [Fact]

@@ -30,9 +30,9 @@ public class HostEventMessageBuilderTests
     {
         var builder = _dal.Resolve<HostEventMessageBuilder>();
 
-        var text = builder.BuildOutOfRangeEventDescription("CPU temperature", null, HostStatus.Error, "95", "70", null, 90);
+        var text = builder.BuildOutOfRangeEventDescription("CPU temperature", null, HostStatus.DeviceError, "95", "70", null, 90);
 
-        Assert.Equal("CPU temperature is Error: value 95 (was 70) is out of range null..90.", text);
+        Assert.Equal("CPU temperature is DeviceError: value 95 (was 70) is out of range null..90.", text);
     }
 
     [Fact]

@@ -30,12 +30,12 @@ public class RedisTests
     public async Task HostStatusRoundTrips()
     {
         var repository = _dal.Resolve<HostStatusRepository>();
-        await repository.Save(new HostStatusData(9002, HostStatus.Error, "no answer"));
+        await repository.Save(new HostStatusData(9002, HostStatus.Offline, "no answer"));
 
         var read = await repository.FindOne(9002);
 
         Assert.True(repository.Exists(9002));
-        Assert.Equal("Error", read.Status);
+        Assert.Equal("Offline", read.Status);
         Assert.Equal("no answer", read.Info);
         await repository.Remove(9002);
         Assert.False(repository.Exists(9002));

@@ -24,6 +24,9 @@ public class DbContext : IDisposable
         // Collections keep their own lazy setting.
         var mapping = XDocument.Load(stream);
         mapping.Root!.SetAttributeValue("default-lazy", "false");
+        // The tables are in the database DbProperties names; a catalog (database) named in an
+        // entity would make PostgreSQL refuse its queries in any other database.
+        mapping.Descendants().Attributes("catalog").Remove();
         cfg.AddXml(mapping.ToString());
 
         cfg.Properties.Add("connection.provider", "NHibernate.Connection.DriverConnectionProvider");
