@@ -1,4 +1,6 @@
 using System.Reflection;
+using Autofac;
+using Autofac.Core;
 using NHibernate.Mapping.Attributes;
 using Vallalin.Common.Enums;
 using Vallalin.Dal.DB;
@@ -32,6 +34,20 @@ public class DatabaseTests
         _dal.Resolve<DbMigrator>().Run();
 
         Assert.Equal(2L, _dal.Scalar<long>("SELECT count(*) FROM schemaversions"));
+    }
+
+    [Fact]
+    public void EveryServiceDalModuleRegistersResolves()
+    {
+        var services = _dal.Container.ComponentRegistry.Registrations
+            .Where(r => r.Activator.LimitType.Assembly == typeof(DalModule).Assembly || r.Activator.LimitType.Namespace!.StartsWith("Selrelio"))
+            .SelectMany(r => r.Services).OfType<IServiceWithType>().ToList();
+
+        Assert.True(services.Count > 60);
+        foreach (var service in services)
+        {
+            Assert.NotNull(_dal.Container.Resolve(service.ServiceType));
+        }
     }
 
     [Fact]
