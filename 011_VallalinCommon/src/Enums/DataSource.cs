@@ -11,5 +11,9 @@ public enum DataSource
     External,
     Api,
     xmlrpc,
-    VallalinServerRedundancy
+    VallalinServerRedundancy,
+    /// <summary>
+    /// The source of the hosts the collector polls (HostRepository.GetHostsForCollector).
+    /// </summary>
+    G
 }

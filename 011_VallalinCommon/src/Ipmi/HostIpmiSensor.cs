@@ -4,7 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 namespace Vallalin.Common.Ipmi {
     /// <summary>
     /// Reading of one sensor. The threshold fields are nullable because a sensor may not define
-    /// them, except UpperNonRecoverable, which is always a number.
+    /// them.
     /// </summary>
     [ExcludeFromCodeCoverage]
     public class HostIpmiSensor {
@@ -19,7 +19,7 @@ namespace Vallalin.Common.Ipmi {
           
         }
 
-        public HostIpmiSensor(string name, string type, DateTime time, double value, string scale, string state, IpmiSensorStatus eventStatus, double? lowNonRecoverable, double? lowCritical, double? lowNonCritical, double? upperNonCritical, double? upperCritical, double upperNonRecoverable) {
+        public HostIpmiSensor(string name, string type, DateTime time, double value, string scale, string state, IpmiSensorStatus eventStatus, double? lowNonRecoverable, double? lowCritical, double? lowNonCritical, double? upperNonCritical, double? upperCritical, double? upperNonRecoverable) {
             Name = name;
             Type = type;
             Time = time;
@@ -57,7 +57,7 @@ namespace Vallalin.Common.Ipmi {
 
         public double? UpperNonCritical { get; set; }
 
-        public double UpperNonRecoverable { get; set; }
+        public double? UpperNonRecoverable { get; set; }
 
         public double Value { get; set; }
     }

@@ -5,7 +5,10 @@ namespace Vallalin.Common.Profile
     /// </summary>
     public class InventoryItemInfo
     {
-        public int Index;
+        /// <summary>
+        /// Null for items keyed by StringIndex.
+        /// </summary>
+        public int? Index;
         public string StringIndex;
         public VariableInfo Var;
         public VariableSource Source;
