@@ -9,7 +9,13 @@ namespace Vallalin.Common.Licensing;
 /// </summary>
 public interface ILicense
 {
+    string Id { get; }
     string FileId { get; }
+    /// <summary>
+    /// Null means no expiry date is set.
+    /// </summary>
+    DateTime? ExpirationDateUtc { get; }
+    DateTime? SupportExpirationDateUtc { get; }
     IReadOnlyDictionary<string, string> Attributes { get; }
     IReadOnlyDictionary<string, string> Features { get; }
     DateTime? ActivationDate { get; set; }

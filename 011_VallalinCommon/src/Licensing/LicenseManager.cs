@@ -31,7 +31,7 @@ namespace Vallalin.Common.Licensing
 
         public ILicense LicenseFile { get; private set; }
 
-        public List<LicenseAgent> LicenseAgentsFromLicense { get; private set; }
+        public List<LicenseAgent> LicenseAgentsFromLicenses { get; private set; }
 
         public event EventHandler<LicenseStateChangedEventArgs> LicenseStateChanged;
 
@@ -89,7 +89,7 @@ namespace Vallalin.Common.Licensing
 
             var license = licenseBuilder.CreateAndSignWithPrivateKey(privateKey, passPhrase);
 
-            var request = new VallalinLicenseRequest(license, _versionProvider);
+            var request = new VallalinLicenseRequest(license);
 
             var encryptedRequest = _encryptor.Encrypt(request.ToString());
             return encryptedRequest;
@@ -121,7 +121,7 @@ namespace Vallalin.Common.Licensing
             var decryptedLicense = _encryptor.Decrypt(encryptedLicense);
             var license = License.Load(decryptedLicense);
 
-            var vallalinLicense = new VallalinLicenseRequest(license, _versionProvider);
+            var vallalinLicense = new VallalinLicenseRequest(license, (await _versionProvider.GetVersion())?.Major);
 
             if (vallalinLicense != null && vallalinLicense.Hash != VallalinLicenseRequest.ComputeHash(vallalinLicense.ToString()))
             {
@@ -134,7 +134,7 @@ namespace Vallalin.Common.Licensing
         public async Task<ILicense> TryActivate(ILicense license)
         {
             ILicense activatedLicense = null;
-            if (!license.ValidateAsNotActivated().Errors.Any())
+            if (!(await license.ValidateAsNotActivated()).Errors.Any())
                 activatedLicense = CreateLicense(
                 license.Features.ToDictionary(pair => pair.Key, pair => pair.Value),
                 license.Attributes.ToDictionary(pair => pair.Key, pair => pair.Value),
@@ -242,7 +242,7 @@ namespace Vallalin.Common.Licensing
             if (LicenseFile?.Features != null &&
                 LicenseFile.Features.TryGetValue(LicenseFeatures.Agents, out var agentsJson))
             {
-                LicenseAgentsFromLicense = JsonConvert.DeserializeObject<List<LicenseAgent>>(agentsJson);
+                LicenseAgentsFromLicenses = JsonConvert.DeserializeObject<List<LicenseAgent>>(agentsJson);
             }
         }
 

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
+using System.Threading.Tasks;
 using Vallalin.Common.Licensing.ValidationFailures;
 using Vallalin.Common.ServiceInterfaces;
 using Standard.Licensing.Validation;
@@ -25,19 +27,37 @@ namespace Vallalin.Common.Licensing
             if (Features.ContainsKey(LicenseFeatures.LicenseId)) {
                 Id = _license.ProductFeatures.Get(LicenseFeatures.LicenseId);
             }
+
+            if (Features.ContainsKey(LicenseFeatures.LicenseFileId))
+                FileId = _license.ProductFeatures.Get(LicenseFeatures.LicenseFileId);
+
+            if (Features.ContainsKey(LicenseFeatures.ExpirationDate))
+                ExpirationDateUtc = DateTime.Parse(_license.ProductFeatures.Get(LicenseFeatures.ExpirationDate), CultureInfo.InvariantCulture);
+
+            if (Features.ContainsKey(LicenseFeatures.SupportExpirationDate))
+                SupportExpirationDateUtc = DateTime.Parse(_license.ProductFeatures.Get(LicenseFeatures.SupportExpirationDate), CultureInfo.InvariantCulture);
+
+            if (Attributes.ContainsKey(LicenseAttributes.ActivationDate))
+                ActivationDate = DateTime.Parse(_license.AdditionalAttributes.Get(LicenseAttributes.ActivationDate), CultureInfo.InvariantCulture);
         }
 
         public string Id { get; }
 
+        public string FileId { get; }
+
+        public DateTime? ExpirationDateUtc { get; }
+
         public DateTime? SupportExpirationDateUtc { get; }
+
+        public DateTime? ActivationDate { get; set; }
 
         public IReadOnlyDictionary<string, string> Features { get; }
 
         public IReadOnlyDictionary<string, string> Attributes { get; }
 
-        public LicenseValidationResult ValidateAsNotActivated()
+        public async Task<LicenseValidationResult> ValidateAsNotActivated()
         {
-            var result = CreateValidationChain()
+            var result = (await CreateValidationChain().ConfigureAwait(false))
                 .And()
                 .AssertThat(
                     license => !_license.AdditionalAttributes.Contains(LicenseAttributes.ActivationDate),
@@ -50,9 +70,9 @@ namespace Vallalin.Common.Licensing
                 result.Where(x => x.GetType() != typeof(VersionValidationFailure)).Select(x => x.Message).ToList());
         }
 
-        public LicenseValidationResult ValidateAsActivated()
+        public async Task<LicenseValidationResult> ValidateAsActivated()
         {
-            var result = CreateValidationChain()
+            var result = (await CreateValidationChain().ConfigureAwait(false))
                 .And()
                 .AssertThat(
                     license => _license.AdditionalAttributes.Contains(LicenseAttributes.ActivationDate),
@@ -71,9 +91,9 @@ namespace Vallalin.Common.Licensing
         }
 
 
-        private Standard.Licensing.Validation.IValidationChain CreateValidationChain()
+        private async Task<Standard.Licensing.Validation.IValidationChain> CreateValidationChain()
         {
-            var vallalinVersion = _versionProvider.GetVersion().Major.ToString();
+            var vallalinVersion = (await _versionProvider.GetVersion().ConfigureAwait(false))?.Major.ToString();
             var licenseVersion = _license.ProductFeatures.Get(LicenseFeatures.MajorVersion);
 
             var c = _license.Validate()
@@ -124,7 +144,35 @@ namespace Vallalin.Common.Licensing
                     license => licenseVersion == vallalinVersion,
                     new VersionValidationFailure {
                         Message = $"Major версия лицензии {licenseVersion} не совпадает с Major версией СМД {vallalinVersion}"
+                    })
+                .And()
+                .AssertThat(
+                    license => _license.ProductFeatures.Contains(LicenseFeatures.DeviceCount),
+                    new GeneralValidationFailure {
+                        Message = "В лицензии отсутствует информация о количестве устройств"
+                    })
+                .And()
+                .AssertThat(
+                    license => _license.ProductFeatures.Contains(LicenseFeatures.SupportLevel),
+                    new GeneralValidationFailure {
+                        Message = "В лицензии отсутствует информация об уровне техподдержки"
+                    })
+                .And()
+                .AssertThat(
+                    license => _license.ProductFeatures.Contains(LicenseFeatures.SupportExpirationDate),
+                    new GeneralValidationFailure {
+                        Message = "В лицензии отсутствует информация о сроке техподдержки"
                     });
+
+            if (ExpirationDateUtc.HasValue)
+            {
+                c.And()
+                    .AssertThat(
+                        license => ExpirationDateUtc > DateTime.UtcNow,
+                        new LicenseExpiredValidationFailure {
+                            Message = "Время действия лицензии истекло"
+                        });
+            }
 
             return c;
         }

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Security.Cryptography;
 using System.Text;
-using Vallalin.Common.ServiceInterfaces;
+using Vallalin.Common.ApiModels.Licensing;
+using Newtonsoft.Json;
 
 namespace Vallalin.Common.Licensing
 {
@@ -13,13 +14,14 @@ namespace Vallalin.Common.Licensing
         public IReadOnlyDictionary<string, string> Features { get; }
         public string[] SerialNumbers { get; }
 
+        public LicenseRequestModel[] RequestInfos { get; }
+
         public string Hash { get; }
 
         public string MajorVersion { get; }
 
-        public VallalinLicenseRequest(Standard.Licensing.License license, IVallalinVersionProvider versionProvider)
+        public VallalinLicenseRequest(Standard.Licensing.License license, int? majorVersion = null)
         {
-            _versionProvider = versionProvider;
             _license = license;
             Features = new ReadOnlyDictionary<string, string>(license.ProductFeatures.GetAll());
 
@@ -28,7 +30,12 @@ namespace Vallalin.Common.Licensing
                 SerialNumbers = _license.ProductFeatures.Get(LicenseFeatures.SerialNumber).Split(", ");
             }
 
-            MajorVersion = _versionProvider.GetVersion().Major.ToString();
+            if (Features.ContainsKey(LicenseFeatures.RequestInfos))
+            {
+                RequestInfos = JsonConvert.DeserializeObject<LicenseRequestModel[]>(_license.ProductFeatures.Get(LicenseFeatures.RequestInfos));
+            }
+
+            MajorVersion = majorVersion?.ToString();
 
             Hash = ComputeHash(this.ToString());
         }
@@ -50,6 +57,5 @@ namespace Vallalin.Common.Licensing
         }
 
         private readonly Standard.Licensing.License _license;
-        private readonly IVallalinVersionProvider _versionProvider;
     }
 }

@@ -1,11 +1,12 @@
 using System;
+using System.Threading.Tasks;
 
 namespace Vallalin.Common.ServiceInterfaces
 {
     public interface IVallalinVersionProvider
     {
-        Version GetVersion();
-        string GetRawVersion();
+        Task<Version> GetVersion();
+        Task<string> GetRawVersion();
         string GetNewVersion();
     }
 }
