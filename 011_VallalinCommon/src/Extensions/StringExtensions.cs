@@ -94,5 +94,11 @@ namespace Vallalin.Common.Extensions
             }
             return osName;
         }
+
+        /// <summary>
+        /// Masks the password of a command line (the word after -P, as ipmitool and torderio take it).
+        /// </summary>
+        public static string HidePassword(this string command) =>
+            command == null ? null : System.Text.RegularExpressions.Regex.Replace(command, @"(?<=(^|\s)-P\s+)\S+", "***");
     }
 }

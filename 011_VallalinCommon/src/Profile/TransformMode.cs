@@ -11,11 +11,11 @@ public enum TransformMode
     Status,
     STATUS = Status,
     /// <summary>
-    /// Only the value is transformed (the status is left as collected).
+    /// Only the value is transformed (the status is left as collected): the transforms read Source.
     /// </summary>
-    ValueOnly,
+    ValueOnly = Source,
     /// <summary>
     /// Only the status is transformed.
     /// </summary>
-    StatusOnly
+    StatusOnly = Status
 }

@@ -13,5 +13,5 @@ public interface IRedfishClient
     Task<JToken> GetDataAsync( string url, CancellationToken cancellationToken = default );
     Task PostDataAsync( string url, string json, CancellationToken cancellationToken = default );
     Task PatchDataAsync( string url, string json, CancellationToken cancellationToken = default );
-    Task<JToken> SendRequestAsync( string url, string method, string json, CancellationToken cancellationToken = default );
+    Task<JToken> SendRequestAsync( string url, string method, string json, CancellationToken cancellationToken = default, bool throwOnError = true, string etag = null );
 }

@@ -77,9 +77,11 @@ namespace Vallalin.Common.Redfish
 
         /// <summary>
         /// A generic request entry point that accepts only get, post and patch, in any letter case.
-        /// A non-GET request requires a JSON body.
+        /// A non-GET request requires a JSON body. An etag goes into If-Match; with throwOnError false a
+        /// non-success status is logged and gives null.
         /// </summary>
-        public async Task<JToken> SendRequestAsync(string url, string method, string json, CancellationToken cancellationToken = default)
+        public async Task<JToken> SendRequestAsync(string url, string method, string json, CancellationToken cancellationToken = default,
+            bool throwOnError = true, string etag = null)
         {
             if (string.IsNullOrWhiteSpace(url))
             {
@@ -110,7 +112,12 @@ namespace Vallalin.Common.Redfish
                 request.Content = new StringContent(json, Encoding.UTF8, "application/json");
             }
 
-            return await SendRequestAsync(request);
+            if (!string.IsNullOrEmpty(etag))
+            {
+                request.Headers.TryAddWithoutValidation("If-Match", etag);
+            }
+
+            return await SendRequestAsync(request, throwOnError);
         }
         
         /// <summary>
@@ -118,7 +125,7 @@ namespace Vallalin.Common.Redfish
         /// becomes VallalinNotAuthorizedException, other failures become VallalinException, and other
         /// exceptions are wrapped in VallalinException.
         /// </summary>
-        private async Task<JToken> SendRequestAsync(HttpRequestMessage request)
+        private async Task<JToken> SendRequestAsync(HttpRequestMessage request, bool throwOnError = true)
         {
             string result;
             try
@@ -132,6 +139,11 @@ namespace Vallalin.Common.Redfish
                               $"Статус ответа: {response.StatusCode}." +
                               $"{Environment.NewLine}Тело ответа:{result}";
                     Log.Error(msg);
+                    if (!throwOnError)
+                    {
+                        return null;
+                    }
+
                     if (response.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         throw new VallalinNotAuthorizedException("Не удалось выполнить аутентификацию");

@@ -1,3 +1,5 @@
+using Vallalin.Common.Types;
+
 namespace Vallalin.Common.Shell
 {
     /// <summary>
@@ -5,5 +7,6 @@ namespace Vallalin.Common.Shell
     /// </summary>
     public interface IShellRunnerEx : IShellRunner
     {
+        ShellRunResult Execute(string command, bool outputToLogger, string commandResultLogsFileName, HostInfo hostInfo, bool wait);
     }
 }

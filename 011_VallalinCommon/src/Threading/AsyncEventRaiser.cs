@@ -13,7 +13,7 @@ namespace Vallalin.Common.Threading
         /// logged and the rest still run.
         /// </summary>
         public static async Task SafeRaiseSequentiallyAsync<T>(
-            Func<T, Task>? @event,
+            this Func<T, Task>? @event,
             T arg)
         {
             // Copied to a local so the null check and the invocation see the same delegate.

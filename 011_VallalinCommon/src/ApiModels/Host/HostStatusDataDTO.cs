@@ -23,6 +23,10 @@ namespace Vallalin.Common.ApiModels.Host
             UpdateDate = DateTime.UtcNow;
         }
 
+        public HostStatusDataDTO(int id, HostStatus status, string info) : this(id, status)
+        {
+        }
+
         public HostStatusDataDTO(int id, string status, string info, DateTime time)
         {
             Id = id;
