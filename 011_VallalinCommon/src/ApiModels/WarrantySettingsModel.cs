@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace Vallalin.Common.ApiModels
@@ -5,6 +6,6 @@ namespace Vallalin.Common.ApiModels
     public class WarrantySettingsModel
     {
         public IReadOnlyCollection<int> CallHomeWarrantyPlanIds { get; set; }
-        public string WibsAddress { get; set; }
+        public Uri WibsAddress { get; set; }
     }
 }
