@@ -4,10 +4,9 @@ using Autofac;
 using AutoMapper;
 using Vallalin.Common.ApiModels.Licensing;
 using Vallalin.Common.Licensing;
-using Microsoft.EntityFrameworkCore.Internal;
 
 namespace Vallalin.SharedLogic {
-	public class AutoMapperModule : Module {
+	public class AutoMapperModule : Autofac.Module {
 		protected override void Load(ContainerBuilder builder) {
 			// The configuration is built once per container, and each lifetime scope gets its own
 			// mapper from it.

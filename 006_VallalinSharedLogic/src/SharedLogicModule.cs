@@ -2,6 +2,7 @@ using Autofac;
 using Vallalin.Common.ServiceInterfaces;
 using Vallalin.Common.Shell;
 using Vallalin.SharedLogic.Events;
+using Vallalin.Common.Licensing;
 using Vallalin.SharedLogic.Licensing;
 using Vallalin.SharedLogic.Polling;
 using Vallalin.SharedLogic.Polling.Cache;
@@ -62,6 +63,7 @@ namespace Vallalin.SharedLogic
             RegisterSystemEvent(builder);
             RegisterHostSettings(builder);
             RegisterHostBmcAccount(builder);
+            builder.RegisterModule<Vallalin.Radius.RadiusModule>();
         }
 
         private void RegisterServices(ContainerBuilder builder)

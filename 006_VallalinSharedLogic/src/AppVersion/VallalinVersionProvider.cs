@@ -1,4 +1,5 @@
 using Vallalin.Common.ProcessUtils;
+using Vallalin.Common.ServiceInterfaces;
 using Vallalin.Common.Threading;
 using Vallalin.Common.Types;
 using Vallalin.Common.Utils;
@@ -156,12 +157,5 @@ namespace Vallalin.SharedLogic.AppVersion
     public interface IVallalinVersionChecker
     {
         void Start();
-    }
-
-    public interface IVallalinVersionProvider
-    {
-        Task<System.Version> GetVersion();
-        Task<string> GetRawVersion();
-        string GetNewVersion();
     }
 }

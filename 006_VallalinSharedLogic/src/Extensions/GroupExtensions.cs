@@ -8,7 +8,6 @@ using Common.Extensions;
 using Dal.Backup.Entities.Dzbackup;
 using Dal.Backup.Entities.Xlsx;
 using Dal.DB.Entities;
-using Dal.DB.Types;
 using Dal.Repositories.GroupType;
 using Services;
 using Common.ApiModels.Host;

@@ -207,8 +207,7 @@ namespace Vallalin.SharedLogic.Extensions
         {
             var profile = await profileService.TryFindProfile(
                     modelId: host.Model.Id,
-                    profileId: host.ProfileId,
-                    raiseIfNotFound: true
+                    profileId: host.ProfileId
                 ).ConfigureAwait(false);
 
             if (profile is null)
@@ -284,7 +283,7 @@ namespace Vallalin.SharedLogic.Extensions
                 CatalogName = host.Catalog.Name,
                 SerialNumber = host.SerialNumber,
                 Mac = host.Mac,
-                Status = collectorStatus.Status,
+                Status = Enum.Parse<HostStatus>(collectorStatus.Status, true),
                 LastStateUpdate = collectorStatus.UpdateDate
             };
         }

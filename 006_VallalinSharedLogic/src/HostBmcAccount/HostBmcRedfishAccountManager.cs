@@ -1,7 +1,6 @@
 using Vallalin.Common.Profile;
 using Vallalin.Common.Types;
 using Vallalin.Dal.DB.Entities;
-using Vallalin.Dal.Repositories.FormFactor;
 using Vallalin.Inventory.DeviceModels;
 using Vallalin.SharedLogic.Services;
 using log4net;

@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Text;
 using log4net;
 using Vallalin.Common.Cryptography;
-using Vallalin.Common.Sdk.Managers.KVM;
 using Vallalin.Common.Services.Config;
 using Vallalin.Dal.DB.Entities;
 using System;

@@ -205,7 +205,7 @@ public partial class LicenseEngine : IDisposable
 
             if (expirationDateTimeUtc.HasValue)
             {
-                var message = _systemEventMessageBuilder.Build(SystemEventCode.LicenseExpiredSoon, null, new Dictionary<string, string>
+                var message = _systemEventMessageBuilder.Build(SystemEventCode.LicenseExpiredSoon, nameParameters: null, new Dictionary<string, string>
                 {
                     {"{n}", Math.Truncate((expirationDateTimeUtc.Value - DateTime.UtcNow).TotalDays).ToString(CultureInfo.InvariantCulture)},
                 });

@@ -7,11 +7,11 @@ namespace Vallalin.SharedLogic.Polling;
 
 /// <summary>
 /// Result of polling one host. Data and State are not set by the constructor and remain null until
-/// assigned.
+/// assigned. A result built without the exception flag is one that ends the poll (exception true).
 /// </summary>
 public class CollectedHostResult
 {
-    public CollectedHostResult(int hostId, string hostType, string formFactor, HostStatus hostStatus, string message, bool exception)
+    public CollectedHostResult(int hostId, string hostType, string formFactor, HostStatus hostStatus, string message, bool exception = true)
     {
         Exception = exception;
         HostStatus = hostStatus;

@@ -17,15 +17,9 @@ using Vallalin.Common.Profile;
 using Vallalin.Common.Profile.Cache;
 using Vallalin.Common.Scripting;
 using Vallalin.Common.Snmp;
-using Vallalin.Common.SSH;
 using Vallalin.Common.Stubs;
-using Vallalin.Common.Telemetry;
 using Vallalin.Common.Types;
-using Vallalin.Common.Ucs;
 using Vallalin.Common.Utils;
-using Vallalin.Common.Vmware;
-using Vallalin.Common.Vnx;
-using Vallalin.Common.Wsman;
 using Vallalin.Inventory.Data;
 using Vallalin.Inventory.DeviceModels.VarTransformation;
 using Vallalin.SharedLogic.Types;
@@ -135,22 +129,24 @@ namespace Vallalin.SharedLogic.Polling
 		}
 
 		public Task<CollectedDeviceData> CollectHost(HostInfo hostInfo, ProfileInfo profileInfo, DynamicCompensationSettingsModel dynamicCompensationSettings,
-			Dictionary<string, Dictionary<PresenceConditionVarKey, VariableData>> presenceConditionsVarData, Func<bool> isCancelled, IEnumerable<string> blockNames = null, IEnumerable<VariableInfo> excludedVars = null,
-			VariableScope? collectScope = null, Dictionary<string, Tuple<string, int?, bool>[]> listBlockNameToStringIndices = null, Dictionary<string, HashSet<VarToBeReCollected>> varsToBeReCollected = null,
-			bool extendedLogging = false, bool ignoreCache = false)
+			Dictionary<string, Dictionary<PresenceConditionVarKey, VariableData>> presenceConditionsVarData, Func<bool> isCancelled, IEnumerable<string> blockNames = null, IEnumerable<VariableInfo> wellKnownVariables = null,
+			VariableScope? variableScopeFilter = null, Dictionary<string, Tuple<string, int?, bool>[]> listBlockNameToStringIndicesCache = null, Dictionary<string, HashSet<VarToBeReCollected>> varsToBeReCollected = null,
+			bool extendedLogging = false, bool ignoreCache = false, bool loggingListBlockOnly = false)
 		{
+			// loggingListBlockOnly reads the list blocks again only, with extended logging, so that
+			// their requests end up in the log.
 			return CollectHost(
 				hostInfo,
 				profileInfo,
 				dynamicCompensationSettings,
 				presenceConditionsVarData,
 				isCancelled,
-				v => !collectScope.HasValue || v.Scope == collectScope.Value,
-				blockNames,
-				excludedVars,
-				listBlockNameToStringIndices,
+				v => !variableScopeFilter.HasValue || v.Scope == variableScopeFilter.Value,
+				loggingListBlockOnly ? profileInfo.ListBlocks.Select(x => x.Name) : blockNames,
+				wellKnownVariables,
+				listBlockNameToStringIndicesCache,
 				varsToBeReCollected,
-				extendedLogging,
+				extendedLogging || loggingListBlockOnly,
 				ignoreCache
 			);
 		}
@@ -421,7 +417,7 @@ namespace Vallalin.SharedLogic.Polling
 					// CalculateStatus chooses which attempt to keep by setting selectedIndex from
 					// the statuses of all attempts. If it leaves the index alone, the first
 					// attempt (index 0) is used.
-					DynamicCompensation.CalculateStatus(values.Select(x => x.Status).ToList(), ref selectedIndex);
+					DynamicCompensation.CalculateStatus(values.Select(x => x.Status).ToList(), out selectedIndex);
 					value = values[selectedIndex];
 				}
 
@@ -510,7 +506,7 @@ namespace Vallalin.SharedLogic.Polling
 				}
 
 				var selectedIndex = 0;
-				DynamicCompensation.CalculateStatus(values.Select(x => x.Status).ToList(), ref selectedIndex);
+				DynamicCompensation.CalculateStatus(values.Select(x => x.Status).ToList(), out selectedIndex);
 				value = values[selectedIndex];
 				CastValue(var, value);
 			}

@@ -20,4 +20,7 @@ public enum ScheduleExecutionResult
     FirmwareUpdateFailed = 12,
     GuidCheckFailedAfterFwUpdate = 13,
     GuidCheckFailedAfterReboot = 14,
+    ActionResultWarning = 15,
+    ActionResultTimeout = 16,
+    ControlActionIsNotDefinedAndCommandIsTest = 17,
 }

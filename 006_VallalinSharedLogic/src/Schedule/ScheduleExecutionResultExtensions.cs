@@ -1,7 +1,6 @@
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.TextTemplates.HostEvents;
 using Vallalin.SharedLogic.Services;
-using Vallalin.SharedLogic.Settings;
 
 namespace Vallalin.SharedLogic.Schedule
 {

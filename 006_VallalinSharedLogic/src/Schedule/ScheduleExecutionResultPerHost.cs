@@ -1,6 +1,5 @@
 using Vallalin.Common.Enums;
 using Vallalin.Dal.DB.Entities;
-using Vallalin.SharedLogic.Settings;
 
 namespace Vallalin.SharedLogic.Schedule
 {

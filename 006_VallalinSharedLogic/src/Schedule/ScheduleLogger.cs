@@ -3,7 +3,6 @@ using Vallalin.Common.Enums;
 using Vallalin.Common.Threading;
 using Vallalin.Dal.Extensions;
 using Vallalin.Dal.TextTemplates.HostEvents;
-using Vallalin.SharedLogic.Helpers;
 using Vallalin.SharedLogic.Schedule.Events;
 using Vallalin.SharedLogic.Schedule.Services;
 using Vallalin.SharedLogic.Services;

@@ -260,7 +260,7 @@ namespace Vallalin.SharedLogic.ServerCertificate
 
             var message = _systemEventMessageBuilder.Build(
                 Common.Enums.SystemEventCode.ServerCertificateInstalled,
-                null,
+                nameParameters: null,
                 new Dictionary<string, string>
                 {
                     {"{domain}", domain},

@@ -1,5 +1,4 @@
 using Vallalin.Common.ApiModels.ServerCertificate;
-using Vallalin.SharedLogic.Helpers;
 
 namespace Vallalin.SharedLogic.ServerCertificate;
 

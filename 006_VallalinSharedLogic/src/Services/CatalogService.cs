@@ -95,13 +95,13 @@ public class CatalogService
             Name = node.Name,
             Hosts = (node.Objects.Any()
                 ? (await _hostService.GetProcessedHostList(node.Objects.Select(x => x.Id).ToHashSet(),
-                    needCatalog: false,
+                    false,
                     user,
                     false,
-                    addQueueInfo: false,
-                    addFirstLogEntity: false,
-                    addQueueAndErrorState: false,
-                    addStatus: false).ConfigureAwait(false)).ToList()
+                    false,
+                    false,
+                    false,
+                    false).ConfigureAwait(false)).ToList()
                 : new List<Common.ApiModels.Host.HostGuiModel>()),
             Catalogs = new()
         };

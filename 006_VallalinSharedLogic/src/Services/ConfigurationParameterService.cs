@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Vallalin.Common.ApiModels;
 using Vallalin.Common.Exceptions;
 using Vallalin.Common.Types;
+using Vallalin.Dal.DB.Enums;
 using Vallalin.Dal.Repositories.DeviceProfile;
 
 namespace Vallalin.SharedLogic.Services;
@@ -30,7 +31,7 @@ public class ConfigurationParameterService
         var host = await _hostService.GetHostById(hostId);
         if (host != null)
         {
-            var parameters = await _coreService.GetAllParametersFromHost(host);
+            var parameters = await _coreService.GetAllParametersFromHost(host, Nature.Static);
             var result = new List<ConfigurationParameterModel>();
             foreach (var parameter in parameters)
             {

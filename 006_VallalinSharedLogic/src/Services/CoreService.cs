@@ -87,8 +87,8 @@ namespace Vallalin.SharedLogic.Services
             _redisPubSubRepository.Sub<string>(CacheInvalidationRedisChannels.HostAddedOrUpdated, OnHostAdded);
         }
 
-        public async Task<HostStatus> ProcessHostStatus(HostEntity host, CollectedHostResult collectedHostResult, DynamicCompensationSettingsModel dynamicCompensationSettings, long? startMillis, 
-            Func<Dictionary<string, HashSet<VarToBeReCollected>>, CollectedDeviceData, DynamicCompensationSettingsModel, Task<StateInfo>> reCollectData)
+        public async Task<HostStatus> ProcessHostStatus(HostEntity host, CollectedHostResult collectedHostResult, DynamicCompensationSettingsModel dynamicCompensationSettings, long? startMillis = null, 
+            Func<Dictionary<string, HashSet<VarToBeReCollected>>, CollectedDeviceData, DynamicCompensationSettingsModel, Task<StateInfo>> reCollectData = null)
         {
             var newStatus = new AggregatedStatus(collectedHostResult.HostStatus, collectedHostResult.Exception);
 
@@ -1007,7 +1007,7 @@ namespace Vallalin.SharedLogic.Services
                 // DynamicCompensation picks the status to keep across the passes and reports the
                 // chosen pass through chosenRetryIndex. Index 0 means the first pass stands and
                 // nothing is changed.
-                var calculatedStatus = DynamicCompensation.CalculateStatus(sensorStatuses.Select(x => x.Status.ToString("G")).ToList(), ref chosenRetryIndex);
+                var calculatedStatus = DynamicCompensation.CalculateStatus(sensorStatuses.Select(x => x.Status.ToString("G")).ToList(), out chosenRetryIndex);
                 if (chosenRetryIndex != 0)
                 {// значит вычисленный статус лучше последнего, чем ретрай, меняем StateInfo
                     var correctCheckResult = sensorStatuses[chosenRetryIndex];
@@ -1015,7 +1015,7 @@ namespace Vallalin.SharedLogic.Services
 
                     //ищем блок и параметр
                     stateInfo.GetVariableAndRelatedBlockByParameterId(correctCheckResult.ParameterDbId, correctCheckResult.Index, correctCheckResult.StringIndex,
-                        ref parameter, ref objectBlock, ref listBlock, ref listBlockItem);
+                        out parameter, out objectBlock, out listBlock, out listBlockItem);
 
                     if (parameter != null)
                     {

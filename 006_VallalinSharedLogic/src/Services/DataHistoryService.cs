@@ -2,7 +2,6 @@ using Vallalin.Common.ApiModels;
 using Vallalin.Dal.DB;
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.DB.Enums;
-using Vallalin.Dal.Models.DataHistory;
 using Vallalin.Dal.Repositories.DataHistory;
 using Vallalin.Dal.Repositories.DeviceProfile;
 using Vallalin.Dal.Repositories.Host;

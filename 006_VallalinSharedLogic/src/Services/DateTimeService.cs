@@ -140,7 +140,7 @@ namespace Vallalin.SharedLogic.Services
             // Validate before building the command string, since the zone name is pasted into the
             // shell command unquoted.
             EnsureSafeShellArgument(dateTimeSettings.CurrentTimeZone, "Не удалось установить часовой пояс");
-            var bashCommand = Types.Docker.IsInDocker ? $"sshcmd \"-R\" \"timedatectl set-timezone {dateTimeSettings.CurrentTimeZone} --no-ask-password\"" : $"sudo timedatectl set-timezone {dateTimeSettings.CurrentTimeZone} --no-ask-password";
+            var bashCommand = Vallalin.Common.Types.Docker.IsInDocker ? $"sshcmd \"-R\" \"timedatectl set-timezone {dateTimeSettings.CurrentTimeZone} --no-ask-password\"" : $"sudo timedatectl set-timezone {dateTimeSettings.CurrentTimeZone} --no-ask-password";
             TryExecuteBash(bashCommand, "Не удалось установить часовой пояс");
             // The process caches the local zone; clearing it makes later ToLocalTime calls use the
             // new zone.
@@ -194,11 +194,11 @@ namespace Vallalin.SharedLogic.Services
           else
           {
             // стоп ntp
-            var bashCommand = Types.Docker.IsInDocker ? $"bash sshcmd \"systemctl stop ntp --no-ask-password\"" : $"sudo systemctl stop ntp --no-ask-password";
+            var bashCommand = Vallalin.Common.Types.Docker.IsInDocker ? $"bash sshcmd \"systemctl stop ntp --no-ask-password\"" : $"sudo systemctl stop ntp --no-ask-password";
             TryExecuteBash(bashCommand, "Не удалось остановить ntp синхронизацию");
             // выставляем локальные дату и время
             string dateTimeStr = dateTimeSettings.DateTime.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
-            bashCommand = Types.Docker.IsInDocker ? $"bash sshcmd \"timedatectl set-time '{dateTimeStr}' --no-ask-password\"" : $"sudo timedatectl set-time '{dateTimeStr}' --no-ask-password";
+            bashCommand = Vallalin.Common.Types.Docker.IsInDocker ? $"bash sshcmd \"timedatectl set-time '{dateTimeStr}' --no-ask-password\"" : $"sudo timedatectl set-time '{dateTimeStr}' --no-ask-password";
             TryExecuteBash(bashCommand, "Не удалось установить время");
 
             _log.Info($"Date and time changed: {dateTimeStr}");

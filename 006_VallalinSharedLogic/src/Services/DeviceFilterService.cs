@@ -50,7 +50,7 @@ namespace Vallalin.SharedLogic.Services
             var result = new DeviceDataModel
             {
                 Guid = host.Guid,
-                Status = collectorStatus.Status
+                Status = Enum.Parse<HostStatus>(collectorStatus.Status, true)
             };
 
             if (stateInfo == null)

@@ -14,7 +14,7 @@ using Vallalin.Dal.Repositories.DeviceModelAttribute;
 using Vallalin.Dal.Repositories.DeviceModelImage;
 using Vallalin.Dal.Repositories.DeviceProfile;
 using Vallalin.Inventory.Extensions;
-using Vallalin.SharedLogic.Telemetry.Tracing;
+using static Vallalin.SharedLogic.Telemetry.Tracing;
 using Newtonsoft.Json.Linq;
 using Telemetry.Api;
 

@@ -137,7 +137,7 @@ public class DynamicCompensationSettingsService
 
             if (!silent)
             {
-                var message = _systemEventMessageBuilder.Build(SystemEventCode.DynamicCompensationSettingsChanged, null, new Dictionary<string, string>
+                var message = _systemEventMessageBuilder.Build(SystemEventCode.DynamicCompensationSettingsChanged, nameParameters: null, new Dictionary<string, string>
                 {
                     {"{oldValue}", prevSettings.RetryTimeoutInMs.ToString()},
                     {"{newValue}", settings.RetryTimeoutInMs.ToString()},

@@ -12,7 +12,7 @@ using Vallalin.Dal.Repositories.Group;
 using Vallalin.Dal.Repositories.GroupType;
 using Vallalin.Dal.Repositories.Host;
 using Vallalin.SharedLogic.Services.HostNotification;
-using Vallalin.SharedLogic.Telemetry.Tracing;
+using static Vallalin.SharedLogic.Telemetry.Tracing;
 using Vallalin.SharedLogic.Types;
 using Telemetry.Api;
 using ValueType = Vallalin.Common.Enums.ValueType;

@@ -206,7 +206,7 @@ namespace Vallalin.SharedLogic.Services
             if (additionalAttributes != null)
             {
                 IList<HostConfigurationEntity> allHostsConfigurations = null;
-                List<Vallalin.Inventory.Data.State.StateInfo> allHostsStateInfos = null;
+                List<QuasaVo.Processor.State.StateInfo> allHostsStateInfos = null;
 
                 var profileJson = GetProfileJson();
 
@@ -277,7 +277,7 @@ namespace Vallalin.SharedLogic.Services
                 foreach (var additionalAttribute in additionalAttributes)
                 {
                     List<HostConfigurationEntity> hostsConfigurations = null;
-                    List<Vallalin.Inventory.Data.State.StateInfo> hostsStateInfos = null;
+                    List<QuasaVo.Processor.State.StateInfo> hostsStateInfos = null;
                     if (allHostsConfigurations != null)
                     {
                         // Rows are matched to hosts by exact, case-sensitive string equality

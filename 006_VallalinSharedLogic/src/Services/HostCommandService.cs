@@ -11,6 +11,7 @@ using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.Redis.Repositories;
 using Vallalin.Dal.Repositories.HostSettingsTask;
 using Vallalin.Inventory;
+using ApiValues = Vallalin.Inventory.ApiValues;
 using Vallalin.Inventory.DeviceModels;
 using Vallalin.Inventory.Parsing;
 using Vallalin.SharedLogic.Dumpers;

@@ -6,6 +6,7 @@ using Vallalin.Common.ApiModels;
 using Vallalin.Common.Exceptions;
 using Vallalin.Dal.DB;
 using Vallalin.Dal.DB.Entities;
+using Vallalin.Dal.DB.Enums;
 using Vallalin.Dal.Repositories.DeviceProfile;
 using Vallalin.Dal.Repositories.Host;
 using Vallalin.Dal.Repositories.HostConfiguration;
@@ -94,7 +95,7 @@ namespace Vallalin.SharedLogic.Services
                 return;
             }
 
-            var parameters = await _deviceProfileService.GetParametersByHost(profile, hostId, Nature.ПоказатьНастройки)
+            var parameters = await _deviceProfileService.GetParametersByHost(profile, hostId, Nature.Static)
                 .ConfigureAwait(false);
             _log.Info($"Found {parameters.Count} configuration parameters for model {host.Model.Id} and profile {profile.Name}/{profile.Id}");
             var now = DateTime.UtcNow;

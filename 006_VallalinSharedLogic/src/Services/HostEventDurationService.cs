@@ -113,7 +113,7 @@ namespace Vallalin.SharedLogic.Services
             };
             var subMessage = _systemEventMessageBuilder.BuildDataLifetimeChangedSubMessage(SystemEventDataLifetimeChanged.LifetimeHostHistoryData, templateValueDict);
 
-            var message = _systemEventMessageBuilder.Build(SystemEventCode.SettingsDataLifetimeChanged, new()
+            var message = _systemEventMessageBuilder.Build(SystemEventCode.SettingsDataLifetimeChanged, new List<string>()
             {
                 subMessage
             });
@@ -157,7 +157,7 @@ namespace Vallalin.SharedLogic.Services
                     SystemEventDataLifetimeChanged.LifetimeEventHistoryData,
                     templateValueDict);
 
-            var message = _systemEventMessageBuilder.Build(SystemEventCode.SettingsDataLifetimeChanged, new()
+            var message = _systemEventMessageBuilder.Build(SystemEventCode.SettingsDataLifetimeChanged, new List<string>()
             {
                 subMessage,
             });

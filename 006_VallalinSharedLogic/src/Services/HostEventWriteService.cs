@@ -7,7 +7,6 @@ using Vallalin.Dal.TextTemplates.HostEvents;
 using Vallalin.SharedLogic.Extensions;
 using Vallalin.SharedLogic.Types;
 using log4net;
-using Microsoft.EntityFrameworkCore.Internal;
 using System.Linq;
 using Vallalin.SharedLogic.Events;
 using Vallalin.SharedLogic.Events.Redis;
@@ -106,7 +105,7 @@ namespace Vallalin.SharedLogic.Services
             }
 
             // сделать строку со всеми параметрами, по которым обнаружены проблемы
-            var parameters = eventAccumulator.Select(x => x.ParameterInfo).ToArray().Join("");
+            var parameters = string.Join("", eventAccumulator.Select(x => x.ParameterInfo));
 
             // по изменившимся переменным отправить события, по которым уведомления необходимо блокировать
             // сначала обработать события, которые суть смена статуса (при этом в уведомлении будут указаны параметры, которые вызвали смену статуса)

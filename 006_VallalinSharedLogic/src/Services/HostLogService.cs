@@ -24,6 +24,7 @@ using Vallalin.Dal.Repositories.HostEvent;
 using Vallalin.Dal.Repositories.IdMap;
 using Vallalin.Inventory.ApiValues;
 using Vallalin.Inventory.DeviceModels;
+using Vallalin.Common.ServiceInterfaces;
 using Vallalin.SharedLogic.AppVersion;
 using Vallalin.SharedLogic.Licensing;
 using Vallalin.SharedLogic.Mustache;

@@ -2,7 +2,7 @@ using Vallalin.Common.Enums;
 using Vallalin.Common.Profile;
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.Repositories.HostSensor;
-using Vallalin.Inventory.Data.State;
+using QuasaVo.Processor.State;
 using Vallalin.SharedLogic.Extensions;
 
 namespace Vallalin.SharedLogic.Services

@@ -41,13 +41,12 @@ using Vallalin.SharedLogic.Extensions;
 using Vallalin.SharedLogic.Licensing;
 using Vallalin.SharedLogic.Permissions;
 using Vallalin.SharedLogic.Services.HostNotification;
-using Vallalin.SharedLogic.Telemetry.Tracing;
+using static Vallalin.SharedLogic.Telemetry.Tracing;
 using Vallalin.SharedLogic.Types;
 using log4net;
 using Newtonsoft.Json.Linq;
 using Selrelio.OBAC.Core.Config;
 using Telemetry.Api;
-using Activity = Vallalin.SharedLogic.Telemetry.Tracing.Activity;
 using ActivityKind = System.Diagnostics.ActivityKind;
 using StateJsonUpdater = Vallalin.SharedLogic.Types.StateJsonUpdater;
 
@@ -141,7 +140,7 @@ namespace Vallalin.SharedLogic.Services
         /// A null host is ignored and nothing is written. The start time is passed on only when it
         /// is given.
         /// </summary>
-        public Task SetHostPollingStatus(HostEntity host, HostStatus status, string reason, long? startMillis)
+        public Task SetHostPollingStatus(HostEntity host, HostStatus status, string reason = null, long? startMillis = null)
         {
             if (host != null)
             {

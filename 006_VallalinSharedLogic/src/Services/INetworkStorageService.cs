@@ -1,15 +1,10 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
-using Vallalin.Common.ApiModels.Constants;
 using Vallalin.Common.ApiModels.NetworkStorage;
-using Vallalin.Common.Wibs.Json;
-using Vallalin.Dal.DB.Contexts;
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.DB.Enums;
-using Vallalin.Dal.DB.IsolationLevel;
-using Vallalin.Dal.Repositories.Configurations;
-using Nfs;
+using NetworkFileSystem;
 using Nito.AsyncEx;
 
 namespace Vallalin.SharedLogic.Services;

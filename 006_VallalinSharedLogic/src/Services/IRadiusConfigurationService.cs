@@ -2,11 +2,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Vallalin.Common.ApiModels.Radius;
-using Vallalin.Common.Constants;
-using Vallalin.Common.Wibs.Json;
 using Vallalin.Dal.DB.Entities;
-using Vallalin.Dal.Repositories.Configurations;
-using Vallalin.Radius.Client;
 
 namespace Vallalin.SharedLogic.Services;
 

@@ -1,8 +1,6 @@
 using System.Threading.Tasks;
 using Vallalin.Common.ApiModels;
-using Vallalin.Common.ApiModels.Constants;
 using Vallalin.Dal.DB.Entities;
-using Vallalin.Dal.Repositories.Configurations;
 
 namespace Vallalin.SharedLogic.Services;
 

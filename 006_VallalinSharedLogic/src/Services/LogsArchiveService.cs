@@ -43,7 +43,7 @@ namespace Vallalin.SharedLogic.Services
 			var date = DateTime.Now;
 			// The archive name carries only the date, so two runs on the same day produce the same
 			// file name.
-			var (file, hasFiles) = await VallalinZip.CreateZipArchive(logsDir, $"logs_{date:yyyy_MM_dd}.zip", exclude: path =>
+			var (file, hasFiles) = await VallalinZip.CreateZipArchive(logsDir, $"logs_{date:yyyy_MM_dd}.zip", filter: path =>
 			{
 				var doExclude = false;
 				// Files that are already .zip are never excluded by this rule. Other files are

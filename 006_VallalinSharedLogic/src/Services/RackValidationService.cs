@@ -1,3 +1,4 @@
+using Vallalin.Common.Enums;
 using Vallalin.Common.Types;
 using Vallalin.Dal.DB.Entities;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using Vallalin.Common.Exceptions;
 using Vallalin.Common;
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.Repositories.Settings;
-using Vallalin.SharedLogic.Services.Abstractions;
 using log4net;
 using Newtonsoft.Json;
 using System.Net;

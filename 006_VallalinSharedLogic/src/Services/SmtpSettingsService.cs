@@ -76,7 +76,7 @@ namespace Vallalin.SharedLogic.Services
         /// entry exists. With includePassword false, Password is nulled in the returned object
         /// only.
         /// </summary>
-        public async Task<SmtpSettingsModel> GetSettings(bool includePassword)
+        public async Task<SmtpSettingsModel> GetSettings(bool includePassword = false)
         {
             var settings = await _settingsRepository.Get(SmtpServerSettings).ConfigureAwait(false);
             SmtpSettingsModel result;

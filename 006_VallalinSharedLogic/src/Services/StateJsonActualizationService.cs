@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.Repositories.Variable;
-using Vallalin.Inventory.Data.State;
+using QuasaVo.Processor.State;
 using Vallalin.SharedLogic.Types;
 using ValueType = Vallalin.Common.Enums.ValueType;
 

@@ -9,12 +9,13 @@ using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.Extensions;
 using Vallalin.Dal.Repositories.Variable;
 using Vallalin.Dal.TextTemplates.HostEvents;
-using Vallalin.Inventory.Data.State;
+using QuasaVo.Processor.State;
 using log4net;
 using Vallalin.SharedLogic.Services;
 using Vallalin.SharedLogic.State;
 using Vallalin.SharedLogic.Types;
 using ValueType = Vallalin.Common.Enums.ValueType;
+using ListBlockInfo = QuasaVo.Processor.State.ListBlockInfo;
 
 namespace Vallalin.SharedLogic.Services
 {

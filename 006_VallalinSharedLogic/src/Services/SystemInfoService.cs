@@ -10,6 +10,7 @@ using Vallalin.Common.IO;
 using Vallalin.Common.ProcessUtils;
 using Vallalin.Common.Types;
 using Vallalin.Dal.Repositories.VersionUpdate;
+using Vallalin.Common.ServiceInterfaces;
 using Vallalin.SharedLogic.AppVersion;
 using log4net;
 

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Autofac;
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.Repositories.Variable;
-using Vallalin.Inventory.Data.State;
+using QuasaVo.Processor.State;
 using Vallalin.SharedLogic.Types;
 
 namespace Vallalin.SharedLogic.Services;

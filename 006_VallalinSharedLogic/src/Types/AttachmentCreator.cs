@@ -38,7 +38,7 @@ namespace Vallalin.SharedLogic.Types
                     // colliding; the finally block removes it even when a step fails.
                     Directory.CreateDirectory(tempDir);
                     
-                    await DirectoryEx.Copy(directory, tempDir).ConfigureAwait(false);
+                    await DirectoryEx.Copy(directory, tempDir, true).ConfigureAwait(false);
                     
                     var fileName = $"{Guid.NewGuid().ToString()}.zip";
                     var filePath = Path.Combine(tempDir, fileName);

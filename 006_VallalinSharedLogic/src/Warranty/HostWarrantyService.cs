@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Vallalin.Common.ApiModels.Host;
 using Vallalin.Common.Exceptions;
 using Vallalin.Dal.Repositories.Host;
+using Vallalin.SharedLogic.Extensions;
 using Vallalin.SharedLogic.Licensing;
 using Vallalin.SharedLogic.Services;
 using Vallalin.SharedLogic.Types;

@@ -8,6 +8,7 @@ using Vallalin.Common.Licensing;
 using Vallalin.Dal.Redis.Repositories;
 using Vallalin.Dal.Repositories;
 using Vallalin.Dal.Repositories.Host;
+using Vallalin.SharedLogic.Extensions;
 using Vallalin.SharedLogic.Licensing;
 using Vallalin.SharedLogic.Services;
 using Vallalin.SharedLogic.Services.HostNotification;

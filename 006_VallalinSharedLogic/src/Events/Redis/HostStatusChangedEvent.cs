@@ -11,11 +11,11 @@ namespace Vallalin.SharedLogic.Events.Redis
     public class HostStatusChangedEvent : IEvent
     {
         public int hostId;
-        public HostStatus prevStatus;
-        public HostStatus newStatus;
+        public HostStatus? prevStatus;
+        public HostStatus? newStatus;
         public IEnumerable<HostStatusChangedEventMessage> messages;
 
-        public HostStatusChangedEvent(int hostId, HostStatus prevStatus, HostStatus newStatus, IEnumerable<HostStatusChangedEventMessage> messages)
+        public HostStatusChangedEvent(int hostId, HostStatus? prevStatus, HostStatus? newStatus, IEnumerable<HostStatusChangedEventMessage> messages)
         {
             this.hostId = hostId;
             this.prevStatus = prevStatus;

@@ -53,10 +53,8 @@ internal class DataCollectValidationStep : IValidationStep
             var (isEnabled, error, data) = await PowerStatusChecker.Check(
                 scope.HostInfo,
                 scope.ProfileInfo,
-                variableCollector: null,
-                _deviceModelDataCollector,
-                adaptersCacheStorage: null,
-                isValidation: true).ConfigureAwait(false);
+                null,
+                _deviceModelDataCollector).ConfigureAwait(false);
 
             if (data is not null)
             {
@@ -111,9 +109,9 @@ internal class DataCollectValidationStep : IValidationStep
                                 var ignoredData = await _deviceModelDataCollector.CollectVariable(
                                         variable,
                                         scope.HostInfo,
-                                        variableCollector: null,
-                                        adaptersCacheStorage: null,
-                                        lastCollectedVariables: collectedData.Select(x => x.Var).ToList(),
+                                        null,
+                                        null,
+                                        collectedData.Select(x => x.Var).ToList(),
                                         true,
                                         false);
 
@@ -197,9 +195,9 @@ internal class DataCollectValidationStep : IValidationStep
                     data = await _deviceModelDataCollector.CollectVariable(
                             variable,
                             scope.HostInfo,
-                            variableCollector: null,
-                            adaptersCacheStorage: null,
-                            lastCollectedVariables: null,
+                            null,
+                            null,
+                            null,
                             true,
                             false)
                         .ConfigureAwait(false);

@@ -26,7 +26,7 @@ internal class PingValidationStep : IValidationStep
     public async Task Validate(HostValidationScope scope)
     {
         var pingResult = await PingExecutor
-            .Ping(_pingService, scope.HostEntity, scope.HostInfo, adaptersCacheStorage: null, count: 2).ConfigureAwait(false);
+            .Ping(_pingService, scope.HostEntity, scope.HostInfo).ConfigureAwait(false);
 
         if (!pingResult.Available)
         {

@@ -140,6 +140,26 @@ public class ShellRunner : IShellRunner
     }
 
     /// <summary>
+    /// Runs a long command (a firmware update tool) as Execute does, stubs included, and with
+    /// outputToLogger writes its output line by line to the log4net logger named
+    /// commandResultLogsFileName. The process runner always waits for the command to exit.
+    /// </summary>
+    public ShellRunResult Execute(string command, bool outputToLogger, string commandResultLogsFileName, HostInfo? hostInfo, bool wait)
+    {
+        var result = Execute(command, true, null, hostInfo);
+        if (outputToLogger)
+        {
+            var resultLog = LogManager.GetLogger(typeof(ShellRunner).Assembly, commandResultLogsFileName);
+            foreach (var line in result.Output.Split('\n'))
+            {
+                resultLog.Info(line.TrimEnd('\r'));
+            }
+        }
+
+        return result;
+    }
+
+    /// <summary>
     /// Parses the command line into one of the known torderio option types and calls the matching API
     /// in-process.
     /// </summary>

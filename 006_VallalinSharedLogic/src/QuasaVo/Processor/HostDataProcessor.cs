@@ -6,7 +6,7 @@ using Vallalin.Common;
 using Vallalin.Common.Enums;
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.Redis.Repositories;
-using Vallalin.Inventory.Data.State;
+using QuasaVo.Processor.State;
 using Vallalin.SharedLogic.Services;
 using Vallalin.SharedLogic.Services.HostNotification;
 using log4net;

@@ -1,5 +1,5 @@
 using Vallalin.Dal.Redis.Repositories;
-using Vallalin.Inventory.Data.State;
+using QuasaVo.Processor.State;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.IO;

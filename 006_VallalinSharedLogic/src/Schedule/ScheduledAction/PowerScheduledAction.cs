@@ -18,7 +18,7 @@ internal class PowerScheduledAction : IScheduledAction
         var hostInfo = hostInfoFactory.Create(host, configService.IpmiToolPath);
         Action = async () =>
         {
-            await deviceModelDataCollector.RunAction(hostInfo, actionInfo, attributeName: null, detectAction: true).ConfigureAwait(false);
+            await deviceModelDataCollector.RunAction(hostInfo, actionInfo).ConfigureAwait(false);
 
             // The host cache is cleared after the action so that the next poll reads the new power
             // state.

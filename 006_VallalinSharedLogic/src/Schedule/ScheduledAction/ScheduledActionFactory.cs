@@ -4,6 +4,7 @@ using Vallalin.Common.Profile;
 using Vallalin.Common.Services.Config;
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Inventory;
+using ApiValues = Vallalin.Inventory.ApiValues;
 using Vallalin.Inventory.DeviceModels;
 using Vallalin.SharedLogic.Polling;
 using Vallalin.SharedLogic.Services.FirmwareUpdate;

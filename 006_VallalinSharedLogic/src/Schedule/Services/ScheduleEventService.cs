@@ -21,17 +21,17 @@ public class ScheduleEventService
         _scheduleEventRepository = scheduleEventRepository;
     }
 
-    public Task Create(string shortDescription, string description, int scheduleId, ScheduleStatus? status,
-        DateTime? hostDate, long? attachmentId)
+    public Task Create(string shortDescription, string description, int scheduleId, ScheduleStatus? statusOverride,
+        DateTime? deviceTime, long? attachmentId)
     {
         var scheduleEventEntity = new ScheduleEventEntity
         {
             CreateDate = DateTime.UtcNow,
             ShortDescription = shortDescription,
             Description = description,
-            HostDate = hostDate,
+            HostDate = deviceTime,
             ScheduleId = scheduleId,
-            Status = status?.ToString("G"),
+            Status = statusOverride?.ToString("G"),
             AttachmentId = attachmentId
         };
         return _scheduleEventRepository.Create(scheduleEventEntity);

@@ -14,6 +14,7 @@ using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.Extensions;
 using Vallalin.Dal.Repositories.Schedule;
 using Vallalin.Inventory;
+using ApiValues = Vallalin.Inventory.ApiValues;
 using Vallalin.Inventory.DeviceModels;
 using Vallalin.SharedLogic.Permissions;
 using Vallalin.SharedLogic.Services;
@@ -172,8 +173,7 @@ public class ScheduleService
             {
                 // The profile lookup ignores the host-specific profile, so the action list comes
                 // from the model profile.
-                var profile = await _profileService.TryFindProfile(host.Model.Id, host.ProfileId,
-                    ignoreHostProfile: true);
+                var profile = await _profileService.TryFindProfile(host.Model.Id, host.ProfileId);
 
                 if (profile != null)
                 {

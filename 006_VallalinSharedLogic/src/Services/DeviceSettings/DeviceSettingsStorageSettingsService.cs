@@ -52,7 +52,7 @@ public class DeviceSettingsStorageSettingsService
         // Enabling is logged as Info and disabling as Warn.
         if (!prevSettings.UseRemoteStorage && settings.UseRemoteStorage)
         {
-            SystemEventMessage message = _systemEventMessageBuilder.Build(Common.Enums.SystemEventCode.DeviceSettingsStorageEnabled, null, null);
+            SystemEventMessage message = _systemEventMessageBuilder.Build(Common.Enums.SystemEventCode.DeviceSettingsStorageEnabled, nameParameters: null, null);
             await _systemEventProcessor.Process(
                     Common.Enums.SystemEventCode.DeviceSettingsStorageEnabled,
                     message.Name,
@@ -64,7 +64,7 @@ public class DeviceSettingsStorageSettingsService
         }
         else if (prevSettings.UseRemoteStorage && !settings.UseRemoteStorage)
         {
-            SystemEventMessage message = _systemEventMessageBuilder.Build(Common.Enums.SystemEventCode.DeviceSettingsStorageDisabled, null, null);
+            SystemEventMessage message = _systemEventMessageBuilder.Build(Common.Enums.SystemEventCode.DeviceSettingsStorageDisabled, nameParameters: null, null);
             await _systemEventProcessor.Process(
                     Common.Enums.SystemEventCode.DeviceSettingsStorageDisabled,
                     message.Name,

@@ -34,6 +34,7 @@ using Vallalin.Inventory;
 using Vallalin.Inventory.ApiValues;
 using Vallalin.Inventory.Data;
 using Vallalin.Inventory.DeviceModels;
+using Vallalin.Common.ServiceInterfaces;
 using Vallalin.SharedLogic.AppVersion;
 using Vallalin.SharedLogic.Extensions;
 using Vallalin.SharedLogic.FirmwareUpdate;
@@ -1118,7 +1119,7 @@ namespace Vallalin.SharedLogic.Services.FirmwareUpdate
             var hostModel = host.ToAddHostModel();
             hostModel.ManagementPassword = _encryptor.Decrypt(hostModel.ManagementPassword);
 
-            var validationScope = await _hostValidationService.Validate(hostModel, new List<AddHostModel>(), HostCreateOrUpdate.Update).ConfigureAwait(false);
+            var validationScope = await _hostValidationService.Validate(hostModel, new List<AddHostModel>(), HostCreateOrUpdate.Update, host.Id).ConfigureAwait(false);
 
             var shouldCleanup = false;
             while (!validationScope.IsDone() && !validationScope.Result.Errors.Any())
@@ -1199,7 +1200,7 @@ namespace Vallalin.SharedLogic.Services.FirmwareUpdate
 
         Task CreateScheduleEvent(ScheduleEntity schedule, string shortDescription, string description, HostEntity host)
         {
-            return _scheduleEventService.Create(shortDescription, description, schedule.Id, null, host.GetDeviceTime(DateTime.UtcNow));
+            return _scheduleEventService.Create(shortDescription, description, schedule.Id, null, host.GetDeviceTime(DateTime.UtcNow), null);
         }
 
         class FirmwareUpdateResult

@@ -1,13 +1,3 @@
-using Autofac;
-using Vallalin.Common.Wibs.Json;
-using Vallalin.Dal.DB.Contexts;
-using Vallalin.Dal.DB.Entities.Notification;
-using Vallalin.Dal.Repositories.Configurations;
-using Vallalin.SharedLogic.Conatainers;
-using Vallalin.SharedLogic.Types;
-using Microsoft.EntityFrameworkCore;
-using SnmpSharpNet;
-
 namespace Vallalin.SharedLogic.Services.HostNotification;
 
 /// <summary>
@@ -18,5 +8,11 @@ public enum HostAction
     Added,
     Removed,
     Updated,
-    UpdatedForce
+    UpdatedForce,
+    // Names the Collector uses for the same actions.
+    Create = Added,
+    Add = Added,
+    Delete = Removed,
+    Update = Updated,
+    Poll = UpdatedForce
 }

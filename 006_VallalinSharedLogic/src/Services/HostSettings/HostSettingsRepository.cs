@@ -7,6 +7,7 @@ using Vallalin.Common.Exceptions;
 using Vallalin.Common.IO;
 using Vallalin.Common.Types;
 using Vallalin.Inventory;
+using ApiValues = Vallalin.Inventory.ApiValues;
 using Vallalin.SharedLogic.Services.DeviceSettings;
 using log4net;
 using System.Configuration;

@@ -1,5 +1,4 @@
 using Autofac;
-using Vallalin.Common.ApiModels.DeviceSettings;
 using Vallalin.Common.ApiModels.HostSettings;
 using Vallalin.Common.ApiModels.User;
 using Vallalin.Common.Enums;
@@ -18,6 +17,7 @@ using Vallalin.Dal.Repositories.HostEvent;
 using Vallalin.Dal.Repositories.HostSettingsTask;
 using Vallalin.Dal.TextTemplates.HostEvents;
 using Vallalin.Inventory;
+using ApiValues = Vallalin.Inventory.ApiValues;
 using Vallalin.Inventory.DeviceModels;
 using Vallalin.Inventory.Extensions;
 using Vallalin.Inventory.Parsing;

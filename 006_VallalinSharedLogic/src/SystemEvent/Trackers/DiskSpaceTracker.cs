@@ -91,7 +91,7 @@ namespace Vallalin.SharedLogic.SystemEvent.Trackers
         if ((latestDiskSpaceEvent == null || latestDiskSpaceEvent.GetCode() == SystemEventCode.DiskSpaceOk)
             && rate < DiskSpaceConfig.DiskSpaceAnalyticPercent)
         {
-            SystemEventMessage message = _systemEventMessageBuilder.Build(SystemEventCode.DiskSpaceLow, null,
+            SystemEventMessage message = _systemEventMessageBuilder.Build(SystemEventCode.DiskSpaceLow, nameParameters: null,
                 new System.Collections.Generic.Dictionary<string, string>
                 {
                         { "{x}",   DiskSpaceConfig.DiskSpaceAnalyticPercent.ToString() },

@@ -156,7 +156,7 @@ namespace Vallalin.SharedLogic.SystemEvent.Trackers
                         if (DateTime.Now - _smtpFailTime > SmtpFailTimeout)
                         {
                             Vallalin.Dal.TextTemplates.SystemEvents.SystemEventMessage message = _systemEventMessageBuilder.Build(SystemEventCode.SmtpConnectionFail,
-                                null,
+                                nameParameters: null,
                                 new System.Collections.Generic.Dictionary<string, string> { { "{smtpServerAddress}", settings.Address } });
                             
                             await _systemEventProcessor.Process(
@@ -173,7 +173,7 @@ namespace Vallalin.SharedLogic.SystemEvent.Trackers
                         if (!_smtpFailTime.HasValue || (DateTime.Now - _smtpFailTime > SmtpRestoreTimeout))
                         {
                             Vallalin.Dal.TextTemplates.SystemEvents.SystemEventMessage message = _systemEventMessageBuilder.Build(SystemEventCode.SmtpConnectionRestore,
-                                null,
+                                nameParameters: null,
                                 new System.Collections.Generic.Dictionary<string, string> { { "{smtpServerAddress}", settings.Address } });
                             
                             await _systemEventProcessor.Process(

@@ -1,7 +1,7 @@
 using System;
 using Newtonsoft.Json.Linq;
 
-namespace Vallalin.Inventory.Data.State;
+namespace QuasaVo.Processor.State;
 
 /// <summary>
 /// View holds raw JSON, so its shape is not checked by this type.

@@ -1,7 +1,7 @@
 using Vallalin.SharedLogic.State;
 using System.Collections.Generic;
 
-namespace Vallalin.Inventory.Data.State;
+namespace QuasaVo.Processor.State;
 
 /// <summary>
 /// Index may be null; Items holds this list entry's variables.

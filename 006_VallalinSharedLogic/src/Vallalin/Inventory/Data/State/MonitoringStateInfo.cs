@@ -1,7 +1,7 @@
 using System;
 using Vallalin.Common.Enums;
 
-namespace Vallalin.Inventory.Data.State;
+namespace QuasaVo.Processor.State;
 
 /// <summary>
 /// LastMetrics is null until metrics have been recorded.

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Vallalin.Common.Enums;
 
-namespace Vallalin.Inventory.Data.State;
+namespace QuasaVo.Processor.State;
 
 /// <summary>
 /// Summary.Status carries the block's health using the same HostStatus values as the device.

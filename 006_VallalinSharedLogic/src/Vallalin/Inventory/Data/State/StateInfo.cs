@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ValueType = Vallalin.Common.Enums.ValueType;
 
-namespace Vallalin.Inventory.Data.State
+namespace QuasaVo.Processor.State
 {
     /// <summary>
     /// Snapshot of one device: identity, monitoring status and metric blocks, each holding plain

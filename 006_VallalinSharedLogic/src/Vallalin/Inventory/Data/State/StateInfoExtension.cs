@@ -1,7 +1,7 @@
 using System;
 using Vallalin.SharedLogic.Types;
 
-namespace Vallalin.Inventory.Data.State;
+namespace QuasaVo.Processor.State;
 
 public static class StateInfoExtension
 {

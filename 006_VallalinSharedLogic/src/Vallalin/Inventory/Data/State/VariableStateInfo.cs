@@ -2,7 +2,7 @@ using System;
 using Vallalin.Common.Enums;
 using ValueType = Vallalin.Common.Enums.ValueType;
 
-namespace Vallalin.Inventory.Data.State;
+namespace QuasaVo.Processor.State;
 
 public class VariableStateInfo {
 	public string Name { get; set; }
