@@ -168,4 +168,19 @@ public class DatabaseTests
         await Assert.ThrowsAsync<EntityIsBeingUsedException>(() => _dal.Resolve<HostRepository>().Delete(host.Id));
         Assert.NotNull(await _dal.Resolve<HostRepository>().FindOne(host.Id));
     }
+
+    [Fact]
+    public async Task ActivatedHostIsFoundByAnyOfItsIdentifiers()
+    {
+        var repository = _dal.Resolve<HostRepository>();
+        var active = new HostEntity { Name = "agent-1", Guid = Guid.NewGuid(), SerialNumber = "SN-A1", ActivationStatus = "Activated" };
+        var inactive = new HostEntity { Name = "agent-2", Guid = Guid.NewGuid(), ManualSerialNumber = "MSN-2" };
+        await repository.Save(active);
+        await repository.Save(inactive);
+
+        Assert.Equal(active.Id, (await repository.GetBy(ActivationStatus.Active, "SN-A1", null, null, null)).Id);
+        Assert.Equal(active.Id, (await repository.GetBy(ActivationStatus.Active, null, null, active.Guid, null)).Id);
+        Assert.Null(await repository.GetBy(ActivationStatus.Active, null, "MSN-2", null, null));
+        Assert.Equal(inactive.Id, (await repository.GetBy(ActivationStatus.Deactivated, null, "MSN-2", null, null)).Id);
+    }
 }

@@ -204,6 +204,14 @@ namespace Vallalin.Dal.DB.Entities
         public virtual DateTime? LastMetrics { get; set; }
 
         /// <summary>
+        /// A host never activated counts as deactivated.
+        /// </summary>
+        public virtual ActivationStatus GetActivationStatus()
+        {
+            return ActivationStatus != null ? Enum.Parse<ActivationStatus>(ActivationStatus, true) : Vallalin.Common.Enums.ActivationStatus.Deactivated;
+        }
+
+        /// <summary>
         /// A host whose agent never reported a state counts as not connected.
         /// </summary>
         public virtual AgentStatus GetAgentState()

@@ -137,15 +137,18 @@ public class HostRepository : IHostRepository
     /// </summary>
     public async Task<HostEntity> GetBy(ActivationStatus activationStatus, string serialNumber, string manualSerialNumber, Guid? uid, string mac)
     {
-        var status = activationStatus.ToString("G");
         using var session = _context.OpenSession();
 
-        return await session.Query<HostEntity>()
-            .FirstOrDefaultAsync(x => x.IsDeleted == false && x.ActivationStatus == status &&
-                                      (x.SerialNumber != null && x.SerialNumber == serialNumber ||
-                                       x.ManualSerialNumber != null && x.ManualSerialNumber == manualSerialNumber ||
-                                       x.Mac != null && x.Mac == mac ||
-                                       x.Guid == uid));
+        var hosts = await session.Query<HostEntity>()
+            .Where(x => x.IsDeleted == false &&
+                        (x.SerialNumber != null && x.SerialNumber == serialNumber ||
+                         x.ManualSerialNumber != null && x.ManualSerialNumber == manualSerialNumber ||
+                         x.Mac != null && x.Mac == mac ||
+                         x.Guid == uid))
+            .ToListAsync();
+
+        // The status is compared parsed, as its names (Active, Activated) share one value.
+        return hosts.FirstOrDefault(x => x.GetActivationStatus() == activationStatus);
     }
 
     /// <summary>
