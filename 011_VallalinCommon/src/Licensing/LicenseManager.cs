@@ -121,7 +121,7 @@ namespace Vallalin.Common.Licensing
             var decryptedLicense = _encryptor.Decrypt(encryptedLicense);
             var license = License.Load(decryptedLicense);
 
-            var vallalinLicense = new VallalinLicenseRequest(license, (await _versionProvider.GetVersion())?.Major);
+            var vallalinLicense = new VallalinLicenseRequest(license, (await _versionProvider.GetVersion()).Major);
 
             if (vallalinLicense != null && vallalinLicense.Hash != VallalinLicenseRequest.ComputeHash(vallalinLicense.ToString()))
             {

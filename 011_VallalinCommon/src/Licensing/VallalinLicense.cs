@@ -93,7 +93,7 @@ namespace Vallalin.Common.Licensing
 
         private async Task<Standard.Licensing.Validation.IValidationChain> CreateValidationChain()
         {
-            var vallalinVersion = (await _versionProvider.GetVersion().ConfigureAwait(false))?.Major.ToString();
+            var vallalinVersion = (await _versionProvider.GetVersion().ConfigureAwait(false)).Major.ToString();
             var licenseVersion = _license.ProductFeatures.Get(LicenseFeatures.MajorVersion);
 
             var c = _license.Validate()
