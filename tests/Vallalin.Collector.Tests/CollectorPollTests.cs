@@ -9,6 +9,7 @@ using Vallalin.Common.Events;
 using Vallalin.Common.Exceptions;
 using Vallalin.Common.Licensing;
 using Vallalin.Common.Services.Config;
+using Vallalin.Common.Stubs;
 using Vallalin.Dal.DB;
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.DB.Ids;
@@ -44,6 +45,7 @@ public class CollectorFixture : IAsyncLifetime
     public string StubFolder { get; } = Path.Combine(Path.GetTempPath(), "vallalin-stubs-" + Guid.NewGuid().ToString("N"));
     public IContainer Container => VallalinApp.Container;
     public int HostId { get; private set; }
+    public int LiveHostId { get; private set; }
 
     public async Task InitializeAsync()
     {
@@ -58,8 +60,8 @@ public class CollectorFixture : IAsyncLifetime
         Execute("select setval('hibernate_sequence', @start)", ("start", (long)Random.Shared.Next(100_000, 1_000_000_000)));
         // the host type the model names (nothing in the tree creates host types)
         Execute("insert into host_type (id, name, display_name) values (1, 'server', 'Server')");
-        var modelId = await Import();
-        HostId = await AddMonitoredHost(modelId);
+        HostId = await AddMonitoredHost(await Import("model.json", "profile.json"));
+        LiveHostId = await AddMonitoredHost(await Import("live-model.json", "live-profile.json"));
     }
 
     public Task DisposeAsync()
@@ -84,7 +86,7 @@ public class CollectorFixture : IAsyncLifetime
 
     public string HostStubFolder => Path.Combine(StubFolder, "server", "Stub server", "127.0.0.1");
 
-    private async Task<int> Import()
+    private async Task<int> Import(string modelFile, string profileFile)
     {
         string Read(string name) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", name));
         using var scope = Container.BeginLifetimeScope(b =>
@@ -96,10 +98,10 @@ public class CollectorFixture : IAsyncLifetime
         var updater = scope.Resolve<DbUpdater>();
         var maxId = await scope.Resolve<MaxIdProvider>().GetMaxId();
 
-        var model = ProfileParser.ParseModelFromStringJson(Read("model.json"));
-        await updater.UpdateDatabase(new InventoryLogger(false), await inspector.Inspect(model, "model.json", maxId));
-        var profile = ProfileParser.ParseStringJsons(Read("model.json"), Read("profile.json"));
-        await updater.UpdateDatabase(new InventoryLogger(false), null, await inspector.Inspect(profile, maxId, "profile.json"));
+        var model = ProfileParser.ParseModelFromStringJson(Read(modelFile));
+        await updater.UpdateDatabase(new InventoryLogger(false), await inspector.Inspect(model, modelFile, maxId));
+        var profile = ProfileParser.ParseStringJsons(Read(modelFile), Read(profileFile));
+        await updater.UpdateDatabase(new InventoryLogger(false), null, await inspector.Inspect(profile, maxId, profileFile));
         return profile.Model.ModelId!.Value;
     }
 
@@ -144,10 +146,10 @@ public class CollectorPollTests : IClassFixture<CollectorFixture>
 
     public CollectorPollTests(CollectorFixture fixture) => _fixture = fixture;
 
-    private async Task<Vallalin.SharedLogic.Polling.CollectedHostResult> Poll()
+    private async Task<Vallalin.SharedLogic.Polling.CollectedHostResult> Poll(int hostId)
     {
         var container = _fixture.Container;
-        var host = (await container.Resolve<HostRepository>().GetHostsForCollector()).Single(h => h.Id == _fixture.HostId);
+        var host = (await container.Resolve<HostRepository>().GetHostsForCollector()).Single(h => h.Id == hostId);
         using var scope = container.BeginLifetimeScope(b => b.RegisterType<CollectorTask>());
         // Collector's constructor sizes the shared semaphore before it builds its tasks.
         var semaphore = scope.Resolve<CollectorTaskSemaphore>();
@@ -185,7 +187,7 @@ public class CollectorPollTests : IClassFixture<CollectorFixture>
     [Fact]
     public async Task PollFromStubsWritesStateStatusAndConfiguration()
     {
-        var result = await Poll();
+        var result = await Poll(_fixture.HostId);
 
         Assert.False(result.Exception, result.Message);
         var c = _fixture.Container;
@@ -207,7 +209,7 @@ public class CollectorPollTests : IClassFixture<CollectorFixture>
         File.Move(ping, ping + ".away");
         try
         {
-            var result = await Poll();
+            var result = await Poll(_fixture.HostId);
 
             Assert.Equal(HostStatus.ERROR_OUTPUT, result.HostStatus);
             var status = await _fixture.Container.Resolve<HostStatusRepository>().FindOne(_fixture.HostId);
@@ -216,6 +218,26 @@ public class CollectorPollTests : IClassFixture<CollectorFixture>
         finally
         {
             File.Move(ping + ".away", ping);
+        }
+    }
+
+    [Fact]
+    public async Task LivePollReadsSnmpFromSnmpd()
+    {
+        // no stubs: the SNMP variable asks the snmpd that .ci/run starts on 127.0.0.1
+        var stubs = _fixture.Container.Resolve<StubProperties>();
+        stubs.Mode = StubMode.Disabled;
+        try
+        {
+            var result = await Poll(_fixture.LiveHostId);
+
+            Assert.False(result.Exception, result.Message);
+            var state = await _fixture.Container.Resolve<StateJsonRedisRepository>().GetStateJson(_fixture.LiveHostId);
+            Assert.Contains(Environment.MachineName, state.ToString()); // sysName.0
+        }
+        finally
+        {
+            stubs.Mode = StubMode.Read;
         }
     }
 }
