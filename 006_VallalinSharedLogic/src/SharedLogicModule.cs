@@ -79,6 +79,13 @@ namespace Vallalin.SharedLogic
             builder.RegisterType<DataHistoryService>().AsSelf().SingleInstance();
             builder.RegisterType<HostConfigurationService>().AsSelf().SingleInstance();
             builder.RegisterType<SensorRangeService>().AsSelf().SingleInstance();
+            // the agent (ARM) path the Processor runs
+            builder.RegisterType<VariableService>().AsSelf().SingleInstance();
+            builder.RegisterType<ParameterService>().AsSelf().SingleInstance();
+            builder.RegisterType<StateJsonActualizationService>().AsSelf().SingleInstance();
+            builder.RegisterType<StatusCalculationService>().AsSelf().SingleInstance();
+            builder.RegisterType<HostSensorService>().AsSelf().SingleInstance();
+            builder.RegisterType<HostEventWriteService>().AsSelf().SingleInstance();
             builder.RegisterType<ProfileJsonDatabaseService>().AsSelf().SingleInstance();
             builder.RegisterType<GroupService>().AsSelf().SingleInstance();
             builder.RegisterType<IoTService>().AsSelf().SingleInstance();

@@ -8,8 +8,8 @@ namespace Vallalin.SharedLogic.Extensions
     public static class HostStatusExtensions
     {
         /// <summary>
-        /// Only these four statuses have a description template. Any other status throws in
-        /// GetDescriptionTemplate.
+        /// Only these statuses have a description template (the last four are the ones the agent
+        /// path's status calculation gives a host). Any other status throws in GetDescriptionTemplate.
         /// </summary>
         private static Dictionary<HostStatus, HostEventTemplate> statusDescriptions = new Dictionary<HostStatus, HostEventTemplate>()
             {
@@ -17,6 +17,10 @@ namespace Vallalin.SharedLogic.Extensions
                 {HostStatus.Registered,HostEventTemplate.HostStatusRegistered },
                     {HostStatus.Online,HostEventTemplate.HostStatusOnline},
                                 {HostStatus.Restoring,HostEventTemplate.HostStatusRestoring},
+                {HostStatus.Running, HostEventTemplate.HostOkDescription},
+                {HostStatus.Ok, HostEventTemplate.HostOkDescription},
+                {HostStatus.Warning, HostEventTemplate.HostWarningDescription},
+                {HostStatus.Critical, HostEventTemplate.HostCriticalDescription},
             };
 
         /// <summary>
@@ -27,7 +31,11 @@ namespace Vallalin.SharedLogic.Extensions
             {HostStatus.Offline, EventSeverity.Info },
             {HostStatus.Registered, EventSeverity.Info },
             {HostStatus.Online, EventSeverity.Warning },
-            {HostStatus.Restoring, EventSeverity.Critical }
+            {HostStatus.Restoring, EventSeverity.Critical },
+            {HostStatus.Running, EventSeverity.Info },
+            {HostStatus.Ok, EventSeverity.Info },
+            {HostStatus.Warning, EventSeverity.Warning },
+            {HostStatus.Critical, EventSeverity.Critical }
         };
 
         public static EventSeverity GetEventSeverity(this HostStatus status)

@@ -10,9 +10,11 @@ using log4net;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using ValueType = Vallalin.Common.Enums.ValueType;
+using Arm = QuasaVo.Processor.State;
 
 namespace Vallalin.SharedLogic.Services
 {
@@ -68,6 +70,38 @@ namespace Vallalin.SharedLogic.Services
       var parameters = parameterEntities.ToDictionary(entity => entity.Id, entity => entity);
 
       var history = await GetHistory(data, host, parameters, utcNow);
+
+      await _dataHistoryRepository.AddHistoryBatched(history);
+    }
+
+    /// <summary>
+    /// An agent upload's readings: one row per parameter with a numeric or boolean value (true is
+    /// 1), keyed by the agent parameter's id; values that do not parse are left out.
+    /// </summary>
+    public async Task AddHistory(int hostId, Arm.StateInfo state, IList<ParameterEntity> parameters, IList<VariableEntity> variables)
+    {
+      var utcNow = DateTime.UtcNow;
+      var history = new List<DataHistory>();
+      foreach (var parameter in parameters)
+      {
+        var variable = variables.FirstOrDefault(x => x.Id == parameter.VariableId);
+        var data = variable == null ? null : Arm.StateInfoExtension.GetVariable(state, variable.GlobalUniqueId, parameter.Index);
+        var value = data?.Value?.ToString();
+        if (value == null)
+        {
+          continue;
+        }
+
+        if (data.Type is ValueType.Int or ValueType.Float or ValueType.Number
+            && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
+        {
+          history.Add(new DataHistory(hostId, parameter.Id, utcNow, number));
+        }
+        else if (data.Type == ValueType.Bool && bool.TryParse(value, out var flag))
+        {
+          history.Add(new DataHistory(hostId, parameter.Id, utcNow, flag ? 1 : 0));
+        }
+      }
 
       await _dataHistoryRepository.AddHistoryBatched(history);
     }

@@ -506,7 +506,7 @@ namespace Vallalin.SharedLogic.Services
                 var hostConfigurations = await _hostConfigurationService.GetAll(model.HostId).ConfigureAwait(false);
                 // When the name matches no profile caption, it is compared against the
                 // descriptions of every variable configured on this host.
-                var variables = await _variableService.GetVariables(hostConfigurations.Select(x => x.Parameter.VariableId).ToHashSet())
+                var variables = await _variableService.GetVariables(hostConfigurations.Select(x => x.ArmParameter.VariableId).ToHashSet())
                     .ConfigureAwait(false);
                 if (variables.Any(x => model.Name == x.Description))
                 {

@@ -3,14 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Vallalin.Common.ApiModels;
+using Vallalin.Common.Profile;
 using Vallalin.Common.Exceptions;
 using Vallalin.Dal.DB;
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.DB.Enums;
+using Vallalin.Dal.Redis;
+using Vallalin.Dal.Redis.Repositories;
 using Vallalin.Dal.Repositories.DeviceProfile;
 using Vallalin.Dal.Repositories.Host;
 using Vallalin.Dal.Repositories.HostConfiguration;
 using Vallalin.Inventory.Data.State;
+using Arm = QuasaVo.Processor.State;
 using log4net;
 
 namespace Vallalin.SharedLogic.Services
@@ -27,6 +31,9 @@ namespace Vallalin.SharedLogic.Services
         private readonly DeviceProfileService _deviceProfileService;
         private readonly CacheInvalidationInitiatorService _cacheInvalidator;
         private readonly ProfileJsonDatabaseService _profileJsonDatabaseService;
+        // the agent path reads and writes its rows without the cache: the Processor runs no cache invalidation
+        private readonly HostConfigurationRepository _hostConfigurationRepositoryUncached;
+        private readonly RedisPubSubRepository _redisPubSubRepository;
         private ILog _log = LogManager.GetLogger(typeof(HostConfigurationService));
 
         public HostConfigurationService(
@@ -35,7 +42,9 @@ namespace Vallalin.SharedLogic.Services
             IDeviceProfileRepository deviceProfileRepository,
             DeviceProfileService deviceProfileService,
             CacheInvalidationInitiatorService cacheInvalidator,
-            ProfileJsonDatabaseService profileJsonDatabaseService
+            ProfileJsonDatabaseService profileJsonDatabaseService,
+            HostConfigurationRepository hostConfigurationRepositoryUncached,
+            RedisPubSubRepository redisPubSubRepository
         )
         {
             _hostConfigurationRepository = hostConfigurationRepository;
@@ -44,6 +53,8 @@ namespace Vallalin.SharedLogic.Services
             _deviceProfileService = deviceProfileService;
             _cacheInvalidator = cacheInvalidator;
             _profileJsonDatabaseService = profileJsonDatabaseService;
+            _hostConfigurationRepositoryUncached = hostConfigurationRepositoryUncached;
+            _redisPubSubRepository = redisPubSubRepository;
         }
 
         public async Task<IList<HostConfigurationModel>> GetCurrentConfiguration(int hostId)
@@ -138,6 +149,108 @@ namespace Vallalin.SharedLogic.Services
             }
 
             _cacheInvalidator.NotifyHostConfigurationChanged();
+            // the Processor recalculates the agent host's status against the new reference
+            _redisPubSubRepository.Pub(HostRedisNotificationChannels.HostReferenceConfigurationUpdated, hostId);
+        }
+
+        /// <summary>
+        /// The agent path's rows of the host.
+        /// </summary>
+        public async Task<IList<HostConfigurationEntity>> GetAll(int hostId) =>
+            (await _hostConfigurationRepositoryUncached.FindByHostId(hostId, true).ConfigureAwait(false))
+            .Where(x => x.ArmParameter != null).ToList();
+
+        public Task<IList<HostConfigurationEntity>> GetAllByVarIds(ISet<long> variableIds) =>
+            _hostConfigurationRepositoryUncached.FindByVariableIds(variableIds);
+
+        /// <summary>
+        /// One row per inventory parameter the host has reported: a parameter seen for the first time
+        /// gets a row whose reference is its current value. Rows of this upload's parameters are
+        /// Visited, the others (reported before, missing now) are not.
+        /// </summary>
+        public async Task<IList<HostConfigurationEntity>> UpdateConfiguration(Arm.StateInfo state,
+            IList<VariableEntity> variables, IList<ParameterEntity> parameters, int hostId)
+        {
+            var configuration = await GetAll(hostId).ConfigureAwait(false);
+            var inventoryVariables = variables.Where(x => string.Equals(x.Scope, VariableScope.Inventory.ToString("G"),
+                StringComparison.InvariantCultureIgnoreCase)).ToDictionary(x => x.Id);
+            var now = DateTime.UtcNow;
+            var toBeSaved = new List<HostConfigurationEntity>();
+
+            foreach (var hc in configuration)
+            {
+                hc.Visited = parameters.Any(x => x.Id == hc.ArmParameter.Id);
+            }
+
+            foreach (var parameter in parameters)
+            {
+                if (!inventoryVariables.TryGetValue(parameter.VariableId, out var variable)
+                    || configuration.Any(x => x.ArmParameter.Id == parameter.Id))
+                {
+                    continue;
+                }
+
+                var parameterData = Arm.StateInfoExtension.GetVariable(state, variable.GlobalUniqueId, parameter.Index);
+                var hc = new HostConfigurationEntity
+                {
+                    ArmParameter = parameter,
+                    HostId = hostId,
+                    ReferenceValue = parameterData?.Value?.ToString(),
+                    CurrentValue = parameterData?.Value?.ToString(),
+                    ChangeDate = now,
+                    Status = (parameterData?.Status ?? Common.Enums.HostStatus.Normal).ToString("G"),
+                    Visited = true
+                };
+                toBeSaved.Add(hc);
+                configuration.Add(hc);
+            }
+
+            if (toBeSaved.Count > 0)
+            {
+                await _hostConfigurationRepositoryUncached.Save(toBeSaved).ConfigureAwait(false);
+                _cacheInvalidator.NotifyHostConfigurationChanged();
+            }
+
+            return configuration;
+        }
+
+        /// <summary>
+        /// Takes value and calculated status of this upload's parameters into the host's rows;
+        /// ChangeDate moves when either changes, LastDate on every upload.
+        /// </summary>
+        public async Task UpdateCurrentValueConfiguration(Arm.StateInfo state, IList<VariableEntity> variables,
+            IList<ParameterEntity> parameters, int hostId)
+        {
+            var now = DateTime.UtcNow;
+            var toBeSaved = new List<HostConfigurationEntity>();
+            foreach (var hc in await GetAll(hostId).ConfigureAwait(false))
+            {
+                var parameter = parameters.FirstOrDefault(x => x.Id == hc.ArmParameter.Id);
+                var variable = variables.FirstOrDefault(x => x.Id == parameter?.VariableId);
+                var parameterData = variable == null ? null : Arm.StateInfoExtension.GetVariable(state, variable.GlobalUniqueId, parameter.Index);
+                if (parameterData == null)
+                {
+                    continue;
+                }
+
+                var value = parameterData.Value?.ToString();
+                var status = parameterData.Status.ToString("G");
+                if (hc.CurrentValue != value || hc.Status != status)
+                {
+                    hc.ChangeDate = now;
+                }
+
+                hc.CurrentValue = value;
+                hc.Status = status;
+                hc.LastDate = now;
+                toBeSaved.Add(hc);
+            }
+
+            if (toBeSaved.Count > 0)
+            {
+                await _hostConfigurationRepositoryUncached.Save(toBeSaved).ConfigureAwait(false);
+                _cacheInvalidator.NotifyHostConfigurationChanged();
+            }
         }
 
         /// <summary>

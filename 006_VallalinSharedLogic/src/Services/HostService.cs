@@ -30,6 +30,8 @@ using Vallalin.Dal.Repositories.Group;
 using Vallalin.Dal.Repositories.Host;
 using Vallalin.Dal.Repositories.HostAttribute;
 using Vallalin.Dal.Repositories.HostConfiguration;
+using Vallalin.Dal.Repositories.HostData;
+using Vallalin.Dal.Repositories.Variable;
 using Vallalin.Dal.Repositories.HostEvent;
 using Vallalin.Dal.Repositories.IntegrationAccount;
 using Vallalin.Dal.Repositories.Schedule;
@@ -81,6 +83,12 @@ namespace Vallalin.SharedLogic.Services
         private readonly IHostDistributedSynchronizer _hostDistributedSynchronizer;
         private readonly IVallalinLogger _vallalinLogger;
         private readonly ScheduleRepository _scheduleRepository;
+        private readonly HostDataRepository _hostDataRepository;
+        private readonly VariableRepository _variableRepository;
+        /// <summary>
+        /// An agent host whose last upload is older than this counts as not connected.
+        /// </summary>
+        private static readonly int AgentNotConnectedTimeoutInSeconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["AgentNotConnectedTimeoutInSeconds"] ?? "300");
         /// <summary>
         /// Serializes license limit checks within this service instance. It guards only the count
         /// read in CanSetDeviceMode, not the save that follows it.
@@ -107,7 +115,9 @@ namespace Vallalin.SharedLogic.Services
             IHostAttributeRepository hostAttributeRepository,
             IHostDistributedSynchronizer hostDistributedSynchronizer,
             IVallalinLogger vallalinLogger,
-            ScheduleRepository scheduleRepository)
+            ScheduleRepository scheduleRepository,
+            HostDataRepository hostDataRepository,
+            VariableRepository variableRepository)
         {
             _hostRepository = hostRepository;
             _hostStatusRepository = hostStatusRepository;
@@ -129,6 +139,59 @@ namespace Vallalin.SharedLogic.Services
             _hostDistributedSynchronizer = hostDistributedSynchronizer;
             _vallalinLogger = vallalinLogger;
             _scheduleRepository = scheduleRepository;
+            _hostDataRepository = hostDataRepository;
+            _variableRepository = variableRepository;
+        }
+
+        /// <summary>
+        /// The oldest ten agent uploads not processed yet, each with its host.
+        /// </summary>
+        public Task<IList<HostDataEntity>> GetLast10UnprocessedData() => _hostDataRepository.GetLast10Unprocessed();
+
+        public Task MarkDataAsProcessed(HostDataEntity data)
+        {
+            data.IsProcessed = true;
+            data.ProcessedDate = DateTime.UtcNow;
+            return _hostDataRepository.Save(data);
+        }
+
+        /// <summary>
+        /// Agent state of every host that has uploaded (LastMetrics set): not connected once the last
+        /// upload is older than AgentNotConnectedTimeoutInSeconds, connected with error while the last
+        /// upload ended in DeviceError, else connected. Only hosts whose state changes are saved.
+        /// </summary>
+        public async Task CheckAgentStatus()
+        {
+            var notConnectedBefore = DateTime.UtcNow.AddSeconds(-AgentNotConnectedTimeoutInSeconds);
+            foreach (var host in (await _hostRepository.GetAll().ConfigureAwait(false)).Where(x => x.LastMetrics.HasValue))
+            {
+                var agentState = host.LastMetrics < notConnectedBefore ? AgentStatus.NOT_CONNECTED
+                    : host.GetState() == HostStatus.DeviceError ? AgentStatus.CONNECTED_WITH_ERROR : AgentStatus.CONNECTED;
+                if (host.GetAgentState() != agentState || host.AgentState == null)
+                {
+                    host.AgentState = agentState.ToString("G");
+                    await _hostRepository.Save(host).ConfigureAwait(false);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The agent host's state: with fromCache the one the Processor last stored in Redis, when
+        /// there is one; else built from the host and its configuration rows (StateInfo.FromModel).
+        /// </summary>
+        public async Task<QuasaVo.Processor.State.StateInfo> GetActualizedStateInfo(int hostId, bool fromCache)
+        {
+            var stateJson = fromCache ? await _stateJsonRedisRepository.GetStateJson(hostId).ConfigureAwait(false) : null;
+            if (stateJson != null)
+            {
+                return QuasaVo.Processor.State.StateInfo.FromJson(stateJson);
+            }
+
+            var host = await _hostRepository.FindOne(hostId).ConfigureAwait(false);
+            var configurations = (await _hostConfigurationRepository.FindByHostId(hostId, true).ConfigureAwait(false))
+                .Where(x => x.ArmParameter != null).ToList();
+            var variables = await _variableRepository.Get(configurations.Select(x => x.ArmParameter.VariableId).ToHashSet()).ConfigureAwait(false);
+            return QuasaVo.Processor.State.StateInfo.FromModel(variables, configurations, host);
         }
 
         public Task<HostEntity> GetHostById(int hostId)

@@ -92,6 +92,39 @@ namespace Vallalin.SharedLogic.Services
         }
 
         /// <summary>
+        /// The agent path's ranges of the host, one per variable with border conditions, created
+        /// (GreaterThen, no limits, as GetOrCreate does) for variables that have none yet.
+        /// </summary>
+        public async Task<IList<SensorRangeEntity>> EnsureRanges(int hostId, IList<VariableEntity> variables)
+        {
+            var rangeList = await _sensorRangeRepository.FindAllByHostId(hostId).ConfigureAwait(false);
+            var result = new List<SensorRangeEntity>();
+            var rangesToBeSaved = new List<SensorRangeEntity>();
+
+            foreach (var variable in variables.Where(x => x.BorderConditions))
+            {
+                var range = rangeList.FirstOrDefault(o => o.Variable?.Id == variable.Id);
+                if (range is null)
+                {
+                    range = new SensorRangeEntity
+                    {
+                        Variable = variable,
+                        HostId = hostId,
+                        Rule = MonitoringRule.GreaterThen.ToString("G")
+                    };
+                    rangesToBeSaved.Add(range);
+                }
+
+                result.Add(range);
+            }
+
+            if (rangesToBeSaved.Count > 0)
+                await _sensorRangeRepository.Save(rangesToBeSaved).ConfigureAwait(false);
+
+            return result;
+        }
+
+        /// <summary>
         /// Throws if no range exists for sensorRange.Id, because entity is dereferenced without a
         /// check.
         /// </summary>

@@ -33,9 +33,9 @@ namespace Vallalin.SharedLogic.Services
             {
                 // A configuration can refer to a variable outside the given list; that one is
                 // loaded from the repository instead.
-                if (!varMapByNumericId.TryGetValue(notVisitedReferenceHostConfiguration.Parameter.VariableId, out VariableEntity variable))
+                if (!varMapByNumericId.TryGetValue(notVisitedReferenceHostConfiguration.ArmParameter.VariableId, out VariableEntity variable))
                 {
-                    variable = await _variableRepository.Get(notVisitedReferenceHostConfiguration.Parameter.VariableId).ConfigureAwait(false);
+                    variable = await _variableRepository.Get(notVisitedReferenceHostConfiguration.ArmParameter.VariableId).ConfigureAwait(false);
                 }
 
                 var blockName = GlobalUniqueIdManager.GetBlockName(variable.GlobalUniqueId);
@@ -55,9 +55,9 @@ namespace Vallalin.SharedLogic.Services
                 // without notice.
                 if (block != null)
                 {
-                    if (notVisitedReferenceHostConfiguration.Parameter.Index.HasValue)
+                    if (notVisitedReferenceHostConfiguration.ArmParameter.Index.HasValue)
                     {
-                        var item = block.Items.FirstOrDefault(x => x.Index == notVisitedReferenceHostConfiguration.Parameter.Index);
+                        var item = block.Items.FirstOrDefault(x => x.Index == notVisitedReferenceHostConfiguration.ArmParameter.Index);
                         if (item != null)
                         {
                             item.Items.Add(varStateInfo);

@@ -229,7 +229,7 @@ namespace Vallalin.SharedLogic.Services
 			}
 			
 			// First throws if the host has no configuration row for this variable and index.
-			HostConfigurationEntity hostConfiguration = hostConfigurations.First(x => x.Parameter.VariableId == varEntity.Id && x.Parameter.Index == index);
+			HostConfigurationEntity hostConfiguration = hostConfigurations.First(x => x.ArmParameter.VariableId == varEntity.Id && x.ArmParameter.Index == index);
 
 			HostStatus updatedStatus = variable.Status;
 			// A null value is compared as the text "N\A". A null reference value disables the

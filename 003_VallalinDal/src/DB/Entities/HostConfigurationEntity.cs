@@ -35,6 +35,13 @@ namespace Vallalin.Dal.DB.Entities
 
 
     /// <summary>
+    /// Parameter of an agent upload (table parameters), on the rows the agent path writes instead of Parameter.
+    /// </summary>
+    [ManyToOne(Column = "parameter_id", Lazy = Laziness.Proxy)]
+    public virtual ParameterEntity ArmParameter { get; set; }
+
+
+    /// <summary>
     /// Расчетное значение.
     /// </summary>
     [Property(Column = "reference_value")]

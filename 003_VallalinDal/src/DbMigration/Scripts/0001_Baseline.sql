@@ -273,6 +273,7 @@ CREATE TABLE host_configuration (
     id bigserial NOT NULL,
     host_id integer,
     device_model_parameter_id bigint,
+    parameter_id bigint,
     reference_value text,
     current_value text,
     change_date timestamp,

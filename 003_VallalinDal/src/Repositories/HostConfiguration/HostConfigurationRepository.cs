@@ -116,6 +116,20 @@ namespace Vallalin.Dal.Repositories.HostConfiguration
             await transaction.CommitAsync().ConfigureAwait(false);
         }
 
+        /// <summary>
+        /// The agent path's rows (of every host) whose parameter belongs to one of the variables.
+        /// </summary>
+        public async Task<IList<HostConfigurationEntity>> FindByVariableIds(ISet<long> variableIds)
+        {
+            using var session = _dbContext.OpenSession();
+            var result = await session.Query<HostConfigurationEntity>()
+                .Where(x => variableIds.Contains(x.ArmParameter.VariableId))
+                .ToListAsync()
+                .ConfigureAwait(false);
+            result.ForEach(AdjustUtcTimeFormat);
+            return result;
+        }
+
         public async Task DeleteByHostId(int hostId)
         {
             using var session = _dbContext.OpenSession();

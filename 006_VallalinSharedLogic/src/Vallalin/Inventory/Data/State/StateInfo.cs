@@ -450,12 +450,12 @@ namespace QuasaVo.Processor.State
 
                 // Scans every configuration for every variable: the cost is variables times
                 // configurations.
-                var configurationsForCurrentVariable = existingConfigurations.Where(x => x.Parameter.VariableId == existingVariable.Id).ToList();
+                var configurationsForCurrentVariable = existingConfigurations.Where(x => x.ArmParameter.VariableId == existingVariable.Id).ToList();
                 foreach (var configurationForCurrentVariable in configurationsForCurrentVariable)
                 {
                     // No index means a plain block variable. An index puts the variable in the
                     // list item with that index, created on first use.
-                    if (!configurationForCurrentVariable.Parameter.Index.HasValue)
+                    if (!configurationForCurrentVariable.ArmParameter.Index.HasValue)
                     {
                         blockInfo.Variables.Add(new VariableStateInfo
                         {
@@ -472,12 +472,12 @@ namespace QuasaVo.Processor.State
                     }
                     else
                     {
-                        var listItem = blockInfo.Items.FirstOrDefault(x => x.Index == configurationForCurrentVariable.Parameter.Index);
+                        var listItem = blockInfo.Items.FirstOrDefault(x => x.Index == configurationForCurrentVariable.ArmParameter.Index);
                         if (listItem == null)
                         {
                             listItem = new ListBlockInfo
                             {
-                                Index = configurationForCurrentVariable.Parameter.Index,
+                                Index = configurationForCurrentVariable.ArmParameter.Index,
                                 Summary = new ListItemSummary { },
                                 Items = new List<VariableStateInfo>()
                             };
