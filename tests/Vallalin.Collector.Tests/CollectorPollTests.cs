@@ -37,7 +37,7 @@ namespace Vallalin.Collector.Tests;
 /// The Collector's own container (VallalinApp) in stub replay mode (DOZ_STUBS_STATE=Read) on a copy of
 /// Data/stubs, against the PostgreSQL and Redis of .ci/run, on a database of this run's own that
 /// DbMigrator creates (dropped at the end). The model and profile of Data/ go in through the inventory
-/// import (DbInspector/DbUpdater); the host is added already in MONITORING mode, as no licence exists here.
+/// import (DbInspector/DbUpdater); the hosts are stored already in MONITORING (or SERVICE) mode, as no licence exists here.
 /// </summary>
 public class CollectorFixture : IAsyncLifetime
 {
@@ -46,6 +46,7 @@ public class CollectorFixture : IAsyncLifetime
     public IContainer Container => VallalinApp.Container;
     public int HostId { get; private set; }
     public int LiveHostId { get; private set; }
+    public int ServiceHostId { get; private set; }
 
     public async Task InitializeAsync()
     {
@@ -60,8 +61,10 @@ public class CollectorFixture : IAsyncLifetime
         Execute("select setval('hibernate_sequence', @start)", ("start", (long)Random.Shared.Next(100_000, 1_000_000_000)));
         // the host type the model names (nothing in the tree creates host types)
         Execute("insert into host_type (id, name, display_name) values (1, 'server', 'Server')");
-        HostId = await AddMonitoredHost(await Import("model.json", "profile.json"));
-        LiveHostId = await AddMonitoredHost(await Import("live-model.json", "live-profile.json"));
+        var modelId = await Import("model.json", "profile.json");
+        HostId = await AddHost(modelId, DeviceModes.MONITORING);
+        ServiceHostId = await AddHost(modelId, DeviceModes.SERVICE);
+        LiveHostId = await AddHost(await Import("live-model.json", "live-profile.json"), DeviceModes.MONITORING);
     }
 
     public Task DisposeAsync()
@@ -105,7 +108,7 @@ public class CollectorFixture : IAsyncLifetime
         return profile.Model.ModelId!.Value;
     }
 
-    private async Task<int> AddMonitoredHost(int modelId)
+    private async Task<int> AddHost(int modelId, string deviceMode)
     {
         var hosts = Container.Resolve<HostRepository>();
         var hostType = await hosts.GetHostTypeByName("server");
@@ -116,7 +119,7 @@ public class CollectorFixture : IAsyncLifetime
         {
             IpAddress = "127.0.0.1",
             Name = "stub-host-" + Guid.NewGuid().ToString("N")[..8],
-            DeviceMode = DeviceModes.MONITORING,
+            DeviceMode = deviceMode,
             Model = model,
             HostType = hostType,
             ProfileId = profileId,
@@ -219,6 +222,15 @@ public class CollectorPollTests : IClassFixture<CollectorFixture>
         {
             File.Move(ping + ".away", ping);
         }
+    }
+
+    [Fact]
+    public async Task HostInServiceModeIsNotPolledAndGetsMaintenance()
+    {
+        var result = await Poll(_fixture.ServiceHostId);
+
+        Assert.Equal(HostStatus.MAINTENANCE, result.HostStatus);
+        Assert.Null(result.Data);
     }
 
     [Fact]
