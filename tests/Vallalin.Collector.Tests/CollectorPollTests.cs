@@ -202,7 +202,8 @@ public class CollectorPollTests : IClassFixture<CollectorFixture>
         Assert.Equal(HostStatus.OK, Enum.Parse<HostStatus>(status.Status)); // every value OK: CoreService computes OK
         var configuration = await c.Resolve<HostConfigurationRepository>().FindByHostId(_fixture.HostId, true);
         // one row per STATIC parameter (statusSource "ok": bmcFirmware)
-        Assert.Single(configuration);
+        var row = Assert.Single(configuration);
+        Assert.Equal("2.45", row.ReferenceValue); // the reference starts as the collected value
     }
 
     [Fact]

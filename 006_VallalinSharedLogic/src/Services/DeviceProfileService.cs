@@ -134,8 +134,9 @@ public class DeviceProfileService
             {
                 foreach (var variable in objectBlock.Variables)
                 {
-                    // ParameterId.Value throws if a non-static variable has no parameter id.
-                    if (variable.Internal.Nature != Nature.Static)
+                    // Static (configuration) variables count when they have a parameter id, so CreateConfiguration
+                    // finds their values; ParameterId.Value throws if a non-static variable has none.
+                    if (variable.Internal.Nature != Nature.Static || variable.Internal.ParameterId.HasValue)
                         data.AddOrUpdate(variable.Internal.ParameterId.Value, variable);
                 }
             }
@@ -149,7 +150,7 @@ public class DeviceProfileService
             {
                 foreach (var variable in listBlockItem.Variables)
                 {
-                    if (variable.Internal.Nature != Nature.Static)
+                    if (variable.Internal.Nature != Nature.Static || variable.Internal.ParameterId.HasValue)
                         data.AddOrUpdate(variable.Internal.ParameterId.Value, variable);
                 }
             }
