@@ -99,4 +99,13 @@ public class TorderioTests
 
         Assert.Equal(("ATA", 2, 4000787030016UL), ((string)disk["VendorId"], (int)disk["SlotNumber"], (ulong)disk["SizeBytes"]));
     }
+
+    [Fact]
+    public void InfoVerb_TakesTheModelNameItsHelpNames()
+    {
+        var bios = Torderio(null, "info", "-M", "RaltevexStorm3450U2", "-C", "BiosInfo", "-T", "-H", "127.0.0.1", "-U", "admin", "-P", "s3cret");
+
+        Assert.DoesNotContain("Unknown model", bios);
+        JToken.Parse(bios);
+    }
 }

@@ -32,6 +32,7 @@ public class Info
             case "?":
                 return processResult("Select model by -M option:\n\tRaltevexStorm3450U2\n");
 
+            case "raltevexstorm3450u2":
             case "depostorm3450u2":
                 return RaltevexStorm3450u2.Run(options, processResult);
 
