@@ -15,11 +15,11 @@ namespace torderio
             // Logging as set in log4net.config beside the program.
             log4net.Config.XmlConfigurator.Configure(log4net.LogManager.GetRepository(System.Reflection.Assembly.GetEntryAssembly()),
                 new System.IO.FileInfo(System.IO.Path.Combine(System.AppContext.BaseDirectory, "log4net.config")));
-            // Options3450A2RAMTEST is not registered, so Run3450A2RAMTest cannot be reached from
-            // the command line.
             Parser.Default.ParseArguments(args,
                         typeof(Options3450A2CPU),
                         typeof(Options3450A2RAM),
+                        typeof(Options3450A2CPUTEST),
+                        typeof(Options3450A2RAMTEST),
                         typeof(OptionsNETAPPTEST),
                         typeof(OptionsMLNXSYSDUMP),
                         typeof(OptionsMCINFOTEST),
@@ -41,6 +41,8 @@ namespace torderio
                         typeof(OptionsDPC621AVRAMTEST))
                         .WithParsed<Options3450A2CPU>(opts => Cpu3450a2.Cpu3450a2.Run3450A2CPU(opts))
                         .WithParsed<Options3450A2RAM>(opts => Ram3450a2.Run3450A2RAM(opts))
+                        .WithParsed<Options3450A2CPUTEST>(opts => Cpu3450a2.Cpu3450a2.Run3450A2CPUTest(opts))
+                        .WithParsed<Options3450A2RAMTEST>(opts => Ram3450a2.Run3450A2RAMTest(opts))
                         .WithParsed<OptionsMCINFOTEST>(opts => McInfo.RunMCINFOTEST(opts))
                         .WithParsed<Options2244RKSNMTPTEST>(opts => SnmpTest.RunTest(opts))
                         .WithParsed<Options4360FKXMLTEST>(opts => XmlTest.RunTest(opts))

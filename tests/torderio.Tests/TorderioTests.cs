@@ -108,4 +108,47 @@ public class TorderioTests
         Assert.DoesNotContain("Unknown model", bios);
         JToken.Parse(bios);
     }
+
+    [Fact]
+    public void PdVerb_WithoutMaxSlot_ListsTheDisksUpToTheirSlot()
+    {
+        var stubs = NewFolder();
+        File.WriteAllText(StubFile(stubs, "3450A2", Ipmi + "0x32 0xEF 1 0 0"), " 01 00 00 00 00");
+        File.WriteAllText(StubFile(stubs, "3450A2", Ipmi + "0x32 0xEF 3 0 0 0x00 0x00 0x00 0x00"), " 01 01 00 00 01 0c 00");
+        File.WriteAllText(StubFile(stubs, "3450A2", Ipmi + "0x32 0xEF 4 0 0 0x00 0x00 0x00 0x00 0x0c 0x00"),
+            " 02 01 00 00 18 00 00 00 41 54 41 20 20 20 20 20\n 54 4f 53 48 49 42 41 20 4d 47 30 34 41 43 41 34\n 35 37 54 32 4b 35 55 4c" +
+            " 46 4a 4b 41 00 00 00 00\n 00 00 00 00 46 50 33 42 02 01 00 03 00 03 b0 be\n c0 d1 01 00 00 00 03 00 00 00 03 00 27 00 02 00\n 00 00 00");
+
+        var pd = JArray.Parse(Torderio(null, new[] { "3450a2pd" }.Concat(Host(stubs, "USE_STUBS", "3450A2")).ToArray()));
+
+        Assert.Equal((3, "ATA"), (pd.Count, (string)pd[2]["VendorId"]));
+    }
+
+    [Fact]
+    public void CpuAndRamTestVerbs_PrintTheirParsedSamples()
+    {
+        Assert.Equal(2200, (int)JObject.Parse(Torderio(null, "3450a2cputest"))["frequency"]);
+        Assert.Equal(2, (int)JObject.Parse(Torderio(null, "3450a2ramtest"))["slot"]);
+    }
+
+    [Fact]
+    [System.Runtime.Versioning.SupportedOSPlatform("linux")]
+    public void RamDPC621AV_WithAFailedSession_PrintsTheSessionError()
+    {
+        var bin = NewFolder(); // an ipmitool stand-in refusing the session, as with a wrong password
+        File.WriteAllText(Path.Combine(bin, "ipmitool"), "#!/bin/sh\necho 'Error: Unable to establish IPMI v2 / RMCP+ session' >&2\nexit 1\n");
+        File.SetUnixFileMode(Path.Combine(bin, "ipmitool"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+
+        var ram = Torderio(bin + ":" + Environment.GetEnvironmentVariable("PATH"), "DPC621AVRAM", "-S", "1", "-H", "127.0.0.1", "-U", "admin", "-P", "wrong");
+
+        Assert.Equal("Unable to establish IPMI v2 / RMCP+ session", (string)JObject.Parse(ram)["_error"]);
+    }
+
+    [Fact]
+    public void InfoRaidInfo_TestMode_ReadsTheRocTemperatureOfTheSample()
+    {
+        var raid = JArray.Parse(Torderio(null, "info", "-M", "RaltevexStorm3450U2", "-C", "RaidInfo", "-T", "-H", "127.0.0.1", "-U", "admin", "-P", "s3cret"));
+
+        Assert.Equal(0x49, (int)raid[0]["ROC_Temperature"]);
+    }
 }

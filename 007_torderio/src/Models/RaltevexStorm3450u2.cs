@@ -333,7 +333,7 @@ namespace torderio.Models
                 SerialNumber = HexUtils.GetStringFromBytes(reply, 0x54, 32),
                 BiosVersion = HexUtils.GetStringFromBytes(reply, 0xa4, 32),
                 PackageVersion = HexUtils.GetStringFromBytes(reply, 0x144, 95),
-                ROC_Temperature = reply[0x1ae] == 0xff ? 0 : Convert.ToUInt16(reply[0x1ae])
+                ROC_Temperature = reply[0x14e] == 0xff ? 0 : Convert.ToUInt16(reply[0x14e])
             };
 
             return raid;

@@ -17,7 +17,7 @@ namespace torderio.Options
         /// <summary>
         /// Minimum highest slot to emit; the output is padded up to this slot.
         /// </summary>
-        [Option('M', "max-slot", Required = false, Default = 0, HelpText = "max-slot (0-based)")]
+        [Option('M', "max-slot", Required = false, Default = (byte)0, HelpText = "max-slot (0-based)")]
         public byte MaxSlot { get; set; }
 
         [Option('v', "verbose", Required = false, Default = false, HelpText = "Debg output")]

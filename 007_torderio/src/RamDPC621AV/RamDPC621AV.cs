@@ -119,8 +119,8 @@ namespace torderio.RamDPC621AV
                 return processResult.Invoke( "{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace("\"", "\"\"") + "\" }");
             }
 
-            if (res.Contains("Error: Unable to establish IPMI v2 / RMCP+ sessionv") ) {
-                return processResult.Invoke( "{ \"_error\": \"Unable to establish IPMI v2 / RMCP+ sessionv\" }");
+            if (res.Contains("Error: Unable to establish IPMI v2 / RMCP+ session") ) {
+                return processResult.Invoke( "{ \"_error\": \"Unable to establish IPMI v2 / RMCP+ session\" }");
             }
 
             HexUtils hexUtils = new HexUtils();
@@ -161,9 +161,9 @@ namespace torderio.RamDPC621AV
                 return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace("\"", "\"\"") + "\" }");
             }
 
-            if (ramHexResult.id.Contains("Error: Unable to establish IPMI v2 / RMCP+ sessionv"))
+            if (ramHexResult.id.Contains("Error: Unable to establish IPMI v2 / RMCP+ session"))
             {
-                return processResult.Invoke("{ \"_error\": \"Unable to establish IPMI v2 / RMCP+ sessionv\" }");
+                return processResult.Invoke("{ \"_error\": \"Unable to establish IPMI v2 / RMCP+ session\" }");
             }
 
             cmd = $"ipmitool  -I lanplus -H {options.Host} -U {options.Username} -P {options.Password} raw 0x3A 0xE4 0x02 0x{options.Slot.ToString("X")} 0x01";
