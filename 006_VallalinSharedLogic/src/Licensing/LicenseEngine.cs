@@ -64,11 +64,11 @@ public partial class LicenseEngine : IDisposable
 
         try
         {
-            var licenses = await _licenseManager.SafelyLoadLicensesAsync().ConfigureAwait(false);
-            foreach (var license in licenses)
+            foreach (var licenseFile in LicenseStorage.GetLicenseFiles())
             {
                 try
                 {
+                    var license = await _licenseManager.LoadLicenseAsync(licenseFile).ConfigureAwait(false);
                     if (license.Id != null)
                     {
                         var validationResult = await license.ValidateAsActivated().ConfigureAwait(false);
@@ -81,7 +81,7 @@ public partial class LicenseEngine : IDisposable
                     }
                     else
                     {
-                        await _licenseManager.DeleteLicense(license.Id).ConfigureAwait(false);
+                        await _licenseManager.DeleteLicense(licenseFile).ConfigureAwait(false);
                     }
                 }
                 catch (Exception)

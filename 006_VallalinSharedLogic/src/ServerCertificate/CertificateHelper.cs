@@ -14,10 +14,9 @@ namespace Vallalin.SharedLogic.ServerCertificate
     {
         /// <summary>
         /// Captures the value after "CN=" up to the first comma that is not escaped with a
-        /// backslash. The lookbehind keeps "a\,b" whole. A value followed by no comma at all does
-        /// not match.
+        /// backslash, or to the end when the CN ends the subject. The lookbehind keeps "a\,b" whole.
         /// </summary>
-        private const string CommonNamePattern = "(CN=)(.*?)(?<!\\\\),.*";
+        private const string CommonNamePattern = "(CN=)(.*?)((?<!\\\\),.*|$)";
         private const string OrganizationPattern = "(O=)(.*?)(?<!\\\\),.*";
         private const string OrganizationUnitPattern = "(OU=)(.*?)(?<!\\\\),.*";
         

@@ -140,9 +140,8 @@ namespace Vallalin.SharedLogic.Services
         /// </summary>
         public async Task<SmtpSettingsModel> UpdateSettings(bool enable, int userId, string userIpAddress)
         {
-            // Read without the password, so Password is null when serialized below and the stored
-            // password is overwritten by that null.
-            var settings = await GetSettings(false);
+            // Read with the password, so the stored password is saved back unchanged.
+            var settings = await GetSettings(true);
 
             if (!settings.EnableSmtp && enable)
             {

@@ -6,6 +6,7 @@ using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.Redis;
 using Vallalin.Dal.Redis.Repositories;
 using Vallalin.Dal.Repositories.Settings;
+using Vallalin.SharedLogic.Types;
 using log4net;
 using Newtonsoft.Json;
 
@@ -19,11 +20,13 @@ namespace Vallalin.SharedLogic.Services
 
         private readonly SettingsRepository _settingsRepository;
         private readonly RedisPubSubRepository _redisPubSubRepository;
+        private readonly IWarrantyConfiguration _warrantyConfiguration;
 
-        public WarrantySettingsService(SettingsRepository settingsRepository, RedisPubSubRepository redisPubSubRepository)
+        public WarrantySettingsService(SettingsRepository settingsRepository, RedisPubSubRepository redisPubSubRepository, IWarrantyConfiguration warrantyConfiguration)
         {
             _settingsRepository = settingsRepository;
             _redisPubSubRepository = redisPubSubRepository;
+            _warrantyConfiguration = warrantyConfiguration;
         }
 
         public async Task<WarrantySettingsModel> GetAsync()
@@ -31,12 +34,16 @@ namespace Vallalin.SharedLogic.Services
             try
             {
                 var settings = await _settingsRepository.Get(WarrantySettings).ConfigureAwait(false);
+                // The WIBS address is the one configured in App.config (WIBSAddress), which the
+                // synchronizer uses too.
                 if (settings == null)
                 {
-                    return new WarrantySettingsModel { CallHomeWarrantyPlanIds = Array.Empty<int>() };
+                    return new WarrantySettingsModel { CallHomeWarrantyPlanIds = Array.Empty<int>(), WibsAddress = _warrantyConfiguration.WibsAddress };
                 }
 
-                return JsonConvert.DeserializeObject<WarrantySettingsModel>(settings.Value);
+                var result = JsonConvert.DeserializeObject<WarrantySettingsModel>(settings.Value);
+                result.WibsAddress = _warrantyConfiguration.WibsAddress;
+                return result;
             }
             catch (Exception e)
             {

@@ -1,0 +1,174 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Autofac;
+using Vallalin.Common.ApiModels;
+using Vallalin.Common.IO;
+using Vallalin.Common.Licensing;
+using Vallalin.Dal.DB;
+using Vallalin.Dal.DB.Entities;
+using Vallalin.Dal.Repositories.AppVersion;
+using Vallalin.Dal.Repositories.DeviceModel;
+using Vallalin.Dal.Repositories.Host;
+using Vallalin.SharedLogic.Emails;
+using Vallalin.SharedLogic.Licensing;
+using Vallalin.SharedLogic.ServerCertificate;
+using Vallalin.SharedLogic.Services;
+using Vallalin.SharedLogic.Warranty;
+using Xunit;
+
+namespace Vallalin.SharedLogic.Tests;
+
+/// <summary>
+/// SMTP, warranty, licence and server-certificate settings as the host's container wires them (#21).
+/// </summary>
+[Collection(nameof(SharedLogicContainer))]
+public class SettingsTests
+{
+    private readonly SharedLogicContainer _fixture;
+
+    public SettingsTests(SharedLogicContainer fixture) => _fixture = fixture;
+
+    [Fact]
+    public async Task MailEngineSignsInWithThePasswordKeptWhenSmtpIsTurnedOffAndOn()
+    {
+        using var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var auth = AcceptAuth(server);
+        var smtp = _fixture.Resolve<SmtpSettingsService>();
+        await smtp.UpdateSettingsWithoutCheckSmtp(new SmtpSettingsModel
+        {
+            SenderAddress = "smd@lab.example", SenderName = "SMD", Address = "127.0.0.1",
+            Port = ((IPEndPoint)server.LocalEndpoint).Port, Username = "smd", Password = "secret", EnableSmtp = true,
+        });
+        await smtp.UpdateSettings(false, 1, "127.0.0.1");
+        await smtp.UpdateSettings(true, 1, "127.0.0.1");
+        await _fixture.Resolve<MailService>().EnqueueEmail("admin@lab.example", "test", "body");
+        _fixture.Resolve<MailEngine>().Run();
+        try
+        {
+            Assert.Equal("\0smd\0secret", await auth.WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+        finally
+        {
+            await smtp.UpdateSettings(false, 1, "127.0.0.1");
+        }
+    }
+
+    [Fact]
+    public async Task WarrantySettingsNameTheWibsServerTheSynchronizerAsks()
+    {
+        var address = (await _fixture.Resolve<WarrantySettingsService>().GetAsync()).WibsAddress;
+        using var wibs = new HttpListener { Prefixes = { address.ToString() } };
+        wibs.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var context = await wibs.GetContextAsync();
+                await context.Response.OutputStream.WriteAsync("{\"isWarrantyActive\":true,\"warrantyName\":\"Plan A\"}"u8.ToArray());
+                context.Response.Close();
+            }
+        });
+        var (modelId, profileId, hostType) = await _fixture.ImportModel();
+        var host = new HostEntity
+        {
+            IpAddress = "127.0.0.9", Name = "wibs-" + Guid.NewGuid().ToString("N")[..8], SerialNumber = "123456-789",
+            DeviceMode = DeviceModes.SERVICE, Model = await _fixture.Resolve<DeviceModelRepository>().FindOne(modelId),
+            HostType = hostType, ProfileId = profileId, Guid = Guid.NewGuid(),
+        };
+        await _fixture.Resolve<HostRepository>().Save(host);
+        await _fixture.Resolve<IAppVersionRepository>().Set("5.2.0");
+        var licence = await StoreLicence("wibs-" + Guid.NewGuid().ToString("N"), new()
+        {
+            [LicenseFeatures.LicenseId] = "wibs", [LicenseFeatures.SerialNumber] = "SN-1", [LicenseFeatures.ProductId] = "2",
+            [LicenseFeatures.DeviceCount] = "1", [LicenseFeatures.SupportLevel] = "Regular",
+            [LicenseFeatures.SupportExpirationDate] = "2099-01-01", [LicenseFeatures.SupportToken] = "token-1",
+        });
+        try
+        {
+            await _fixture.Resolve<IHostWarrantySynchronizer>().SynchronizeAsync(host.Id);
+        }
+        finally
+        {
+            File.Delete(licence);
+        }
+
+        Assert.Equal("Plan A", (await _fixture.Resolve<HostRepository>().FindOneWithWarranty(host.Id)).Warranty.Plan);
+    }
+
+    [Fact]
+    public async Task LicenseEngineDeletesTheFileOfALicenceWithoutId()
+    {
+        var file = await StoreLicence("no-id-" + Guid.NewGuid().ToString("N"), new());
+
+        await _fixture.Resolve<LicenseEngine>().Run();
+
+        Assert.False(File.Exists(file));
+    }
+
+    [Fact]
+    public async Task ACertificateWithOnlyACnMatchesTheServerName()
+    {
+        const string site = "/etc/apache2/sites-available/000-default.conf";
+        var original = File.Exists(site) ? await File.ReadAllTextAsync(site) : null;
+        using var key = RSA.Create(2048);
+        var pem = new CertificateRequest("CN=vallalin.lab.example", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30)).ExportCertificatePem();
+        VallalinStreamFile Upload(string name, string text) => new(name, new MemoryStream(Encoding.ASCII.GetBytes(text)));
+        using var scope = _fixture.Container.BeginLifetimeScope(b => b.RegisterType<NoUsers>().As<IUserNotifier>());
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(site)!);
+            await File.WriteAllTextAsync(site, "<VirtualHost *:80>\n    ServerName vallalin.lab.example\n</VirtualHost>\n");
+
+            var result = await scope.Resolve<IServerCertificateService>()
+                .UploadAndValidateAsync(Upload("c.crt", pem), Upload("c.key", key.ExportPkcs8PrivateKeyPem()), Upload("ca.crt", pem));
+
+            Assert.Empty(result.Errors);
+        }
+        finally
+        {
+            if (original != null) await File.WriteAllTextAsync(site, original);
+            else File.Delete(site);
+        }
+    }
+
+    private async Task<string> StoreLicence(string fileId, Dictionary<string, string> features)
+    {
+        features[LicenseFeatures.MajorVersion] = "5";
+        var manager = _fixture.Resolve<LicenseManager>();
+        var file = LicenseStorage.GetLicenseFileFullPath(fileId);
+        await manager.SaveLicenseAsync(manager.CreateLicense(features, new Dictionary<string, string>(), DateTime.UtcNow), file);
+        return file;
+    }
+
+    /// <summary>One SMTP session that offers AUTH PLAIN; returns the decoded credentials it is given.</summary>
+    private static async Task<string> AcceptAuth(TcpListener server)
+    {
+        using var client = await server.AcceptTcpClientAsync();
+        using var stream = client.GetStream();
+        using var reader = new StreamReader(stream);
+        await using var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
+        await writer.WriteLineAsync("220 127.0.0.1 ESMTP");
+        while (await reader.ReadLineAsync() is { } line)
+        {
+            if (line.StartsWith("EHLO"))
+                await writer.WriteLineAsync("250-127.0.0.1\r\n250 AUTH PLAIN");
+            else if (line.StartsWith("AUTH PLAIN "))
+                return Encoding.UTF8.GetString(Convert.FromBase64String(line[11..]));
+            else
+                await writer.WriteLineAsync("502 not here");
+        }
+
+        return null;
+    }
+
+    /// <summary>The host's IUserNotifier, which the web host supplies; nobody is connected here.</summary>
+    private sealed class NoUsers : IUserNotifier
+    {
+        public Task NotifyAll(UserNotification notification) => Task.CompletedTask;
+    }
+}
