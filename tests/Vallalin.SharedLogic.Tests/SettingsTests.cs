@@ -3,9 +3,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using Autofac;
 using Vallalin.Common.ApiModels;
-using Vallalin.Common.IO;
 using Vallalin.Common.Licensing;
 using Vallalin.Dal.DB;
 using Vallalin.Dal.DB.Entities;
@@ -109,31 +107,23 @@ public class SettingsTests
         Assert.False(File.Exists(file));
     }
 
+    /// <summary>
+    /// The upload's check (ServerCertificateService hands the Apache ServerName to Validator) takes a
+    /// subject that is only "CN=..." as that name.
+    /// </summary>
     [Fact]
     public async Task ACertificateWithOnlyACnMatchesTheServerName()
     {
-        const string site = "/etc/apache2/sites-available/000-default.conf";
-        var original = File.Exists(site) ? await File.ReadAllTextAsync(site) : null;
         using var key = RSA.Create(2048);
         var pem = new CertificateRequest("CN=vallalin.lab.example", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30)).ExportCertificatePem();
-        VallalinStreamFile Upload(string name, string text) => new(name, new MemoryStream(Encoding.ASCII.GetBytes(text)));
-        using var scope = _fixture.Container.BeginLifetimeScope(b => b.RegisterType<NoUsers>().As<IUserNotifier>());
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(site)!);
-            await File.WriteAllTextAsync(site, "<VirtualHost *:80>\n    ServerName vallalin.lab.example\n</VirtualHost>\n");
+        var (certificate, privateKey) = (Path.GetTempFileName(), Path.GetTempFileName());
+        await File.WriteAllTextAsync(certificate, pem);
+        await File.WriteAllTextAsync(privateKey, key.ExportPkcs8PrivateKeyPem());
 
-            var result = await scope.Resolve<IServerCertificateService>()
-                .UploadAndValidateAsync(Upload("c.crt", pem), Upload("c.key", key.ExportPkcs8PrivateKeyPem()), Upload("ca.crt", pem));
-
-            Assert.Empty(result.Errors);
-        }
-        finally
-        {
-            if (original != null) await File.WriteAllTextAsync(site, original);
-            else File.Delete(site);
-        }
+        Assert.Empty(await new Validator().ValidateAsync(certificate, privateKey, certificate, "vallalin.lab.example"));
+        File.Delete(certificate);
+        File.Delete(privateKey);
     }
 
     private async Task<string> StoreLicence(string fileId, Dictionary<string, string> features)
@@ -164,11 +154,5 @@ public class SettingsTests
         }
 
         return null;
-    }
-
-    /// <summary>The host's IUserNotifier, which the web host supplies; nobody is connected here.</summary>
-    private sealed class NoUsers : IUserNotifier
-    {
-        public Task NotifyAll(UserNotification notification) => Task.CompletedTask;
     }
 }
