@@ -1,4 +1,5 @@
 using Autofac;
+using System.Reflection;
 using Npgsql;
 using Vallalin.Collector.NotificationRule;
 using Vallalin.Collector.Polling;
@@ -59,8 +60,8 @@ public class CollectorFixture : IAsyncLifetime
         Container.Resolve<DbMigrator>().Run();
         // host ids key the Redis state; start them apart from other test databases
         Execute("select setval('hibernate_sequence', @start)", ("start", (long)Random.Shared.Next(100_000, 1_000_000_000)));
-        // the host type the model names (nothing in the tree creates host types)
-        Execute("insert into host_type (id, name, display_name) values (1, 'server', 'Server')");
+        // as Program.Main does: NewDataReadyEvent -> DataHistoryService
+        typeof(Program).GetMethod("SetupEventBus", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
         var modelId = await Import("model.json", "profile.json");
         HostId = await AddHost(modelId, DeviceModes.MONITORING);
         ServiceHostId = await AddHost(modelId, DeviceModes.SERVICE);
@@ -77,14 +78,14 @@ public class CollectorFixture : IAsyncLifetime
         return Task.CompletedTask;
     }
 
-    private void Execute(string sql, params (string Name, object Value)[] parameters)
+    public object Execute(string sql, params (string Name, object Value)[] parameters)
     {
         using var connection = new NpgsqlConnection(Container.Resolve<DbProperties>().ToConnectionString());
         connection.Open();
         using var command = new NpgsqlCommand(sql, connection);
         foreach (var (name, value) in parameters)
             command.Parameters.AddWithValue(name, value);
-        command.ExecuteNonQuery();
+        return command.ExecuteScalar();
     }
 
     public string HostStubFolder => Path.Combine(StubFolder, "server", "Stub server", "127.0.0.1");
@@ -204,6 +205,32 @@ public class CollectorPollTests : IClassFixture<CollectorFixture>
         // one row per STATIC parameter (statusSource "ok": bmcFirmware)
         var row = Assert.Single(configuration);
         Assert.Equal("2.45", row.ReferenceValue); // the reference starts as the collected value
+    }
+
+    [Fact]
+    public async Task SecondPollReadsTheChangedStub()
+    {
+        var fan = Path.Combine(_fixture.HostStubFolder, "shell", "ipmitool -I lanplus -H {IP} -U {LOGIN} -P {PASS} sensor reading FAN1.data");
+        await Poll(_fixture.HostId);
+        File.WriteAllText(fan, "9100");
+        try
+        {
+            Assert.False((await Poll(_fixture.HostId)).Exception);
+            Assert.Contains("9100", (await _fixture.Container.Resolve<StateJsonRedisRepository>().GetStateJson(_fixture.HostId)).ToString());
+        }
+        finally
+        {
+            File.WriteAllText(fan, "8400");
+        }
+    }
+
+    [Fact]
+    public async Task PollWritesHistoryOfTheNumericReading()
+    {
+        Assert.False((await Poll(_fixture.HostId)).Exception);
+
+        // inletTemp (DOUBLE, sensors) of the first poll that collected the host
+        Assert.NotEqual(0L, _fixture.Execute("select count(*) from data_history where host_id = @h and value = 23.5", ("h", _fixture.HostId)));
     }
 
     [Fact]

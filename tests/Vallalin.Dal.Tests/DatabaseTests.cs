@@ -67,13 +67,6 @@ public class DatabaseTests
     [Fact]
     public async Task HostSavedThroughTheRegisteredRepositoryIsReadBackWithItsModelAndAttributes()
     {
-        using (var session = _dal.Resolve<DbContext>().OpenSession())
-        using (var transaction = session.BeginTransaction())
-        {
-            await session.SaveAsync(new HostTypeEntity { Id = 11, Name = HostTypeNames.SERVER, DisplayName = "Server" });
-            await transaction.CommitAsync();
-        }
-
         var hosts = _dal.Resolve<IHostRepository>();
         await _dal.Resolve<DeviceModelRepository>().AddModel(new DeviceModelEntity
         {

@@ -63,7 +63,6 @@ public sealed class SharedLogicContainer : IDisposable
         var hosts = Resolve<HostRepository>();
         if (_modelId == null)
         {
-            Execute("insert into host_type (id, name, display_name) values (1, 'server', 'Server')");
             string Read(string name) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", name));
             using var scope = Container.BeginLifetimeScope(b =>
             {

@@ -107,8 +107,8 @@ namespace Vallalin.SharedLogic.Services
     }
 
     /// <summary>
-    /// Keeps only keys that are tag parameters of the host's profile and have a non-null Numeric or
-    /// Boolean value; Boolean becomes 1 or 0.
+    /// Keeps only keys that are tag parameters of the host's profile and have a non-null Int, Float,
+    /// Numeric or Boolean value; Boolean becomes 1 or 0.
     /// </summary>
     private async Task<IEnumerable<DataHistory>> GetHistory(StateInfo data, HostEntity host, Dictionary<long, DeviceModelParameterEntity> parameters, DateTime utcNow)
     {
@@ -132,7 +132,7 @@ namespace Vallalin.SharedLogic.Services
           continue;
         }
         double? val = null;
-        if (dataAsDbIdMap[key].Type == ValueType.Numeric || dataAsDbIdMap[key].Type == ValueType.Boolean)
+        if (dataAsDbIdMap[key].Type is ValueType.Int or ValueType.Float or ValueType.Numeric || dataAsDbIdMap[key].Type == ValueType.Boolean)
         {
           val = Convert.ToDouble(dataAsDbIdMap[key].Value);
         }

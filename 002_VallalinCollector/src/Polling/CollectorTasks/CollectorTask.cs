@@ -287,10 +287,10 @@ namespace Vallalin.Collector.Polling.CollectorTasks
                     _coreService.NotifyAboutStatusChangedFromAnyToCollectorFail(_host.Id, Enum.Parse<HostStatus>((await _hostService.GetCollectorStatus(_host).ConfigureAwait(false)).Status, true), result);
                 }
 
-                // For SNMP, the device cache and per-poll state are reset after every poll, so
-                // each run reads fresh values and fetches events starting from the stored
-                // attribute.
-                if (_host.Model.GetDataSource() == DataSource.SNMP)
+                // For SNMP and the collector's own (G) hosts, the device cache and per-poll state
+                // are reset after every poll, so each run reads fresh values and fetches events
+                // starting from the stored attribute.
+                if (_host.Model.GetDataSource() is DataSource.SNMP or DataSource.G)
                 {
                     _log.Debug($"Start clear cache for host={_host.Id}");
                     ClearCacheForHost();

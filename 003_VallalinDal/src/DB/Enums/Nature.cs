@@ -5,10 +5,10 @@ public enum Nature
     STATIC,
     DYNAMIC,
     SIMPLE,
-    Tag,
     HardwareSensor,
     Unknown,
     INVENTORY_AND_ADDITIONAL,
     Static = STATIC,
-    Dynamic = DYNAMIC
+    Dynamic = DYNAMIC,
+    Tag = DYNAMIC
 }

@@ -731,4 +731,7 @@ CREATE TABLE users_subscriptions (
 
 -- The root of the catalog tree (Vallalin.Common.Types.RootCatalog).
 INSERT INTO catalogs (id, name, parent_id, inherit_parent_permissions) VALUES (1, 'Root', NULL, true);
+-- The host types the code names (Vallalin.Dal.DB.HostTypeNames).
+INSERT INTO host_type (id, name, display_name) VALUES (1, 'server', 'Server'), (2, 'storage', 'Storage'),
+    (3, 'switch', 'Switch'), (4, 'jbod', 'JBOD'), (5, 'software', 'Software');
 SELECT setval('hibernate_sequence', 1);
