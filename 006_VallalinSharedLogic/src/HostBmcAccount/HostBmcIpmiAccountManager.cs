@@ -228,13 +228,13 @@ namespace Vallalin.SharedLogic.HostBmcAccount
         }
 
         /// <summary>
-        /// Wraps the value in single quotes for a POSIX shell. Each embedded quote becomes '\'' so
-        /// it cannot end the argument early. For example, ab'c becomes 'ab'\''c'. A null value
-        /// becomes ''.
+        /// Wraps the value in double quotes, as the process runner reads its arguments (no shell
+        /// runs the command). Each embedded double quote becomes \" so it cannot end the argument
+        /// early. A null value becomes "".
         /// </summary>
         private static string QuoteArgument(string value)
         {
-            return "'" + (value ?? string.Empty).Replace("'", "'\\''") + "'";
+            return "\"" + (value ?? string.Empty).Replace("\"", "\\\"") + "\"";
         }
 
         private IReadOnlyList<HostBmcAccountReadModel> ParseUserList(object userList)

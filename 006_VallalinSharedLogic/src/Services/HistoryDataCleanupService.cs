@@ -64,8 +64,7 @@ public class HistoryDataCleanupService
             {
                 int rawDataDuration = await _hostEventDurationService.GetDurationRawData();
 
-                // The raw-data duration is in seconds, unlike the hours used by the change notice.
-                var outdateTimeStamp = DateTime.UtcNow.Subtract(TimeSpan.FromSeconds(rawDataDuration));
+                var outdateTimeStamp = DateTime.UtcNow.Subtract(TimeSpan.FromHours(rawDataDuration));
 
                 await _repository.Cleanup(outdateTimeStamp).ConfigureAwait(false);
                 _log.Debug($"Successfully cleanup data: deleted for {outdateTimeStamp}");

@@ -103,13 +103,11 @@ namespace Vallalin.SharedLogic.Services
             // it; a failure in between leaves a different partial state in each.
             await _settingsRepository.Save(entity).ConfigureAwait(false);
 
-            // The audit text treats durations as seconds and converts them to hours, e.g. 86400
-            // gives "24" and 5400 gives "1.5". Invariant culture keeps the decimal point
-            // independent of server locale.
+            // The audit text gives the durations in hours, as they are stored.
             var templateValueDict = new Dictionary<string, string>
             {
-                { "{oldValue}", TimeSpan.FromSeconds(prevDuration).TotalHours.ToString(CultureInfo.InvariantCulture) },
-                { "{newValue}", TimeSpan.FromSeconds(duration).TotalHours.ToString(CultureInfo.InvariantCulture) },
+                { "{oldValue}", prevDuration.ToString(CultureInfo.InvariantCulture) },
+                { "{newValue}", duration.ToString(CultureInfo.InvariantCulture) },
             };
             var subMessage = _systemEventMessageBuilder.BuildDataLifetimeChangedSubMessage(SystemEventDataLifetimeChanged.LifetimeHostHistoryData, templateValueDict);
 
@@ -149,8 +147,8 @@ namespace Vallalin.SharedLogic.Services
 
             var templateValueDict = new Dictionary<string, string>
             {
-                { "{oldValue}", TimeSpan.FromSeconds(prevDuration).TotalHours.ToString(CultureInfo.InvariantCulture) },
-                { "{newValue}", TimeSpan.FromSeconds(duration).TotalHours.ToString(CultureInfo.InvariantCulture) },
+                { "{oldValue}", prevDuration.ToString(CultureInfo.InvariantCulture) },
+                { "{newValue}", duration.ToString(CultureInfo.InvariantCulture) },
             };
             var subMessage =
                 _systemEventMessageBuilder.BuildDataLifetimeChangedSubMessage(

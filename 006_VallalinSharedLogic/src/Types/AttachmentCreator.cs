@@ -58,7 +58,7 @@ namespace Vallalin.SharedLogic.Types
                 {
                     if (tempDir != null)
                     {
-                        DirectoryEx.DeleteIfExists(tempDir);
+                        DirectoryEx.DeleteIfExists(tempDir, true);
                     }
                 }
             }

@@ -6,7 +6,7 @@ namespace Vallalin.Common.Enums;
 public enum FirmwareUpdateStatus
 {
     Unknown,
-    InProgress,
+    InProgress = Unknown,
     Success,
     Fail,
     Failed = Fail,

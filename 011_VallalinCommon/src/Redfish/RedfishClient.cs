@@ -76,9 +76,9 @@ namespace Vallalin.Common.Redfish
         }
 
         /// <summary>
-        /// A generic request entry point that accepts only get, post and patch, in any letter case.
-        /// A non-GET request requires a JSON body. An etag goes into If-Match; with throwOnError false a
-        /// non-success status is logged and gives null.
+        /// A generic request entry point that accepts only get, post, patch and delete, in any case.
+        /// GET and DELETE go without a body; the others require a JSON body. An etag goes into
+        /// If-Match; with throwOnError false a non-success status is logged and gives null.
         /// </summary>
         public async Task<JToken> SendRequestAsync(string url, string method, string json, CancellationToken cancellationToken = default,
             bool throwOnError = true, string etag = null)
@@ -102,7 +102,7 @@ namespace Vallalin.Common.Redfish
             
             var request = new HttpRequestMessage(httpMethod, url);
 
-            if (httpMethod != HttpMethod.Get)
+            if (httpMethod != HttpMethod.Get && httpMethod != HttpMethod.Delete)
             {
                 if (string.IsNullOrWhiteSpace(json))
                 {
@@ -183,7 +183,8 @@ namespace Vallalin.Common.Redfish
         {
             "get",
             "post",
-            "patch"
+            "patch",
+            "delete"
         };
     }
 }

@@ -731,4 +731,6 @@ CREATE TABLE users_subscriptions (
 
 -- The root of the catalog tree (Vallalin.Common.Types.RootCatalog).
 INSERT INTO catalogs (id, name, parent_id, inherit_parent_permissions) VALUES (1, 'Root', NULL, true);
+-- The entity types of the id map (Vallalin.Common.Types.EntityTypeId).
+INSERT INTO entity_type (id, name) VALUES (1, 'Model'), (2, 'Profile'), (3, 'Block'), (4, 'Variable');
 SELECT setval('hibernate_sequence', 1);
