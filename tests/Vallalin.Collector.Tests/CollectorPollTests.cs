@@ -233,6 +233,23 @@ public class CollectorPollTests : IClassFixture<CollectorFixture>
         Assert.NotEqual(0L, _fixture.Execute("select count(*) from data_history where host_id = @h and value = 23.5", ("h", _fixture.HostId)));
     }
 
+    /// <summary>
+    /// The full host log that the notification rules attach maps the ids of the polled host's model,
+    /// profile, blocks and variables to their entity types (id_map_{host id}.csv).
+    /// </summary>
+    [Fact]
+    public async Task FullHostLogOfAPolledHostMapsItsIds()
+    {
+        Assert.False((await Poll(_fixture.HostId)).Exception);
+
+        var log = await _fixture.Container.Resolve<HostLogService>().GetFullHostLog(_fixture.HostId);
+
+        using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(log.Content));
+        using var reader = new StreamReader(zip.GetEntry($"id_map_{_fixture.HostId}.csv")!.Open());
+        var types = (await reader.ReadToEndAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(l => l.Split(',')[0]).Distinct();
+        Assert.Equal(new[] { "Model", "Profile", "Block", "Variable" }, types);
+    }
+
     [Fact]
     public async Task MissingPingStubGivesTheHostErrorOutput()
     {
