@@ -86,6 +86,11 @@ namespace Vallalin.SharedLogic
             builder.RegisterType<StatusCalculationService>().AsSelf().SingleInstance();
             builder.RegisterType<HostSensorService>().AsSelf().SingleInstance();
             builder.RegisterType<HostEventWriteService>().AsSelf().SingleInstance();
+            builder.RegisterType<HostAdditionalAttributeService>().AsSelf().SingleInstance();
+            builder.RegisterType<AgentService>().AsSelf().SingleInstance();
+            builder.RegisterType<AgentSettingsService>().AsSelf().SingleInstance();
+            builder.RegisterType<AgentDiscoveryService>().AsSelf().SingleInstance();
+            builder.RegisterType<HostBiosSettingsService>().AsSelf().SingleInstance();
             builder.RegisterType<ProfileJsonDatabaseService>().AsSelf().SingleInstance();
             builder.RegisterType<GroupService>().AsSelf().SingleInstance();
             builder.RegisterType<IoTService>().AsSelf().SingleInstance();
@@ -222,6 +227,7 @@ namespace Vallalin.SharedLogic
             builder.RegisterType<LicenseEngine>().AsSelf().SingleInstance();
             builder.RegisterType<MaxSupportedDeviceCountTracker>().AsSelf().SingleInstance();
             builder.RegisterType<LicenseManager>().AsSelf().SingleInstance();
+            builder.RegisterType<LicenseAgentService>().AsSelf().SingleInstance();
         }
 
         private void RegisterEmails(ContainerBuilder builder)

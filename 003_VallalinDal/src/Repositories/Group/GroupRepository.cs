@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Vallalin.Common.Types;
 using Vallalin.Dal.DB;
 using Vallalin.Dal.DB.Entities;
+using NHibernate;
 using NHibernate.Linq;
 
 
@@ -11,7 +12,8 @@ namespace Vallalin.Dal.Repositories.Group
 {
     /// <summary>
     /// Each method opens and disposes its own session, so returned entities are detached and lazy
-    /// collections such as Hosts cannot be loaded after the call returns.
+    /// collections cannot be loaded after the call returns. Get, FindRackByHostId and FindBy with a
+    /// host set load Hosts and the group type's HostTypes before the session closes.
     /// </summary>
     public class GroupRepository
     {
@@ -49,6 +51,7 @@ namespace Vallalin.Dal.Repositories.Group
                     .Where(x => x.Id == groupId)
                     .SingleOrDefaultAsync();
 
+                Load(result);
                 return result;
             }
         }
@@ -93,7 +96,9 @@ namespace Vallalin.Dal.Repositories.Group
             {
                 // When a host sits in more than one rack, only the first one the database returns
                 // is used, and that order is not fixed.
-                return await session.Query<GroupEntity>().Where(x => x.GroupType.Name == GroupConstants.Rack && x.Hosts.Any(h => h.Id == hostId)).FirstOrDefaultAsync();
+                var result = await session.Query<GroupEntity>().Where(x => x.GroupType.Name == GroupConstants.Rack && x.Hosts.Any(h => h.Id == hostId)).FirstOrDefaultAsync();
+                Load(result);
+                return result;
             }
         }
 
@@ -103,7 +108,9 @@ namespace Vallalin.Dal.Repositories.Group
             {
                 // A null set drops the host filter; a group matches when any of its hosts is in
                 // the set.
-                return await session.Query<GroupEntity>().Where(x => x.GroupType.Name == groupTypeName && (hostIds == null || x.Hosts.Any(h => hostIds.Contains(h.Id)))).ToListAsync();
+                var result = await session.Query<GroupEntity>().Where(x => x.GroupType.Name == groupTypeName && (hostIds == null || x.Hosts.Any(h => hostIds.Contains(h.Id)))).ToListAsync();
+                result.ForEach(Load);
+                return result;
             }
         }
 
@@ -169,6 +176,12 @@ namespace Vallalin.Dal.Repositories.Group
                 await transaction.CommitAsync().ConfigureAwait(false);
                 return groups;
             }
+        }
+
+        private static void Load(GroupEntity? group)
+        {
+            NHibernateUtil.Initialize(group?.Hosts);
+            NHibernateUtil.Initialize(group?.GroupType?.HostTypes);
         }
     }
 }

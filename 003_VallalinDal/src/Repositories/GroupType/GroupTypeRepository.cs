@@ -1,3 +1,4 @@
+using NHibernate;
 using NHibernate.Linq;
 
 namespace Vallalin.Dal.Repositories.GroupType;
@@ -42,6 +43,7 @@ public class GroupTypeRepository
                 .Where(x => x.Id == id)
                 .SingleOrDefaultAsync()
                 .ConfigureAwait(false);
+            NHibernateUtil.Initialize(result?.HostTypes);
             return result;
         }
     }

@@ -3,6 +3,7 @@ using Vallalin.Common.Exceptions;
 using Vallalin.Dal.DB;
 using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.Extensions;
+using NHibernate;
 using NHibernate.Linq;
 
 namespace Vallalin.Dal.Repositories.Schedule
@@ -24,6 +25,7 @@ namespace Vallalin.Dal.Repositories.Schedule
                 .ToListAsync().ConfigureAwait(false);
                 
             foreach (var entity in result) AdjustUtcTimeFormat(entity);
+            foreach (var entity in result) NHibernateUtil.Initialize(entity.Hosts);
 
             return result;
         }
@@ -36,6 +38,7 @@ namespace Vallalin.Dal.Repositories.Schedule
                 .SingleOrDefaultAsync(x => x.Id == scheduleId).ConfigureAwait(false);
 
             if (result != null) AdjustUtcTimeFormat(result);
+            if (result != null) NHibernateUtil.Initialize(result.Hosts);
 
             return result;
         }
@@ -52,6 +55,7 @@ namespace Vallalin.Dal.Repositories.Schedule
                 .ToListAsync().ConfigureAwait(false);
 
             foreach (var entity in result) AdjustUtcTimeFormat(entity);
+            foreach (var entity in result) NHibernateUtil.Initialize(entity.Hosts);
 
             return result;
         }
@@ -148,6 +152,7 @@ namespace Vallalin.Dal.Repositories.Schedule
             {
                 if (schedule.GetState() != ScheduleState.Executing)
                 {
+                    NHibernateUtil.Initialize(schedule.Hosts);
                     await session.DeleteAsync(schedule);
                     await transaction.CommitAsync();
                     // Conversion runs after commit so the UTC values never reach the database.

@@ -1,0 +1,51 @@
+using Vallalin.Common.ApiModels;
+using Vallalin.Common.ApiModels.Host;
+using Vallalin.Dal.DB.Entities;
+using Vallalin.Dal.Repositories.DeviceModel;
+using Vallalin.Dal.Repositories.Host;
+using Vallalin.SharedLogic.Services;
+using Xunit;
+
+namespace Vallalin.SharedLogic.Tests;
+
+/// <summary>
+/// A rack is created with two hosts, and one of them moves to another rack: both racks' host sets
+/// and the moved host's RackId follow.
+/// </summary>
+[Collection(nameof(SharedLogicContainer))]
+public class RackTests
+{
+    private readonly SharedLogicContainer _fixture;
+
+    public RackTests(SharedLogicContainer fixture) => _fixture = fixture;
+
+    [Fact]
+    public async Task RackIsCreatedWithTwoHostsAndOneMovesToAnotherRack()
+    {
+        var (modelId, profileId, hostType) = await _fixture.ImportModel();
+        _fixture.Execute("insert into group_type (id, name) values (1, 'rack') on conflict do nothing; " +
+                         "insert into group_type_host_type values (1, 1) on conflict do nothing");
+        var hosts = _fixture.Resolve<HostRepository>();
+        var ids = new List<int>();
+        foreach (var position in new[] { 1, 2 })
+        {
+            var host = new HostEntity
+            {
+                IpAddress = "127.0.0.4", Name = "rack-" + Guid.NewGuid().ToString("N")[..8], Guid = Guid.NewGuid(), PositionInRack = position,
+                Model = await _fixture.Resolve<DeviceModelRepository>().FindOne(modelId), HostType = hostType, ProfileId = profileId,
+            };
+            await hosts.Save(host);
+            ids.Add(host.Id);
+        }
+
+        var groups = _fixture.Resolve<GroupService>();
+        var rack = await groups.Create(new GroupModel { Name = "rack A", GroupType = 1, HostIdList = ids });
+        Assert.Equal(ids.ToHashSet(), (await groups.GetGroup(rack.Id)).Hosts.Select(h => h.Id).ToHashSet());
+
+        var other = await groups.Create(new GroupModel { Name = "rack B", GroupType = 1 });
+        await _fixture.Resolve<HostService>().MoveToAnotherRack(ids[1], new MoveToAnotherRackModel { RackId = other.Id, PositionInRack = 5 });
+        Assert.Equal(new[] { ids[0] }, (await groups.GetGroup(rack.Id)).Hosts.Select(h => h.Id));
+        Assert.Equal(new[] { ids[1] }, (await groups.GetGroup(other.Id)).Hosts.Select(h => h.Id));
+        Assert.Equal(other.Id, (await hosts.FindOne(ids[1])).RackId);
+    }
+}
