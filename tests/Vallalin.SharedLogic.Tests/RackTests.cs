@@ -1,7 +1,5 @@
 using Vallalin.Common.ApiModels;
 using Vallalin.Common.ApiModels.Host;
-using Vallalin.Dal.DB.Entities;
-using Vallalin.Dal.Repositories.DeviceModel;
 using Vallalin.Dal.Repositories.Host;
 using Vallalin.SharedLogic.Services;
 using Xunit;
@@ -22,21 +20,11 @@ public class RackTests
     [Fact]
     public async Task RackIsCreatedWithTwoHostsAndOneMovesToAnotherRack()
     {
-        var (modelId, profileId, hostType) = await _fixture.ImportModel();
         _fixture.Execute("insert into group_type (id, name) values (1, 'rack') on conflict do nothing; " +
                          "insert into group_type_host_type values (1, 1) on conflict do nothing");
-        var hosts = _fixture.Resolve<HostRepository>();
         var ids = new List<int>();
         foreach (var position in new[] { 1, 2 })
-        {
-            var host = new HostEntity
-            {
-                IpAddress = "127.0.0.4", Name = "rack-" + Guid.NewGuid().ToString("N")[..8], Guid = Guid.NewGuid(), PositionInRack = position,
-                Model = await _fixture.Resolve<DeviceModelRepository>().FindOne(modelId), HostType = hostType, ProfileId = profileId,
-            };
-            await hosts.Save(host);
-            ids.Add(host.Id);
-        }
+            ids.Add((await _fixture.AddHost(h => (h.IpAddress, h.PositionInRack, h.DeviceMode) = ("127.0.0.4", position, null))).Id);
 
         var groups = _fixture.Resolve<GroupService>();
         var rack = await groups.Create(new GroupModel { Name = "rack A", GroupType = 1, HostIdList = ids });
@@ -46,6 +34,6 @@ public class RackTests
         await _fixture.Resolve<HostService>().MoveToAnotherRack(ids[1], new MoveToAnotherRackModel { RackId = other.Id, PositionInRack = 5 });
         Assert.Equal(new[] { ids[0] }, (await groups.GetGroup(rack.Id)).Hosts.Select(h => h.Id));
         Assert.Equal(new[] { ids[1] }, (await groups.GetGroup(other.Id)).Hosts.Select(h => h.Id));
-        Assert.Equal(other.Id, (await hosts.FindOne(ids[1])).RackId);
+        Assert.Equal(other.Id, (await _fixture.Resolve<HostRepository>().FindOne(ids[1])).RackId);
     }
 }

@@ -1,9 +1,6 @@
 using Autofac;
 using Vallalin.Common.ApiModels.Schedule;
 using Vallalin.Common.Enums;
-using Vallalin.Dal.DB.Entities;
-using Vallalin.Dal.Repositories.DeviceModel;
-using Vallalin.Dal.Repositories.Host;
 using Vallalin.SharedLogic.Schedule;
 using Vallalin.SharedLogic.Schedule.Services;
 using Xunit;
@@ -25,13 +22,7 @@ public class ScheduleTests
     [Fact]
     public async Task StoredScheduleRunsWhenDueAndImmediatelyThenIsDeleted()
     {
-        var (modelId, profileId, hostType) = await _fixture.ImportModel();
-        var host = new HostEntity
-        {
-            IpAddress = "127.0.0.3", Name = "schedule-" + Guid.NewGuid().ToString("N")[..8], Guid = Guid.NewGuid(),
-            Model = await _fixture.Resolve<DeviceModelRepository>().FindOne(modelId), HostType = hostType, ProfileId = profileId,
-        };
-        await _fixture.Resolve<HostRepository>().Save(host);
+        var host = await _fixture.AddHost(h => (h.IpAddress, h.DeviceMode) = ("127.0.0.3", null));
         var service = _fixture.Resolve<ScheduleService>();
         var schedule = await service.Create(new ScheduleModel
         {

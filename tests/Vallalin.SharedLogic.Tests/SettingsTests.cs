@@ -6,9 +6,7 @@ using System.Text;
 using Vallalin.Common.ApiModels;
 using Vallalin.Common.Licensing;
 using Vallalin.Dal.DB;
-using Vallalin.Dal.DB.Entities;
 using Vallalin.Dal.Repositories.AppVersion;
-using Vallalin.Dal.Repositories.DeviceModel;
 using Vallalin.Dal.Repositories.Host;
 using Vallalin.SharedLogic.Emails;
 using Vallalin.SharedLogic.Licensing;
@@ -70,14 +68,7 @@ public class SettingsTests
                 context.Response.Close();
             }
         });
-        var (modelId, profileId, hostType) = await _fixture.ImportModel();
-        var host = new HostEntity
-        {
-            IpAddress = "127.0.0.9", Name = "wibs-" + Guid.NewGuid().ToString("N")[..8], SerialNumber = "123456-789",
-            DeviceMode = DeviceModes.SERVICE, Model = await _fixture.Resolve<DeviceModelRepository>().FindOne(modelId),
-            HostType = hostType, ProfileId = profileId, Guid = Guid.NewGuid(),
-        };
-        await _fixture.Resolve<HostRepository>().Save(host);
+        var host = await _fixture.AddHost(h => (h.IpAddress, h.SerialNumber, h.DeviceMode) = ("127.0.0.9", "123456-789", DeviceModes.SERVICE));
         await _fixture.Resolve<IAppVersionRepository>().Set("5.2.0");
         var licence = await StoreLicence("wibs-" + Guid.NewGuid().ToString("N"), new()
         {

@@ -7,11 +7,11 @@ using Vallalin.Dal.Repositories.Host;
 namespace Vallalin.SharedLogic.Tests;
 
 /// <summary>
-/// A monitored host of the imported model and profile, and a run against stand-ins (stub replay off).
+/// A monitored host of the imported model and profile (setup changes it before it is saved), and a run against stand-ins (stub replay off).
 /// </summary>
 public static class TestHosts
 {
-    public static async Task<HostEntity> AddHost(this SharedLogicContainer fixture)
+    public static async Task<HostEntity> AddHost(this SharedLogicContainer fixture, Action<HostEntity> setup = null)
     {
         var (modelId, profileId, hostType) = await fixture.ImportModel();
         var host = new HostEntity
@@ -24,6 +24,7 @@ public static class TestHosts
             ProfileId = profileId,
             Guid = Guid.NewGuid(),
         };
+        setup?.Invoke(host);
         await fixture.Resolve<HostRepository>().Save(host);
         return host;
     }
