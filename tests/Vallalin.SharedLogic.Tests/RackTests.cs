@@ -1,14 +1,16 @@
 using Vallalin.Common.ApiModels;
 using Vallalin.Common.ApiModels.Host;
 using Vallalin.Dal.Repositories.Host;
+using Vallalin.SharedLogic.Extensions;
 using Vallalin.SharedLogic.Services;
 using Xunit;
 
 namespace Vallalin.SharedLogic.Tests;
 
 /// <summary>
-/// A rack is created with two hosts, and one of them moves to another rack: both racks' host sets
-/// and the moved host's RackId follow.
+/// A rack (the baseline schema's group type 1) is created with two hosts, which get its id, and shows
+/// through ToModel when read back by GetAll; one host moves to another rack: both racks' host sets and
+/// the moved host's RackId follow.
 /// </summary>
 [Collection(nameof(SharedLogicContainer))]
 public class RackTests
@@ -20,8 +22,6 @@ public class RackTests
     [Fact]
     public async Task RackIsCreatedWithTwoHostsAndOneMovesToAnotherRack()
     {
-        _fixture.Execute("insert into group_type (id, name) values (1, 'rack') on conflict do nothing; " +
-                         "insert into group_type_host_type values (1, 1) on conflict do nothing");
         var ids = new List<int>();
         foreach (var position in new[] { 1, 2 })
             ids.Add((await _fixture.AddHost(h => (h.IpAddress, h.PositionInRack, h.DeviceMode) = ("127.0.0.4", position, null))).Id);
@@ -29,6 +29,11 @@ public class RackTests
         var groups = _fixture.Resolve<GroupService>();
         var rack = await groups.Create(new GroupModel { Name = "rack A", GroupType = 1, HostIdList = ids });
         Assert.Equal(ids.ToHashSet(), (await groups.GetGroup(rack.Id)).Hosts.Select(h => h.Id).ToHashSet());
+        foreach (var id in ids)
+            Assert.Equal(rack.Id, (await _fixture.Resolve<HostRepository>().FindOne(id)).RackId);
+        var model = await (await groups.GetAll()).Single(g => g.Id == rack.Id)
+            .ToModel(_fixture.Resolve<ProfileJsonDatabaseService>(), _fixture.Resolve<HostService>());
+        Assert.Equal(ids.ToHashSet(), model.HostIdList.ToHashSet());
 
         var other = await groups.Create(new GroupModel { Name = "rack B", GroupType = 1 });
         await _fixture.Resolve<HostService>().MoveToAnotherRack(ids[1], new MoveToAnotherRackModel { RackId = other.Id, PositionInRack = 5 });

@@ -54,7 +54,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public async Task WarrantySettingsNameTheWibsServerTheSynchronizerAsks()
+    public async Task WarrantySettingsNameTheWibsServerTheSynchronizerAsksAndABulkSyncLinksItsWarranties()
     {
         var address = (await _fixture.Resolve<WarrantySettingsService>().GetAsync()).WibsAddress;
         using var wibs = new HttpListener { Prefixes = { address.ToString() } };
@@ -69,6 +69,7 @@ public class SettingsTests
             }
         });
         var host = await _fixture.AddHost(h => (h.IpAddress, h.SerialNumber, h.DeviceMode) = ("127.0.0.9", "123456-789", DeviceModes.SERVICE));
+        var other = await _fixture.AddHost(h => (h.IpAddress, h.SerialNumber, h.DeviceMode) = ("127.0.0.9", "123456-790", DeviceModes.SERVICE));
         await _fixture.Resolve<IAppVersionRepository>().Set("5.2.0");
         var licence = await StoreLicence("wibs-" + Guid.NewGuid().ToString("N"), new()
         {
@@ -79,6 +80,7 @@ public class SettingsTests
         try
         {
             await _fixture.Resolve<IHostWarrantySynchronizer>().SynchronizeAsync(host.Id);
+            await _fixture.Resolve<IHostWarrantySynchronizer>().SynchronizeAllAsync(DateTime.UtcNow);
         }
         finally
         {
@@ -86,6 +88,7 @@ public class SettingsTests
         }
 
         Assert.Equal("Plan A", (await _fixture.Resolve<HostRepository>().FindOneWithWarranty(host.Id)).Warranty.Plan);
+        Assert.Equal("Plan A", (await _fixture.Resolve<HostRepository>().FindOneWithWarranty(other.Id)).Warranty?.Plan);
     }
 
     [Fact]

@@ -82,16 +82,6 @@ public sealed class SharedLogicContainer : IDisposable
         return (_modelId.Value, profileId, await hosts.GetHostTypeByName("server"));
     }
 
-    public void Execute(string sql, params (string Name, object Value)[] parameters)
-    {
-        using var connection = new NpgsqlConnection(Resolve<DbProperties>().ToConnectionString());
-        connection.Open();
-        using var command = new NpgsqlCommand(sql, connection);
-        foreach (var (name, value) in parameters)
-            command.Parameters.AddWithValue(name, value);
-        command.ExecuteNonQuery();
-    }
-
     public void Dispose()
     {
         var properties = Resolve<DbProperties>();

@@ -78,6 +78,11 @@ public class GroupService
 
         await UpdateGroupHosts(model, groupEntity);
         await _groupRepository.Save(groupEntity);
+        // The new group's id exists only after the save, so a rack's hosts get their RackId then.
+        if (string.Equals(groupEntity.GroupType.Name, GroupConstants.Rack, StringComparison.InvariantCultureIgnoreCase))
+        {
+            await UpdateHostRackId(groupEntity, groupEntity.Hosts.ToHashSet());
+        }
 
         return groupEntity;
     }

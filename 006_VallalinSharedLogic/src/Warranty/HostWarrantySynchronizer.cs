@@ -324,6 +324,12 @@ namespace Vallalin.SharedLogic.Warranty
         {
             await _warrantyRepository.SaveAsync(hosts.Select(x => x.Warranty).ToList())
                 .ConfigureAwait(false);
+            foreach (var host in hosts)
+            {
+                // The warranties have their ids now; only WarrantyId writes the host's column.
+                host.WarrantyId = host.Warranty.Id;
+            }
+
             await _hostRepository.SaveAsync(hosts.ToList(), false)
                 .ConfigureAwait(false);
 

@@ -736,4 +736,7 @@ INSERT INTO entity_type (id, name) VALUES (1, 'Model'), (2, 'Profile'), (3, 'Blo
 -- The host types the code names (Vallalin.Dal.DB.HostTypeNames).
 INSERT INTO host_type (id, name, display_name) VALUES (1, 'server', 'Server'), (2, 'storage', 'Storage'),
     (3, 'switch', 'Switch'), (4, 'jbod', 'JBOD'), (5, 'software', 'Software');
+-- The rack group type (Vallalin.Common.Types.GroupConstants.Rack) and the host types that stand in a rack.
+INSERT INTO group_type (id, name) VALUES (1, 'rack');
+INSERT INTO group_type_host_type (group_type_id, host_type_id) VALUES (1, 1), (1, 2), (1, 3), (1, 4);
 SELECT setval('hibernate_sequence', 1);

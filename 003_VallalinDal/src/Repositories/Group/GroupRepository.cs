@@ -12,8 +12,9 @@ namespace Vallalin.Dal.Repositories.Group
 {
     /// <summary>
     /// Each method opens and disposes its own session, so returned entities are detached and lazy
-    /// collections cannot be loaded after the call returns. Get, FindRackByHostId and FindBy with a
-    /// host set load Hosts and the group type's HostTypes before the session closes.
+    /// collections cannot be loaded after the call returns. GetGroups, Get, FindRackByHostId, FindBy with
+    /// a host set, GetAll and GetByHost load Hosts, Attributes and the group type's HostTypes before the
+    /// session closes.
     /// </summary>
     public class GroupRepository
     {
@@ -35,6 +36,7 @@ namespace Vallalin.Dal.Repositories.Group
                     .Where(x => groupIds.Contains(x.Id))
                     .ToListAsync();
 
+                result.ForEach(Load);
                 return result;
             }
         }
@@ -137,7 +139,9 @@ namespace Vallalin.Dal.Repositories.Group
         {
             using (var session = _context.OpenSession())
             {
-                return await session.Query<GroupEntity>().ToListAsync();
+                var result = await session.Query<GroupEntity>().ToListAsync();
+                result.ForEach(Load);
+                return result;
             }
         }
 
@@ -145,8 +149,10 @@ namespace Vallalin.Dal.Repositories.Group
         {
             using (var session = _context.OpenSession())
             {
-                return await session.Query<GroupEntity>().Where(x => x.Hosts.Any(y => y.Id == hostId))
+                var result = await session.Query<GroupEntity>().Where(x => x.Hosts.Any(y => y.Id == hostId))
                     .ToListAsync().ConfigureAwait(false);
+                result.ForEach(Load);
+                return result;
             }
         }
 
@@ -181,6 +187,7 @@ namespace Vallalin.Dal.Repositories.Group
         private static void Load(GroupEntity? group)
         {
             NHibernateUtil.Initialize(group?.Hosts);
+            NHibernateUtil.Initialize(group?.Attributes);
             NHibernateUtil.Initialize(group?.GroupType?.HostTypes);
         }
     }
