@@ -9,8 +9,8 @@ namespace Vallalin.SharedLogic.Tests;
 
 /// <summary>
 /// A rack (the baseline schema's group type 1) is created with two hosts, which get its id, and shows
-/// through ToModel when read back by GetAll; one host moves to another rack: both racks' host sets and
-/// the moved host's RackId follow.
+/// through ToModel (its hosts' "1U" models fill two units) when read back by GetAll; a second rack created
+/// with one of them takes it out of the first; the other moves over: both racks' host sets and its RackId follow.
 /// </summary>
 [Collection(nameof(SharedLogicContainer))]
 public class RackTests
@@ -34,11 +34,14 @@ public class RackTests
         var model = await (await groups.GetAll()).Single(g => g.Id == rack.Id)
             .ToModel(_fixture.Resolve<ProfileJsonDatabaseService>(), _fixture.Resolve<HostService>());
         Assert.Equal(ids.ToHashSet(), model.HostIdList.ToHashSet());
+        Assert.Equal(2, model.OccupiedUnits);
 
-        var other = await groups.Create(new GroupModel { Name = "rack B", GroupType = 1 });
-        await _fixture.Resolve<HostService>().MoveToAnotherRack(ids[1], new MoveToAnotherRackModel { RackId = other.Id, PositionInRack = 5 });
+        var other = await groups.Create(new GroupModel { Name = "rack B", GroupType = 1, HostIdList = new List<int> { ids[1] } });
         Assert.Equal(new[] { ids[0] }, (await groups.GetGroup(rack.Id)).Hosts.Select(h => h.Id));
-        Assert.Equal(new[] { ids[1] }, (await groups.GetGroup(other.Id)).Hosts.Select(h => h.Id));
-        Assert.Equal(other.Id, (await _fixture.Resolve<HostRepository>().FindOne(ids[1])).RackId);
+        Assert.Equal(new[] { other.Id }, (await groups.GetByHost(ids[1])).Select(g => g.Id));
+        await _fixture.Resolve<HostService>().MoveToAnotherRack(ids[0], new MoveToAnotherRackModel { RackId = other.Id, PositionInRack = 5 });
+        Assert.Empty((await groups.GetGroup(rack.Id)).Hosts);
+        Assert.Equal(ids.ToHashSet(), (await groups.GetGroup(other.Id)).Hosts.Select(h => h.Id).ToHashSet());
+        Assert.Equal(other.Id, (await _fixture.Resolve<HostRepository>().FindOne(ids[0])).RackId);
     }
 }

@@ -77,11 +77,11 @@ public static class GroupExtensions
                 // counts.
                 if (totalUnits != null && host.PositionInRack != null)
                 {
-                    // A form factor such as "2u" parses to 2; modules count as 0 units. Non-half
+                    // A form factor such as "2u" or "2U" parses to 2; modules count as 0 units. Non-half
                     // values are truncated, so 1.5 adds 1.
                     var numberOfUnits =
-                        profile.Model.FormFactor != FormFactor.Module ?
-                        double.Parse(profile.Model.FormFactor.Replace("u", ""))
+                        profile.Model.FormFactor.ToLower() != FormFactor.Module ?
+                        double.Parse(profile.Model.FormFactor.ToLower().Replace("u", ""))
                         : 0;
 
                     if (numberOfUnits.CompareTo((double)0.5) != 0)

@@ -407,7 +407,7 @@ public class GroupService
             {
                 if (prevRack.Hosts.Any(h => h.Id == host.Id))
                 {
-                    prevRack.Hosts.Remove(host);
+                    prevRack.Hosts.Remove(prevRack.Hosts.First(h => h.Id == host.Id));
                     groupsToBeUpdated.Add(prevRack);
                 }
             }
