@@ -207,16 +207,24 @@ namespace Apache2
 
             process.WaitForExit();
 
+            if (process.ExitCode != 0)
+            {
+                throw new ApplicationException(
+                    $"'{command}' exited with code {process.ExitCode}: {result}");
+            }
+
             return result;
         }
 
         private string GetOutput(Process process)
         {
+            var errorTask = process.StandardError.ReadToEndAsync();
             var output = process.StandardOutput.ReadToEnd();
+            var error = errorTask.Result;
 
-            // Standard error is read only when standard output is empty.
+            // Standard error is returned only when standard output is empty.
             if (string.IsNullOrEmpty(output))
-                output = process.StandardError.ReadToEnd();
+                output = error;
 
             return output;
         }
