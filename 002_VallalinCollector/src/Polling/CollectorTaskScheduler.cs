@@ -114,18 +114,29 @@ namespace Vallalin.Collector.Polling
 
             if (!kvp.Equals(default(KeyValuePair<SequentialTimer, ICollectorTask>)))
             {
-                if (_semaphores.TryRemove(kvp.Key, out var semaphore))
+                if (_semaphores.TryGetValue(kvp.Key, out var semaphore))
                 {
-                   if (_items.TryRemove(kvp.Key, out var removedTask))
+                   // Waits for any running collection or update on this timer to finish first.
+                   semaphore.Wait();
+                   try
                    {
-                       semaphore.Dispose();
-                       // The handler is detached and the timer parked before disposal so no
-                       // further run is started for the removed task.
-                       kvp.Key.Tick -= OnCollectorTaskExecution;
-                       kvp.Key.ChangeTimeout(Timeout.InfiniteTimeSpan);
-                       kvp.Key.Dispose();
-                       kvp.Value.Dispose();
-                       isRemoved = true;
+                       if (_items.TryRemove(kvp.Key, out var removedTask))
+                       {
+                           // The semaphore is not disposed because a queued tick or update may
+                           // still hold it; those find no task and release it.
+                           _semaphores.TryRemove(kvp.Key, out _);
+                           // The handler is detached and the timer parked before disposal so no
+                           // further run is started for the removed task.
+                           kvp.Key.Tick -= OnCollectorTaskExecution;
+                           kvp.Key.ChangeTimeout(Timeout.InfiniteTimeSpan);
+                           kvp.Key.Dispose();
+                           kvp.Value.Dispose();
+                           isRemoved = true;
+                       }
+                   }
+                   finally
+                   {
+                       semaphore.Release();
                    }
                 }
             }
