@@ -53,6 +53,7 @@ public class PropertyAttribute : BaseAttribute
     public int Length { get => Get<int>("length"); set => Put("length", value); }
     public bool Unique { get => Get<bool>("unique"); set => Put("unique", value); }
     public string Index { get => Get<string>("index"); set => Put("index", value); }
+    public string Access { get => Get<string>("access"); set => Put("access", value); }
 }
 
 [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]

@@ -162,7 +162,7 @@ public static class XlsxRackAndHostSerializer
         {
             // Columns come only from the first host in each model/profile group. An attribute that
             // the first host lacks gets no column, and a later host that lacks a listed attribute
-            // makes First throw when its row is written.
+            // leaves that cell blank.
             var firstHost = hostGroup.First();
 
             // Check attributes for a host
@@ -267,10 +267,12 @@ public static class XlsxRackAndHostSerializer
             if (rowWithAttribute is null)
                 continue;
 
-            // The header is "model/profile/attribute", so part 2 is the attribute name. If a model
-            // or profile name itself contains a slash, this index points at the wrong part and
-            // First throws.
-            var attribute = rowWithAttribute.Attributes.First(x => x.Name == extraColumn.Header.Split("/")[2]);
+            // The header is "model/profile/attribute", so the attribute is matched against the
+            // whole header. A host without that attribute leaves the cell blank.
+            var attribute = rowWithAttribute.Attributes.FirstOrDefault(x => extraColumn.Header == rowWithAttribute.ModelName + "/" + rowWithAttribute.ProfileName + "/" + x.Name);
+
+            if (attribute is null)
+                continue;
 
             CreateCell(row, extraColumn.Index, attribute.ToStringExceptName());
         }
@@ -321,9 +323,11 @@ public static class XlsxRackAndHostSerializer
 
         for (var rowIndex = 1; rowIndex <= racksSheet.LastRowNum; rowIndex++)
         {
-            // GetRow returns null for a row that was never written inside the range, which throws
-            // here.
+            // GetRow returns null for a row that was never written inside the range, and such a
+            // row is skipped.
             var row = racksSheet.GetRow(rowIndex);
+            if (row == null)
+                continue;
 
             var rack = new RackBackupEntity
             {
@@ -358,7 +362,7 @@ public static class XlsxRackAndHostSerializer
 
             var hostAttributeTags = headerCellString.Split('/');
 
-            if (hostAttributeTags.Length != 3)
+            if (hostAttributeTags.Length < 3)
                 continue;
 
             overallHostAttributes.Add(new ExtraColumn(headerCellString, associatedRows: new List<HostBackupEntity>()) { Index = columnIndex });
@@ -367,6 +371,8 @@ public static class XlsxRackAndHostSerializer
         for (var rowIndex = 1; rowIndex <= devicesSheet.LastRowNum; rowIndex++)
         {
             var row = devicesSheet.GetRow(rowIndex);
+            if (row == null)
+                continue;
             var host = new HostBackupEntity
             {
                 RackName = row.GetCell(0)?.ToString(),
@@ -404,11 +410,11 @@ public static class XlsxRackAndHostSerializer
             // 1) Attributes
             foreach (var attribute in overallHostAttributes)
             {
-                var parsedHeader = attribute.Header.Split("/");
+                var prefix = host.ModelName + "/" + host.ProfileName + "/";
 
                 // A value is read only for hosts whose model and profile match the column header,
                 // so values in cells of other models are ignored.
-                if (parsedHeader[0] != host.ModelName || parsedHeader[1] != host.ProfileName)
+                if (!attribute.Header.StartsWith(prefix, StringComparison.Ordinal))
                     continue;
 
                 var value = row.GetCell(attribute.Index);
@@ -419,8 +425,8 @@ public static class XlsxRackAndHostSerializer
                 var parsedValue = value.ToString();
 
                 // The cell holds the attribute without its name, and the name is taken back from
-                // the header's third part.
-                var headerAttributeParsed = HostAttributeExtensions.FromStringExceptName(parsedValue, parsedHeader[2]);
+                // the header after the model and profile.
+                var headerAttributeParsed = HostAttributeExtensions.FromStringExceptName(parsedValue, attribute.Header.Substring(prefix.Length));
 
                 host.Attributes.Add(headerAttributeParsed);
             }
@@ -455,6 +461,8 @@ public static class XlsxRackAndHostSerializer
         for (var rowIndex = 1; rowIndex <= devicesSheet.LastRowNum; rowIndex++)
         {
             var row = devicesSheet.GetRow(rowIndex);
+            if (row == null)
+                continue;
             var host = new HostBackupEntity();
 
             // IP
