@@ -27,9 +27,9 @@ public class CatalogEntity : ICatalog
     /// </summary>
     IList<ICatalog>? ICatalog.Children => Children.Select(x => (ICatalog)x).ToList();
     /// <summary>
-    /// The cast gives null unless the runtime list also implements IList&lt;IObject&gt;.
+    /// Builds a new list on each access, so additions to it are not persisted.
     /// </summary>
-    IList<IObject>? ICatalog.Objects => Objects as IList<IObject>;
+    IList<IObject>? ICatalog.Objects => Objects?.Cast<IObject>().ToList();
 
     [Property(Column = "name", Length = 512)]
     public virtual string Name { get; set; }
