@@ -58,7 +58,11 @@ public class DbMigrator
 
         if (upgrader.IsUpgradeRequired())
         {
-            upgrader.PerformUpgrade();
+            var result = upgrader.PerformUpgrade();
+            if (!result.Successful)
+            {
+                throw new InvalidOperationException("Database migration failed.", result.Error);
+            }
         }
     }
 
