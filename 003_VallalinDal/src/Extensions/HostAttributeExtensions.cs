@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Vallalin.Dal.Backup.Entities.Dzbackup;
 using Vallalin.Dal.Backup.Entities.Xlsx;
 using Vallalin.Dal.DB.Entities;
@@ -79,14 +80,14 @@ namespace Vallalin.Dal.Extensions
                 Required = false,
             };
 
-            // Splitting on commas means a title or value that itself contains a comma is cut
-            // short.
-            var parts = str.Split(",");
+            // Splitting only on commas followed by a known key, so a title or value may itself
+            // contain a comma.
+            var parts = Regex.Split(str, @",\s*(?=(?:title|required|sourceVar|value|type)=)");
             foreach (var p in parts)
             {
                 var part = p.Trim();
-                var keyValue = part.Split("=");
-                // Parts without exactly one "=" are skipped, so a value containing "=" is lost;
+                var keyValue = part.Split("=", 2);
+                // Parts without "=" are skipped; the value keeps any further "=";
                 // unknown keys are ignored.
                 if (keyValue.Length == 2)
                 {
