@@ -164,6 +164,10 @@ namespace Vallalin.Dal.Extensions
                 // Adds whole days only, keeping the time of day of the computed run.
                 var differenceWithAllowedFromDay = schedule.FromDate.Date - nextExecution.Date;
                 difference += differenceWithAllowedFromDay;
+                if (schedule.FromDate.TimeOfDay > nextExecution.TimeOfDay)
+                {
+                    difference = difference.Add(TimeSpan.FromDays(1));
+                }
                 adjusted = true;
             }
             else if (schedule.FromDate.Date == nextExecution.Date && schedule.FromDate.TimeOfDay > nextExecution.TimeOfDay)
