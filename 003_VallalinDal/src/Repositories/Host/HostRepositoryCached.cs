@@ -445,7 +445,7 @@ public class HostRepositoryCached : RepositoryCached,IHostRepository
         {
             using (await _asyncReaderWriterLock.ReaderLockAsync())
             {
-                Func<Task<IList<HostEntity>>> factory = () => _repository.GetAllRequireWarrantySynchronizationAsync(beforeUtc, false);
+                Func<Task<IList<HostEntity>>> factory = () => _repository.GetAllRequireWarrantySynchronizationAsync(beforeUtc, force);
                 // The key is built from the tick count of beforeUtc and the force flag, so each
                 // distinct time value creates a new entry.
                 string key = $"{nameof(GetAllRequireWarrantySynchronizationAsync)}" + $"/{beforeUtc.Ticks}" + $"_{force}";
