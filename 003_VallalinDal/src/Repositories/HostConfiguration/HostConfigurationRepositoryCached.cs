@@ -93,6 +93,7 @@ namespace Vallalin.Dal.Repositories.HostConfiguration
                     _cacheKeys.TryRemove(cacheKey.Key, out _);
                 }
 
+                ClearCacheInternal();
                 await _repository.Save(hostConfiguration).ConfigureAwait(false);
             }
         }
@@ -127,6 +128,7 @@ namespace Vallalin.Dal.Repositories.HostConfiguration
                     }
                 }
 
+                ClearCacheInternal();
                 await _repository.Save(hostConfigurations).ConfigureAwait(false);
             }
         }
