@@ -66,9 +66,9 @@ public class HostEventRepository
         foreach (var oldActiveEvent in oldActiveEvents)
         {
             oldActiveEvent.IsActiveParameterId = false;
-            // CreateDate is converted to UTC before saving, since the entity is written back with
-            // that value.
-            AdjustUtcTimeFormat(oldActiveEvent);
+            // CreateDate is already UTC and is only marked as such before saving, since the entity
+            // is written back with that value.
+            oldActiveEvent.CreateDate = DateTime.SpecifyKind(oldActiveEvent.CreateDate, DateTimeKind.Utc);
             await session.SaveOrUpdateAsync(oldActiveEvent).ConfigureAwait(false);
         }
     }
@@ -269,7 +269,7 @@ public class HostEventRepository
                 hostEvents.ForEach(x => x.IsActiveParameterId = false);
                 foreach (var hostEvent in hostEvents)
                 {
-                    AdjustUtcTimeFormat(hostEvent);
+                    hostEvent.CreateDate = DateTime.SpecifyKind(hostEvent.CreateDate, DateTimeKind.Utc);
                     await session.SaveOrUpdateAsync(hostEvent).ConfigureAwait(false);
                 }
 
