@@ -33,10 +33,9 @@ namespace Vallalin.Dal.TextTemplates.HostEvents
             _repository = repository;
 
             var formatCompiler = new FormatCompiler();
-            // The path starts from the process's current working directory, not the application's
-            // base folder. If the service is started from another directory, the file is looked
-            // for under that directory instead.
-            var templateAsString = System.IO.File.ReadAllText(System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "TextTemplates", "HostEvents", "Templates", "Mustache", @"NotificationAlertEmailBodyTemplate.txt"));
+            // The path starts from the application's base folder, so the file is found regardless
+            // of the process's current working directory.
+            var templateAsString = System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "TextTemplates", "HostEvents", "Templates", "Mustache", @"NotificationAlertEmailBodyTemplate.txt"));
             // A syntax error in the template file surfaces here, at construction, not on the first
             // render.
             _notificationAlertEmailBodyGenerator = formatCompiler.Compile(templateAsString);
