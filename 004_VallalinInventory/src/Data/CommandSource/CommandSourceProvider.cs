@@ -301,7 +301,7 @@ public class CommandSourceProvider : IVallalinSource
                     _ => param
                 };
             }
-            else if (((JObject)node).ContainsKey(source.ResultParamName))
+            else if (node is JObject jObject && jObject.ContainsKey(source.ResultParamName))
             {
                 var param = node[source.ResultParamName];
                 return param.Type switch
