@@ -99,8 +99,10 @@ namespace Vallalin.Inventory.Data.NetAppSource
             var disks = drives.ListJson;
 
             // The drive ref is pasted into the filter unescaped, so it must not contain a single
-            // quote. With no matching drive, disk is null and the next line throws.
+            // quote. With no matching drive, disk is null and the result is null.
             var disk = disks.SelectToken("$[?(@.driveRef == '" + driveRef + "')]");
+
+            if (disk == null) return null;
 
             var token = disk.SelectTokens(varJsonPath);
 
