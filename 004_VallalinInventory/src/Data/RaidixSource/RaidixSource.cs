@@ -74,7 +74,7 @@ namespace Vallalin.Inventory.Data.RaidixSource
                 {
                     // Indexing a non-array token with an integer throws, so "result" must be an
                     // array.
-                    if (res["result"][source.Index] != null)
+                    if (res["result"].Count() > source.Index && res["result"][source.Index] != null)
                     {
                         var results = res["result"][source.Index];
                         var tokens = results.SelectTokens(source.JsonPath).ToArray();
