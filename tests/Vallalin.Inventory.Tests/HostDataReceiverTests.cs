@@ -1,4 +1,5 @@
 using Autofac;
+using Newtonsoft.Json.Linq;
 using Vallalin.Common.Profile;
 using Vallalin.Common.ServiceInterfaces;
 using Vallalin.Common.Shell;
@@ -19,7 +20,7 @@ public class HostDataReceiverTests
 {
     private static readonly HostInfo Host = new() { Hostname = "127.0.0.1", HostId = 1 };
 
-    private static HostDataReceiver Receiver()
+    private static HostDataReceiver Receiver(IRestRunner rest = null)
     {
         var builder = new ContainerBuilder();
         builder.RegisterModule<InventoryModule>();
@@ -28,7 +29,7 @@ public class HostDataReceiverTests
             new TypedParameter(typeof(IShellRunner), null), new TypedParameter(typeof(IIpmiClient), null),
             new TypedParameter(typeof(ISnmpRunner), null), new TypedParameter(typeof(IMellanoxXmlRunner), null),
             new TypedParameter(typeof(IMellanoxJsonRunner), null), new TypedParameter(typeof(INetAppRunner), null),
-            new TypedParameter(typeof(IRestRunner), null), new TypedParameter(typeof(INetAppFasRunner), null),
+            new TypedParameter(typeof(IRestRunner), rest), new TypedParameter(typeof(INetAppFasRunner), null),
             new TypedParameter(typeof(IRedfishRunner), null), new TypedParameter(typeof(IRaidixRunner), null));
     }
 
@@ -54,6 +55,33 @@ public class HostDataReceiverTests
         Assert.Equal("42", (await Get("echo:42", "value")).Status);
         Assert.Equal("OK", (await Get("echo:42", null)).Status);
         Assert.Equal("WARNING", (await Get("echo:42", "echo:WARNING")).Status);
+    }
+
+    private class RecordingRestRunner : IRestRunner
+    {
+        public string Url;
+
+        public JToken Execute(string hostname, string username, string password, string protocol, bool ignoreCache, string command, int hostId, string method,
+            bool extendedLogging = false) => throw new NotSupportedException();
+
+        public Task<JToken> ExecuteAsync(string hostname, string username, string password, string protocol, bool ignoreCache, string command, int hostId, string method,
+            bool extendedLogging = false)
+        {
+            Url = command;
+            return Task.FromResult<JToken>(JObject.Parse("{\"data\":{\"state\":\"OK\"}}"));
+        }
+    }
+
+    [Fact]
+    public async Task RestSourceRequestsItsUrlAndReadsItsJsonPath()
+    {
+        const string source = "rest:get:/api/v1/health/disk1:$.data.state";
+        var rest = new RecordingRestRunner();
+
+        var data = await Receiver(rest).GetData(new VariableSource { Source = source, StubSource = source }, Host, false, StubMode.Disabled);
+
+        Assert.Equal("/api/v1/health/disk1", rest.Url);
+        Assert.Equal("OK", data.Value?.ToString());
     }
 
     [Fact]

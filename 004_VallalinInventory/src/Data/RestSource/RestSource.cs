@@ -45,10 +45,13 @@ namespace Vallalin.Inventory.Data.RestSource
             if (src.Length < 3)
                 throw new HostDataException("too few parts in command (must be 3): " + command);
 
-            // Joins everything from index 2 into src[2], but the array keeps its length, so src[3]
-            // still holds the original fourth piece.
+            // Joins everything from index 2 up to the last part into src[2] (the URL), and moves
+            // the last part into src[3] (the JSON path).
             if (src.Length > 3)
-                src[2] = string.Join(':', src, 2, src.Length-2);
+            {
+                src[2] = string.Join(':', src, 2, src.Length-3);
+                src[3] = src[src.Length-1];
+            }
 
             var result = new RestSource
             {
