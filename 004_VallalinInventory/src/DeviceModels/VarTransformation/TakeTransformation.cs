@@ -57,8 +57,8 @@ namespace Vallalin.Inventory.DeviceModels.VarTransformation
             }
             else
             {
-                // A null taken value throws here in STATUS mode; SOURCE mode simply stores null.
-                result.Status = value.ToString();
+                // A null taken value stores a null status in STATUS mode; SOURCE mode simply stores null.
+                result.Status = value?.ToString();
             }
 
             return new ValueTask<ReceivedData>(result);
