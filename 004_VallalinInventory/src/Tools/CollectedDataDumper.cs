@@ -45,9 +45,8 @@ namespace Vallalin.Inventory.Tools
                     if (v.Json.ContainsKey("wellKnown"))
                         continue;
 
-                    // Indexing throws KeyNotFoundException if a non-wellKnown variable has no
-                    // collected datum.
-                    DumpVar(sb, v, obData == null ? null : obData[v.Name]);
+                    // A non-wellKnown variable with no collected datum is printed as (null).
+                    DumpVar(sb, v, obData == null ? null : obData.GetValueOrDefault(v.Name));
                 }
             }
 
