@@ -31,14 +31,13 @@ public class MemoryCachingRedfishRunner : IRedfishRunner
 
             if (ignoreCache)
             {
-                // throwOnError is never forwarded; the inner runner is always called with false,
-                // and that result is what gets cached.
-                var result = await _master.ExecuteAsync(hostInfo, command, stubCommand, true, extendedLogging, false);
+                // throwOnError is forwarded to the inner runner; only a returned result gets cached.
+                var result = await _master.ExecuteAsync(hostInfo, command, stubCommand, true, extendedLogging, throwOnError);
                 _cache.Add(key, result, DateTimeOffset.MaxValue);
                 return result;
             }
 
-            return await _cache.GetOrAddAsync(key, () => _master.ExecuteAsync(hostInfo, command, stubCommand, false, extendedLogging, false), DateTimeOffset.MaxValue);
+            return await _cache.GetOrAddAsync(key, () => _master.ExecuteAsync(hostInfo, command, stubCommand, false, extendedLogging, throwOnError), DateTimeOffset.MaxValue);
         }
     }
 
