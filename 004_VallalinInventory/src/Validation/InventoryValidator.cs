@@ -64,30 +64,32 @@ namespace Vallalin.Inventory.Validation
                 }
 
                 // A missing model name is still recorded here, so several nameless models are also
-                // reported as a duplicate; a null name would throw when used as a key, because
-                // only the empty string is a valid key.
-                if (!modelNames.ContainsKey(profile.Model.Name))
+                // reported as a duplicate; a null name is recorded under the empty string key,
+                // because only the empty string is a valid key.
+                var modelName = profile.Model.Name ?? string.Empty;
+                if (!modelNames.ContainsKey(modelName))
                 {
-                    modelNames.Add(profile.Model.Name, new HashSet<string>() {inventoryUnit.ModelJsonPath });
+                    modelNames.Add(modelName, new HashSet<string>() {inventoryUnit.ModelJsonPath });
                 }
                 else
                 {
-                    modelNames[profile.Model.Name].Add(inventoryUnit.ModelJsonPath);
+                    modelNames[modelName].Add(inventoryUnit.ModelJsonPath);
                 }
 
                 // Listing the same profile file twice under one model adds the path to the set
                 // only once and is not reported as a duplicate.
+                var profileName = profile.Name ?? string.Empty;
                 if(!profileNames.ContainsKey(inventoryUnit.ModelJsonPath))
                 {
-                    profileNames.Add(inventoryUnit.ModelJsonPath, new Dictionary<string, HashSet<string>>() { { profile.Name, new HashSet<string>() { inventoryUnit.ProfileJsonPath } } });
+                    profileNames.Add(inventoryUnit.ModelJsonPath, new Dictionary<string, HashSet<string>>() { { profileName, new HashSet<string>() { inventoryUnit.ProfileJsonPath } } });
                 }
-                else if(!profileNames[inventoryUnit.ModelJsonPath].ContainsKey(profile.Name))
+                else if(!profileNames[inventoryUnit.ModelJsonPath].ContainsKey(profileName))
                 {
-                    profileNames[inventoryUnit.ModelJsonPath].Add(profile.Name, new HashSet<string>() { inventoryUnit.ProfileJsonPath });
+                    profileNames[inventoryUnit.ModelJsonPath].Add(profileName, new HashSet<string>() { inventoryUnit.ProfileJsonPath });
                 }
                 else
                 {
-                    profileNames[inventoryUnit.ModelJsonPath][profile.Name].Add(inventoryUnit.ProfileJsonPath);
+                    profileNames[inventoryUnit.ModelJsonPath][profileName].Add(inventoryUnit.ProfileJsonPath);
                 }
 
                 var proValRes = proVal.Validate(profile);
