@@ -75,7 +75,7 @@ namespace Vallalin.Inventory.Validation.VallalinDb
 			var modelIdMap = await _idMapRepository.GetAsync(model.GetModelGlobalUniqueId()).ConfigureAwait(false);
 			if (modelIdMap == null) {
 				// create
-				var hostType = (await _hostRepository.AllHostTypes()).SingleOrDefault(ht => ht.Name == model.HostType);
+				var hostType = (await _hostRepository.AllHostTypes()).SingleOrDefault(ht => string.Equals(ht.Name, model.HostType, StringComparison.InvariantCultureIgnoreCase));
 				// The id is reserved during inspection so that the attribute, image and json
 				// entries queued below can refer to it before the insert runs.
 				maxId.ModelId++;
@@ -1196,10 +1196,10 @@ namespace Vallalin.Inventory.Validation.VallalinDb
 				});
 			}
 
-			if (dbVar.Type != var.Type) {
+			if (dbVar.Type != var.Type.ToUpper()) {
 				res.DbFieldsDiffers.Add(new DbFieldDiffersInspection {
 					DbObject = $"api_variable[{profileInfo.GetVariableGlobalUniqueId(var)}/{dbVar.Id}].type",
-					DbValue  = dbVar.Type, JsonValue = var.Type, UpdateCommand = async (updater) => { await updater.UpdateVariable(dbVar.Id, v => v.Type = var.Type); }
+					DbValue  = dbVar.Type, JsonValue = var.Type.ToUpper(), UpdateCommand = async (updater) => { await updater.UpdateVariable(dbVar.Id, v => v.Type = var.Type.ToUpper()); }
 				});
 			}
 			
