@@ -94,6 +94,15 @@ namespace Vallalin.Radius.Services
                 throw new RadiusException("Radius user '" + username + "' not found.", null);
             }
 
+            if (user.UserName != username)
+            {
+                var existing = await _radCheckRepository.LoadByUserNameAsync(user.UserName, cancellationToken);
+                if (existing != null && existing.UserName != radUser.UserName)
+                {
+                    throw new RadiusException("Radius user '" + user.UserName + "' already exist.", null);
+                }
+            }
+
             radUser.UserName = user.UserName;
             radUser.Value = user.Password;
 
