@@ -71,7 +71,7 @@ namespace Vallalin.SharedLogic.AppVersion
         public string GetNewVersion()
         {
             // Inside Docker the package manager is not checked at all.
-            if (Docker.IsInDocker)
+            if (IsWindows || Docker.IsInDocker)
                 return null;
 
             if (_newVersion.Initialized)
