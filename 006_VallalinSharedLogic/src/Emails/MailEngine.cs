@@ -234,12 +234,21 @@ public class MailEngine : IDisposable
 
         if (email.AttachmentId != null)
         {
-            var attachment = await _attachmentService.Get(email.AttachmentId.Value).ConfigureAwait(false);
-            // An attachment that cannot be found is skipped silently and the email is sent without
-            // it.
-            if (attachment != null)
+            try
             {
-                builder.Attachments.Add(attachment.FileName, attachment.Content, ContentType.Parse(attachment.ContentType));
+                var attachment = await _attachmentService.Get(email.AttachmentId.Value).ConfigureAwait(false);
+                // An attachment that cannot be found is skipped silently and the email is sent without
+                // it.
+                if (attachment != null)
+                {
+                    builder.Attachments.Add(attachment.FileName, attachment.Content, ContentType.Parse(attachment.ContentType));
+                }
+            }
+            catch (Exception e)
+            {
+                _log.Error(e);
+                UpdateEmailState(email, false);
+                return;
             }
         }
 
