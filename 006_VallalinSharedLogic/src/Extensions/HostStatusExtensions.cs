@@ -28,9 +28,9 @@ namespace Vallalin.SharedLogic.Extensions
         /// </summary>
         private static Dictionary<HostStatus, EventSeverity> evenSeverities = new()
         {
-            {HostStatus.Offline, EventSeverity.Info },
+            {HostStatus.Offline, EventSeverity.Warning },
             {HostStatus.Registered, EventSeverity.Info },
-            {HostStatus.Online, EventSeverity.Warning },
+            {HostStatus.Online, EventSeverity.Info },
             {HostStatus.Restoring, EventSeverity.Critical },
             {HostStatus.Running, EventSeverity.Info },
             {HostStatus.Ok, EventSeverity.Info },
