@@ -122,7 +122,7 @@ namespace Vallalin.SharedLogic.HostBmcAccount
             // in both branches.
             if (parameterName == PARAMETER_LOGIN || parameterName == VIRTUAL_PARAMETER_ENABLE)
             {
-                if (string.IsNullOrEmpty(output?.ToString()))
+                if (output != null && string.IsNullOrEmpty(output.ToString()))
                 {
                     _log.Info($"Successfully update parameter '{parameterName}' with value '{loggedValue}'");
                 }
@@ -259,7 +259,7 @@ namespace Vallalin.SharedLogic.HostBmcAccount
         {
             try
             {
-                var value = await _valueCollector.CollectValue(variable, hostInfo, ignoreCache).ConfigureAwait(false);
+                var value = await _valueCollector.CollectOriginValue(variable, hostInfo, ignoreCache).ConfigureAwait(false);
                 return value;
             }
             catch (Exception)
