@@ -10,6 +10,7 @@ using Vallalin.Common.ApiModels.Host;
 using Vallalin.Inventory.Extensions;
 using Vallalin.Common.Exceptions;
 using Vallalin.Common.Services.Config;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using Vallalin.Common.Redfish;
@@ -104,7 +105,7 @@ internal class HostBmcRedfishAccountManager : HostBmcAccountManagerBase , IHostB
         // The body is embedded in the variable string with braces swapped for square brackets, so
         // the JSON text itself can be carried inside the variable string.
         var variable =
-            CreateVariable("redfish:post:AccountService/Accounts:" + bodyParams.ToString().Replace("{", "[").Replace("}", "]"));
+            CreateVariable("redfish:post:AccountService/Accounts:" + EncodeBody(bodyParams));
             
         
         var createAccountResponse = await CollectValueSafe(variable, hostInfo, true)
@@ -163,7 +164,7 @@ internal class HostBmcRedfishAccountManager : HostBmcAccountManagerBase , IHostB
             
             variable = 
                 CreateVariable($"redfish:patchWithEtag:AccountService/Accounts/{newModel.Id}:{etag}:" 
-                               + bodyParams.ToString().Replace("{", "[").Replace("}", "]"));
+                               + EncodeBody(bodyParams));
             
             var updateAccountResponse = await CollectValueSafe(variable, hostInfo, true)
                 .ConfigureAwait(false);
@@ -177,6 +178,15 @@ internal class HostBmcRedfishAccountManager : HostBmcAccountManagerBase , IHostB
             _log.Error(e);
             throw new VallalinBadRequestException("Невозможно обновить учетную запись");
         }
+    }
+
+    private static string EncodeBody(JObject body)
+    {
+        var parts = body.Properties().Select(p => JsonConvert.ToString(p.Name) + ":" +
+            p.Value.ToString(Formatting.None)
+                .Replace("{", "\\u007b").Replace("}", "\\u007d")
+                .Replace("[", "\\u005b").Replace("]", "\\u005d"));
+        return "[" + string.Join(",", parts) + "]";
     }
 
     private string ExtractEtag(object accountResponse)
