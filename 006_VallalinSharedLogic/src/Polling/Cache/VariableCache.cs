@@ -48,9 +48,9 @@ public class VariableCache: IVariableCache
             if (ReferenceEquals(x, null)) return false;
             if (ReferenceEquals(y, null)) return false;
             if (x.GetType() != y.GetType()) return false;
-            // Keys match when VarId is equal and either Index and Slot both match, or a non-null
-            // StringIndex and HostId both match.
-            return x.VarId == y.VarId && (x.Index == y.Index && x.Slot == y.Slot || x.StringIndex != null && x.StringIndex == y.StringIndex && x.HostId == y.HostId);
+            // Keys match when VarId and HostId are equal and either Index and Slot both match, or a
+            // non-null StringIndex matches.
+            return x.VarId == y.VarId && x.HostId == y.HostId && (x.Index == y.Index && x.Slot == y.Slot || x.StringIndex != null && x.StringIndex == y.StringIndex);
         }
 
         public int GetHashCode(VariableCacheKey obj)
