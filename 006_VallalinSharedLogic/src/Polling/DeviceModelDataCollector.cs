@@ -426,6 +426,7 @@ namespace Vallalin.SharedLogic.Polling
 			catch (HostDataException ex)
 			{
 				_log.Warn($"Cannot receive or transform data for var {var.Name}, host {hostInfo.Hostname} src {var?.Source?.Source} error {ex}");
+				value = null;
 
 				if (isCancelled != null && isCancelled())
 				{
@@ -513,6 +514,7 @@ namespace Vallalin.SharedLogic.Polling
 			catch (HostDataException ex)
 			{
 				_log.Warn($"Cannot receive data for var {var.Name}, host {hostInfo.Hostname} error {ex}");
+				value = null;
 
 				if (isCancelled != null && isCancelled())
 				{
