@@ -85,13 +85,13 @@ public class ShellRunner : IShellRunner
         }
         else 
         {
-            // solnorio commands receive extra options built from hostInfo; all values go through
-            // QuoteArgument.
+            // solnorio commands receive extra options built from hostInfo; the protocol as it is,
+            // the other values through QuoteArgument.
             if (command.Contains("solnorio"))
             {
                 if (hostInfo.Protocol is not null)
                 {
-                    command += " --protocol https";
+                    command += $" --protocol {hostInfo.Protocol}";
                 }
                 if (hostInfo.CustomData is not null)
                 {
