@@ -1,5 +1,4 @@
 using Autofac;
-using Newtonsoft.Json;
 using Npgsql;
 using QuasaVo.Processor.Services;
 using Vallalin.Common.Services.Config;
@@ -112,18 +111,15 @@ public class HostDataProcessorTests : IClassFixture<ProcessorFixture>
     }
 
     [Fact]
-    public async Task UploadThatIsNotJsonStopsTheDrainAndStaysUnprocessed()
+    public async Task UploadThatIsNotJsonIsMarkedProcessedAndDoesNotStopTheDrain()
     {
-        var (_, row) = await _fixture.Upload("not json");
-        try
-        {
-            await Assert.ThrowsAsync<JsonReaderException>(() => Container.Resolve<HostDataProcessor>().ProcessData());
-            Assert.Contains(await Container.Resolve<HostDataRepository>().GetLast10Unprocessed(), x => x.Id == row.Id);
-        }
-        finally
-        {
-            // left unprocessed it would stop every later drain
-            await Container.Resolve<HostService>().MarkDataAsProcessed(row);
-        }
+        var (_, bad) = await _fixture.Upload("not json");
+        var (host, good) = await _fixture.Upload(Upload());
+
+        await Container.Resolve<HostDataProcessor>().ProcessData();
+
+        var unprocessed = await Container.Resolve<HostDataRepository>().GetLast10Unprocessed();
+        Assert.DoesNotContain(unprocessed, x => x.Id == bad.Id || x.Id == good.Id);
+        Assert.NotNull((await Container.Resolve<HostRepository>().FindOne(host.Id)).LastMetrics);
     }
 }

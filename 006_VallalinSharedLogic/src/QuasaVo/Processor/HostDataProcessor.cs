@@ -78,9 +78,19 @@ namespace QuasaVo.Processor
         foreach (var data in unprocessed)
         {
           _log.Debug($"Start processing for ${data.UploadDate} for host {data.Host.Guid}:{data.Host.IpAddress}");
-          // A parse failure here is not caught, so it ends the whole drain and the row is never
-          // marked processed.
-          var objData = JObject.Parse(data.Data);
+          // A parse failure here is logged and the row is marked processed, so it does not stop
+          // the drain.
+          JObject objData;
+          try
+          {
+            objData = JObject.Parse(data.Data);
+          }
+          catch (Exception e)
+          {
+            _log.Error($"Malformed data for host {data.Host.Guid}:{data.Host.IpAddress}", e);
+            await _hostService.MarkDataAsProcessed(data).ConfigureAwait(false);
+            continue;
+          }
           await ProcessData(objData, data.Host);
           _log.Debug($"Saved status {data.Host.State} for host {data.Host.Guid}:{data.Host.IpAddress}");
           // Marking happens only after processing and saving, so a crash before this line leaves
