@@ -147,6 +147,18 @@ namespace Vallalin.SharedLogic.Schedule
 
 						if (needToWaitConfirmations)
 						{
+							// Zero timeout fires the first control check of each pending host right
+							// away, now that every host of this run has its entry.
+							if (_confirmations.TryGetValue(schedule.Id, out var currentConfirmations) &&
+								currentConfirmations == scheduleExecutionResultPerHosts)
+							{
+								foreach (KeyValuePair<SequentialTimer, ScheduleExecutionResultPerHost> confirmation in scheduleExecutionResultPerHosts)
+								{
+									if (!confirmation.Value.Completed)
+										confirmation.Key.ChangeTimeout(TimeSpan.FromMilliseconds(0));
+								}
+							}
+
 							// Released by CloseHostConfirmation once every host is completed, or
 							// by TerminateAndRemoveScheduleConfirmations when the schedule is
 							// updated or deleted, so an update never leaves this run blocked.
@@ -247,9 +259,8 @@ namespace Vallalin.SharedLogic.Schedule
 									scheduledActionResult.CustomData)
 							);
 
-							// Zero timeout fires the first control check right away; later checks
-							// use the validation interval.
-							confirmationTimer.ChangeTimeout(TimeSpan.FromMilliseconds(0));
+							// The first control check is started by OnScheduleExecution once every
+							// host has run its action; later checks use the validation interval.
 
 							needToWaitConfirmations = true;
 						}
