@@ -149,8 +149,8 @@ public class AgentDiscoveryService : IDisposable {
 	}
 
 	/// <summary>
-	/// Every agent is reported InQueue first and then gets a final status. Exceptions are only
-	/// logged, so a failed agent gets no final status.
+	/// Every agent is reported InQueue first and then gets a final status. A failed agent is
+	/// reported as Error, or as Interrupted after a cancellation.
 	/// </summary>
 	public async Task StartAdd(string serverAddress, IEnumerable<AgentAddModel> agentsToBeAdded, Func<AgentAddResult, Task> agentAddCompletedCallback, Func<Task> timeout) {
 		_agentsAddTimeoutCallback = timeout;
@@ -216,6 +216,11 @@ public class AgentDiscoveryService : IDisposable {
 					Log.Info($"add agent IP={agent.IpAddress} Guid={agent.Guid} is finished with status {status:G}");
 				} catch (Exception e) {
 					Log.Error(e);
+					try {
+						await agentAddCompletedCallback.Invoke(new AgentAddResult { Guid = agent.Guid, Status = cts.IsCancellationRequested ? AgentAddStatus.Interrupted : AgentAddStatus.Error }).ConfigureAwait(false);
+					} catch (Exception callbackException) {
+						Log.Error(callbackException);
+					}
 				}
 			},
 			AgentDiscoveryConfig.DegreeOfParallelism
