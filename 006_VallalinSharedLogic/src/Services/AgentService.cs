@@ -206,7 +206,7 @@ namespace Vallalin.SharedLogic.Services
             {
                 throw new VallalinNotConnectedException($"Невозможно подключиться к агенту. Код ошибки: 503");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is VallalinNotConnectedException) && !(ex is InvalidJsonResultException))
             {
                 throw new ApplicationException("Невозможно получить данные от агента: " + ex.Message);
             }
@@ -252,7 +252,7 @@ namespace Vallalin.SharedLogic.Services
             {
                 throw new VallalinNotConnectedException($"Невозможно подключиться к агенту. Код ошибки: 503");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is VallalinNotConnectedException) && !(ex is InvalidJsonResultException))
             {
                 throw new ApplicationException("Невозможно получить данные от агента: " + ex.Message);
             }
