@@ -225,6 +225,7 @@ namespace Vallalin.SharedLogic.Services
                 if (!_oldStatuses.TryGetValue(hostId, out var oldSet) || oldSet.HostStatus != result.HostStatus)
                 {
                     var newAggregatedStatus = new AggregatedStatus(result.HostStatus, result.Exception);
+                    var oldHostStatus = oldSet?.HostStatus ?? prevHostStatus;
 
                     _oldStatuses.AddOrUpdate(hostId, newAggregatedStatus, (i, set) => {
                         _oldStatuses[i].HostStatus = newAggregatedStatus.HostStatus;
@@ -238,7 +239,7 @@ namespace Vallalin.SharedLogic.Services
                     };
 
                     _redisPubSubRepository.Pub(EventType.EVENT_HOST_STATUS_CHANGED,
-                        new HostStatusChangedEvent(hostId, oldSet?.HostStatus ?? prevHostStatus, result.HostStatus, messages));
+                        new HostStatusChangedEvent(hostId, oldHostStatus, result.HostStatus, messages));
                 }
             }
         }
