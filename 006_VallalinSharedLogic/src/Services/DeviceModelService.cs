@@ -55,9 +55,19 @@ namespace Vallalin.SharedLogic.Services
             // flag rather than a per-model value.
             var hasSoftwareModel = await _deviceModelRepository.HasSoftware();
 
-            // Each task is blocked on with Result, so the models are converted one after another
+            // Each model is awaited in turn, so the models are converted one after another
             // in name order; models without a usable profile come back null and are removed.
-            return allModels.Select(async m => await DeviceModelEntityToModel(m, hasSoftwareModel, false)).Select(t => t.Result).Where(i => i != null).ToList();
+            var result = new List<DeviceModelModel>();
+            foreach (var m in allModels)
+            {
+                var model = await DeviceModelEntityToModel(m, hasSoftwareModel, false);
+                if (model != null)
+                {
+                    result.Add(model);
+                }
+            }
+
+            return result;
         }
 
         public async Task<VallalinFile> GetImage(int deviceModelId, DeviceImageKind imageKind)
