@@ -42,16 +42,19 @@ namespace Vallalin.SharedLogic.Services.FirmwareUpdate
         }
 
         /// <summary>
-        /// Any exception is logged and swallowed, so one failing task stops the whole pass and none
-        /// of the status changes are saved, because saving happens only after the loop.
+        /// An exception in one task is logged and that task is skipped; the status changes of the
+        /// handled tasks are saved after the loop.
         /// </summary>
         public async Task Run()
         {
             try
             {
                 IList<FirmwareUpdateTaskEntity> tasks = await _firmwareUpdateTaskRepository.GetAllByStatus(FirmwareUpdateStatus.InProgress).ConfigureAwait(false);
+                List<FirmwareUpdateTaskEntity> processedTasks = new();
                 foreach (FirmwareUpdateTaskEntity task in tasks)
                 {
+                    try
+                    {
                     // The status is changed only in memory here and persisted in one batch after
                     // the loop.
                     task.Status = FirmwareUpdateStatus.Interrupted.ToString("G");
@@ -92,12 +95,18 @@ namespace Vallalin.SharedLogic.Services.FirmwareUpdate
 
                     // чистим временную папку процесса обновления ПО, возможно там остались файлы команды с чувствительной информацией
                     DirectoryEx.DeleteIfExists(FirmwareUpdateRepository.GetFirmwareUpdateTmpDirName(task.HostId, task.FirmwareUpdateRef), true);
+                    processedTasks.Add(task);
+                    }
+                    catch (Exception e)
+                    {
+                        _log.Error(e);
+                    }
                 }
 
-                // Skips the repository call when nothing was in progress.
-                if (tasks.Any())
+                // Skips the repository call when no task was handled.
+                if (processedTasks.Any())
                 {
-                    await _firmwareUpdateTaskRepository.Save(tasks).ConfigureAwait(false);
+                    await _firmwareUpdateTaskRepository.Save(processedTasks).ConfigureAwait(false);
                 }
             }
             catch (Exception e)
