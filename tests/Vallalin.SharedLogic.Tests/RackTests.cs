@@ -10,7 +10,8 @@ namespace Vallalin.SharedLogic.Tests;
 /// <summary>
 /// A rack (the baseline schema's group type 1) is created with two hosts, which get its id, and shows
 /// through ToModel (its hosts' "1U" models fill two units) when read back by GetAll; a second rack created
-/// with one of them takes it out of the first; the other moves over: both racks' host sets and its RackId follow.
+/// with one of them takes it out of the first; the other moves over: both racks' host sets and its RackId follow;
+/// an update that drops it again clears its RackId.
 /// </summary>
 [Collection(nameof(SharedLogicContainer))]
 public class RackTests
@@ -43,5 +44,8 @@ public class RackTests
         Assert.Empty((await groups.GetGroup(rack.Id)).Hosts);
         Assert.Equal(ids.ToHashSet(), (await groups.GetGroup(other.Id)).Hosts.Select(h => h.Id).ToHashSet());
         Assert.Equal(other.Id, (await _fixture.Resolve<HostRepository>().FindOne(ids[0])).RackId);
+
+        await groups.UpdateGroup(new GroupModel { Id = other.Id, GroupType = 1, HostIdList = new List<int> { ids[1] } });
+        Assert.Null((await _fixture.Resolve<HostRepository>().FindOne(ids[0])).RackId);
     }
 }

@@ -231,6 +231,26 @@ public class GroupService
             }
         }
 
+        var removedHosts = group.Hosts.Where(h => groupHosts.All(x => x.Id != h.Id)).ToList();
+        if (removedHosts.Count > 0
+            && group.GroupType != null
+            && string.Equals(group.GroupType.Name, GroupConstants.Rack, StringComparison.InvariantCultureIgnoreCase))
+        {
+            foreach (var removedHost in removedHosts)
+            {
+                removedHost.RackId = null;
+                removedHost.PositionInRack = null;
+                await _hostRepository.Save(removedHost);
+            }
+
+            _cacheInvalidationInitiatorService.NotifyHostMaintenance();
+
+            foreach (var removedHost in removedHosts)
+            {
+                _hostRedisNotificationService.NotifyHostUpdated(removedHost.Id);
+            }
+        }
+
         // Assigned even for an empty list, so a group with no requested hosts is emptied.
         group.Hosts = groupHosts;
     }
@@ -315,11 +335,13 @@ public class GroupService
     {
         if (model.Attributes != null)
         {
+            var newAttributes = new List<GroupAttributeEntity>();
             foreach (var modelAttribute in model.Attributes)
             {
-                // Matching is by attribute Id only, so model attributes without a known Id never
-                // overwrite existing values.
-                var groupAttribute = group.Attributes.FirstOrDefault(x => x.Id == modelAttribute.Id);
+                // Matching is by attribute Id, then by name, so a model attribute without a known Id
+                // sets the group's attribute of that name.
+                var groupAttribute = group.Attributes.FirstOrDefault(x => x.Id == modelAttribute.Id)
+                    ?? group.Attributes.FirstOrDefault(x => string.Equals(x.Name, modelAttribute.Name, StringComparison.InvariantCultureIgnoreCase));
                 if (groupAttribute != null)
                 {
                     groupAttribute.Value = modelAttribute.Value;
@@ -336,7 +358,7 @@ public class GroupService
                             GroupConstants.GroupAttributeUnits,
                             StringComparison.InvariantCultureIgnoreCase))
                         {
-                            new GroupAttributeEntity
+                            newAttributes.Add(new GroupAttributeEntity
                             {
                                 Group = group,
                                 Name = GroupConstants.GroupAttributeUnits,
@@ -344,7 +366,7 @@ public class GroupService
                                 Value = !string.IsNullOrEmpty(modelAttribute.Value) ?
                                          modelAttribute.Value :
                                          GroupConstants.GroupAttributeUnitsValue
-                            };
+                            });
                         }
 
                         if (string.Equals(
@@ -352,18 +374,26 @@ public class GroupService
                             GroupConstants.GroupAttributeInputPowerInWatts,
                             StringComparison.InvariantCultureIgnoreCase))
                         {
-                            new GroupAttributeEntity
+                            newAttributes.Add(new GroupAttributeEntity
                             {
                                 Group = group,
                                 Name = GroupConstants.GroupAttributeInputPowerInWatts,
-                                Type = ValueType.Value.ToString("G")
-                            };
+                                Type = ValueType.Value.ToString("G"),
+                                Value = !string.IsNullOrEmpty(modelAttribute.Value) ?
+                                        long.Parse(modelAttribute.Value).ToString() :
+                                        (0).ToString()
+                            });
                             modelAttribute.Value = !string.IsNullOrEmpty(modelAttribute.Value) ?
                                                    long.Parse(modelAttribute.Value).ToString() :
                                                    (0).ToString();
                         }
                     }
                 }
+            }
+
+            foreach (var newAttribute in newAttributes)
+            {
+                group.Attributes.Add(newAttribute);
             }
         }
     }
