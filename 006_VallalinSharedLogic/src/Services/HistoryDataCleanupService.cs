@@ -51,7 +51,14 @@ public class HistoryDataCleanupService
         var utcNow = DateTime.UtcNow;
         // Example: 24 hours at 12:00 UTC deletes data older than 12:00 the previous day.
         var outdateTimeStamp = utcNow.Subtract(TimeSpan.FromHours(hours));
-        await _repository.Cleanup(outdateTimeStamp).ConfigureAwait(false);
+        try
+        {
+            await _repository.Cleanup(outdateTimeStamp).ConfigureAwait(false);
+        }
+        catch (Exception e)
+        {
+            _log.Error($"Unhandled exception in  {nameof(HistoryDataCleanupService)}.{nameof(OnHistDataLifetimeChanged)}{Environment.NewLine}:{e}");
+        }
     }
 
     public async Task CleanUpRoutine(object o)
