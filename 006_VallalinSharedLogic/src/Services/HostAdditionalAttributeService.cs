@@ -465,7 +465,7 @@ namespace Vallalin.SharedLogic.Services
 
             var profileJson = GetProfileJson();
 
-            var varPath = GetInventoryVarPathByCaption(profileJson, model.Name);
+            var varPath = GetInventoryVarPathByCaption(profileJson, model.Name?.ToLowerInvariant().Trim());
             if (varPath != null)
             {
                 if(varPath.StartsWith("ARM:DEVICE"))
