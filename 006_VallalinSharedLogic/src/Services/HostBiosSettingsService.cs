@@ -74,7 +74,14 @@ public class HostBiosSettingsService
             {
                 var templateName = _hostEventMessageBuilder.BuildHostBiosSettingsUpdatedName();
                 var templateDescription = _hostEventMessageBuilder.BuildHostBiosSettingsUpdatedDescription();
-                await _hostEventWriteRepository.GenerateEvent(host, templateName, templateDescription, Common.Enums.EventSeverity.Info, ipAddress, userId);
+                try
+                {
+                    await _hostEventWriteRepository.GenerateEvent(host, templateName, templateDescription, Common.Enums.EventSeverity.Info, ipAddress, userId);
+                }
+                catch (Exception e)
+                {
+                    Log.Error($"Failed to write BIOS settings update event for host {hostId}", e);
+                }
             }
 
             return result;
