@@ -123,7 +123,7 @@ public class HostBmcNetworkParametersService
 
     /// <summary>
     /// Only parameters whose Name appears in the current read and whose Value differs are written,
-    /// in the caller's order. The first failed write throws, so earlier writes stay applied on the
+    /// in the caller's order except that the IP address is written last. The first failed write throws, so earlier writes stay applied on the
     /// BMC and the host is not saved.
     /// </summary>
     public async Task Update(int hostId, IReadOnlyList<HostBmcNetworkParameterModel> hostBmcNetworkParameters, UserModel user)
@@ -145,7 +145,7 @@ public class HostBmcNetworkParametersService
                     // has no source entry, staticIp is false and host.IpAddress is never changed.
                     bool staticIp = hostBmcNetworkParameters.FirstOrDefault(x => x.Name == IP_ADDRESS_SOURCE)?.Value == STATIC_ADDRESS;
                     bool anyParameterIsChanged = false;
-                    foreach (var parameter in hostBmcNetworkParameters)
+                    foreach (var parameter in hostBmcNetworkParameters.OrderBy(x => x.Name == IP_ADDRESS))
                     {
                         HostBmcNetworkParameterModel? prevParameter = prevParameters.FirstOrDefault(x => x.Name == parameter.Name);
                         // Only parameters whose Name already appears in the current read are
@@ -154,12 +154,12 @@ public class HostBmcNetworkParametersService
                         if (prevParameter != null && prevParameter.Value != parameter.Value)
                         {
                             VariableInfo variable = CreateVariableToWrite(parameter.Name, parameter.Value, hostInfo);
-                            var output = await CollectValueSafe(variable, hostInfo, true).ConfigureAwait(false);
+                            var output = await CollectValueSafe(variable, hostInfo, true, originValue: true).ConfigureAwait(false);
                             if (parameter.Name == IP_ADDRESS_SOURCE)
                             {
                                 // A successful ipsrc change is recognised by empty output. Any
                                 // text, or a null from a failed collect, is treated as an error.
-                                if (string.IsNullOrEmpty(output?.ToString()))
+                                if (output != null && string.IsNullOrEmpty(output.ToString()))
                                 {
                                     _log.Info($"Successfully update BMC parameter '{parameter.Name}' with value '{parameter.Value}'");
                                 }
@@ -340,11 +340,13 @@ public class HostBmcNetworkParametersService
     /// Any collector exception becomes null, so callers cannot tell a failed command from an empty
     /// value.
     /// </summary>
-    private async Task<object?> CollectValueSafe(VariableInfo variable, HostInfo hostInfo, bool ignoreCache = false)
+    private async Task<object?> CollectValueSafe(VariableInfo variable, HostInfo hostInfo, bool ignoreCache = false, bool originValue = false)
     {
         try
         {
-            object? value = await _valueCollector.CollectValue(variable, hostInfo, ignoreCache).ConfigureAwait(false);
+            object? value = originValue
+                ? await _valueCollector.CollectOriginValue(variable, hostInfo, ignoreCache).ConfigureAwait(false)
+                : await _valueCollector.CollectValue(variable, hostInfo, ignoreCache).ConfigureAwait(false);
             return value;
         }
 
