@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using log4net;
 using Vallalin.Dal.Redis;
 using Vallalin.Dal.Redis.Repositories;
 using Vallalin.Dal.Repositories.Host;
@@ -17,6 +18,7 @@ namespace Vallalin.SharedLogic.Services
         private readonly HostEventRepository _hostEventRepository;
         private readonly RedisPubSubRepository _redisPubSubRepository;
         private readonly HostRepository _hostRepository;
+        private readonly ILog _log = LogManager.GetLogger(typeof(HostEventCleanupService));
 
         public HostEventCleanupService(HostEventRepository hostEventRepository, RedisPubSubRepository redisPubSubRepository, HostRepository hostRepository)
         {
@@ -43,9 +45,16 @@ namespace Vallalin.SharedLogic.Services
         /// </summary>
         private async void OnHostEventDataLifetimeChanged(int hours)
         {
-            var utcNow = DateTime.UtcNow;
-            var timestamp = utcNow.Subtract(TimeSpan.FromHours(hours));
-            await _hostEventRepository.Cleanup(timestamp).ConfigureAwait(false);
+            try
+            {
+                var utcNow = DateTime.UtcNow;
+                var timestamp = utcNow.Subtract(TimeSpan.FromHours(hours));
+                await _hostEventRepository.Cleanup(timestamp).ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                _log.Error($"Unhandled exception in {nameof(HostEventCleanupService)}.{nameof(OnHostEventDataLifetimeChanged)}", e);
+            }
         }
     }
 }
