@@ -418,6 +418,7 @@ namespace Vallalin.SharedLogic.Services
         {
             host.ProfileId = profileId;
             await _hostRepository.Save(host).ConfigureAwait(false);
+            await _sensorRangeService.DeleteAllByHostId(host.Id).ConfigureAwait(false);
 
             await _sensorRangeService.GetOrCreate(host.Id).ConfigureAwait(false);
             await _hostConfigurationRepository.DeleteByHostId(host.Id).ConfigureAwait(false);
@@ -624,7 +625,7 @@ namespace Vallalin.SharedLogic.Services
 
         /// <summary>
         /// Sets the mode on the host, its children and the software attached to each child, then
-        /// saves the host and children and refreshes Redis state. Only the exact string
+        /// saves them all and refreshes Redis state. Only the exact string
         /// "MONITORING" goes through the license check. Any other value passes.
         /// </summary>
         public async Task SetDeviceMode(HostEntity host, string mode, bool force = false,
@@ -638,19 +639,22 @@ namespace Vallalin.SharedLogic.Services
                 SetDeviceModeImpl(host, mode, isActive, stateDescription);
 
                 var children = await GetChildrenAsync(host.Id);
+                var attachedSoftware = new List<HostEntity>();
                 foreach (var child in children)
                 {
                     var softwareList = await GetAttachedSoftware(child.Id);
                     foreach (var software in softwareList)
                     {
                         SetDeviceModeImpl(software, mode, isActive, stateDescription);
+                        attachedSoftware.Add(software);
                     }
 
                     SetDeviceModeImpl(child, mode, isActive, stateDescription);
                 }
 
-                // The list holds the children and the host itself.
+                // The list holds the children, their attached software and the host itself.
                 var hosts = new List<HostEntity>(children) { host };
+                hosts.AddRange(attachedSoftware);
                 await _hostRepository.SaveAsync(hosts);
                 // State JSON is updated only for the host itself, not for its children.
                 await StateJsonUpdater.UpdateStateJson(_stateJsonRedisRepository, _hostStatusRepository, host, mode);
