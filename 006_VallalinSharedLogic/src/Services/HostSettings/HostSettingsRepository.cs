@@ -142,7 +142,7 @@ namespace Vallalin.SharedLogic.Services.HostSettings
             foreach (HostSettingLocation location in Enum.GetValues(typeof(HostSettingLocation)))
             {
                 var pathToRoot = await GetPathToRoot(location, throwIfNetworkNotFound: false).ConfigureAwait(false);
-                if (pathToRoot != null)
+                if (pathToRoot != null && Directory.Exists(pathToRoot))
                 {
                     // Removes every subfolder under each root, whatever its name. Loose files at
                     // the root level are left in place.
