@@ -323,8 +323,8 @@ namespace Vallalin.SharedLogic.Services.HostSettings
                 Action = command
             }).ConfigureAwait(false);
 
-            // Fire-and-forget: the returned task is discarded, so an exception inside goes
-            // unobserved and is not logged here. The finally block still frees the host for new
+            // Fire-and-forget: the returned task is discarded, so an exception inside is logged
+            // and recorded as a host event here. The finally block still frees the host for new
             // tasks.
             _ = Task.Run(async () =>
                 {
@@ -459,6 +459,19 @@ namespace Vallalin.SharedLogic.Services.HostSettings
 
                         _log.Info(
                             $"{hostId}: {hostSettingsApplyOkFullMessage}");
+                    }
+                    catch (Exception ex)
+                    {
+                        _log.Error($"{hostId}: Failed to apply host settings", ex);
+
+                        var hostSettingsApplyErrorFullMessage =
+                            _hostEventMessageBuilder.BuildHostSettingsApplyErrorFullMessage(
+                                hostSettingsFileInfoModel.HostSettings.ToString("G").ToUpperInvariant());
+                        await CreateHostEvent(host,
+                                _hostEventMessageBuilder.BuildHostSettingsApplyErrorShortMessage(
+                                    hostSettingsFileInfoModel.HostSettings.ToString("G").ToUpperInvariant()),
+                                hostSettingsApplyErrorFullMessage)
+                            .ConfigureAwait(false);
                     }
                     finally
                     {
@@ -737,7 +750,14 @@ namespace Vallalin.SharedLogic.Services.HostSettings
         {
             if (obj is not null && Enum.TryParse(typeof(BackupType), obj, true, out var enumValue) && enumValue is BackupType.Database)
             {
-                await _hostSettingsRepository.Clear();
+                try
+                {
+                    await _hostSettingsRepository.Clear();
+                }
+                catch (Exception ex)
+                {
+                    _log.Error("Failed to clear stored host settings after database restore", ex);
+                }
             }
         }
     }
