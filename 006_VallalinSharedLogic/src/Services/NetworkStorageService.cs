@@ -60,6 +60,8 @@ namespace Vallalin.SharedLogic.Services {
 				// The record was deleted by DisconnectAsync above, so this normally starts from a
 				// new entity.
 				NetworkStorageEntity entity = await _networkStorageRepository.GetAsync(cancellationToken) ?? new NetworkStorageEntity();
+				// The stored password is carried over from the record read before the disconnect.
+				entity.Password = entity.Password ?? current?.Password;
 				entity.Login = storage.Login;
 				entity.Path = storage.Path;
 				entity.Server = storage.Server;
