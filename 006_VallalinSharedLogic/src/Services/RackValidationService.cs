@@ -16,9 +16,8 @@ namespace Vallalin.SharedLogic.Services
         /// </summary>
         public static bool ValidateHosts(HashSet<HostEntity> hosts)
         {
-            // Host.Model is read here without a null check, although later filters test it for
-            // null.
-            var hostsWithoutBlades = hosts.Where(x => x.Model.FormFactor != FormFactor.Module && !x.IsDeleted).ToList();
+            // Hosts without a model are kept here; later filters test Host.Model for null.
+            var hostsWithoutBlades = hosts.Where(x => (x.Model == null || x.Model.FormFactor != FormFactor.Module) && !x.IsDeleted).ToList();
 
             //если лезвия либо сервера занимают один юнит, то они должны отличаться слотом
             var bladesBelongingToVirtualRack = hostsWithoutBlades.Where(x => x.Model != null
