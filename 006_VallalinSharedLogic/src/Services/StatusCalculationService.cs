@@ -322,7 +322,7 @@ namespace Vallalin.SharedLogic.Services
 						variable.Description,
 						index,
 						checkResult.VariableStatus,
-						variable.Value.ToString(),
+						variable.Value?.ToString(),
 						previousSensor.CurrentValue,
 						checkResult.RangeMin,
 						checkResult.RangeMax);
@@ -333,7 +333,7 @@ namespace Vallalin.SharedLogic.Services
 						variable.Description,
 						index,
 						checkResult.VariableStatus,
-						variable.Value.ToString(),
+						variable.Value?.ToString(),
 						previousSensor.CurrentValue,
 						checkResult.RangeMin,
 						checkResult.RangeMax);					
@@ -344,7 +344,7 @@ namespace Vallalin.SharedLogic.Services
 						variable.Description,
 						index,
 						checkResult.VariableStatus,
-						variable.Value.ToString(),
+						variable.Value?.ToString(),
 						previousSensor.CurrentValue);
 				}
 			}
@@ -365,7 +365,7 @@ namespace Vallalin.SharedLogic.Services
 		{
 			// Value is cast to string, so a non-string value throws here instead of failing the
 			// parse.
-			bool toRes = TryParse((string)variable.Value, out T value, variable.Type);
+			bool toRes = TryParse((string)variable.Value, out T value, variable.Type) && variable.Value != null;
 			CheckSensorResult result = new CheckSensorResult()
 			{
 				VariableStatus = variable.Status
