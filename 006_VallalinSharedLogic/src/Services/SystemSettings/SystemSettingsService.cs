@@ -79,7 +79,7 @@ namespace Vallalin.SharedLogic.Services.SystemSettings
             {
                 await _settingsRepository.Save(new SettingsEntity { Key = MOBILE_HOST_DISABLED_KEY, Value = settings.MobileHostCommandsDisabled.ToString()});
                 
-                if (!prevSettings.MobileHostCommandsDisabled)
+                if (prevSettings.MobileHostCommandsDisabled)
                 {
                     var message = _systemEventMessageBuilder.Build(SystemEventCode.MobileHostCommandExecutionEnabled);
                     await _systemEventProcessor.Process(SystemEventCode.MobileHostCommandExecutionEnabled, message.Name, message.Description, SystemEventSeverity.Information, userId, userIpAddress)
