@@ -26,7 +26,7 @@ public class VariableService
     /// </summary>
     public async Task<IList<VariableEntity>> EnsureVariables(StateInfo stateInfo)
     {
-        var result = new Dictionary<string, VariableEntity>();
+        var result = new Dictionary<string, VariableEntity>(StringComparer.InvariantCultureIgnoreCase);
         var existing = await _variableRepository.GetAll().ConfigureAwait(false);
         // Keys match case-insensitively, so "CPU" and "cpu" in the same block resolve to one
         // stored variable. ToDictionary throws if two stored ids differ only by case.
@@ -41,8 +41,9 @@ public class VariableService
                 {
                     var variableEntity = CreateVariable(objectBlockItem, false, objectBlock.Summary.BlockName);
                     toBeSaved.Add(variableEntity);
-                    // Add throws if the key is already in the result. A name that appears twice in
-                    // a block and is not stored yet reaches this line twice and fails.
+                    // The new entity is also put in varMap, so a name that appears again in the
+                    // block takes the existing-variable branch.
+                    varMap.Add(key, variableEntity);
                     result.Add(key, variableEntity);
                 }
                 else
@@ -81,6 +82,7 @@ public class VariableService
                         {
                             var variableEntity = CreateVariable(objectBlockItem, true, objectBlock.Summary.BlockName);
                             toBeSaved.Add(variableEntity);
+                            varMap.Add(key, variableEntity);
                             result.Add(key, variableEntity);
                         }
                         else
