@@ -91,7 +91,8 @@ namespace torderio.Cpu3450a2
 
             if (string.IsNullOrEmpty(cmdRes))
                 return processResult(cmdRes);
-            string json = Process3450A2Output(cmdRes, cmd2);
+            string json = Process3450A2Output(cmdRes,
+                $"ipmitool  -I lanplus -H {options.Host} -U {options.Username} -P ****** raw 0x32 0x5b 0x1 0x1 0x{options.Slot:X}");
 
             return processResult(json);
         }
