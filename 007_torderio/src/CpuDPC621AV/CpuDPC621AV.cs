@@ -138,7 +138,7 @@ namespace torderio.CpuDPC621AV
             hexRes.id = RunCommand(options, cmd);
             if (!IpmiRawOutputUtil.IsOutputValid(hexRes.id))
             {
-                return processResult("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace("\"", "\"\"") + "\" }");
+                return processResult("{ \"_error\": \"Unable to send IPMI RAW command: " + MaskPassword(cmd, options.Password).Replace("\"", "\"\"") + "\" }");
             }
             else
             {
@@ -181,7 +181,7 @@ namespace torderio.CpuDPC621AV
                 || !IpmiRawOutputUtil.IsOutputValid(hexRes.totalCores)
                 || !IpmiRawOutputUtil.IsOutputValid(hexRes.states))
             {
-                return processResult("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace("\"", "\"\"") + "\" }");
+                return processResult("{ \"_error\": \"Unable to send IPMI RAW command: " + MaskPassword(cmd, options.Password).Replace("\"", "\"\"") + "\" }");
             }
 
             string json = CpuDPC621AVOutput(hexRes, cmd);
@@ -199,7 +199,7 @@ namespace torderio.CpuDPC621AV
                 RunCommand(options, cmd);
             if (!IpmiRawOutputUtil.IsOutputValid(ccmdRes))
             {
-                return processResult("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace("\"", "\"\"") + "\" }");
+                return processResult("{ \"_error\": \"Unable to send IPMI RAW command: " + MaskPassword(cmd, options.Password).Replace("\"", "\"\"") + "\" }");
             }
             HexUtils hex = new HexUtils();
             byte[] bytes = hex.HexStringToBytes(ccmdRes);
@@ -220,12 +220,17 @@ namespace torderio.CpuDPC621AV
             var ccmdRes =
                 RunCommand(options, cmd);
 
-            string json = ProcessCPUUtilizationOutput(ccmdRes, cmd);
+            string json = ProcessCPUUtilizationOutput(ccmdRes, MaskPassword(cmd, options.Password));
 
             return processResult(json);
         }
 
 
+
+        private static string MaskPassword(string cmd, string password)
+        {
+            return cmd.Replace("-P " + password + " ", "-P ****** ");
+        }
 
         public static string ProcessCPUUtilizationOutput(string text, string cmd)
         {
