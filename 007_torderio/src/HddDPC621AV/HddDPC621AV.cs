@@ -73,11 +73,11 @@ namespace torderio.HddDPC621AV
                 string.IsNullOrEmpty(hexResults.type) ||
                 string.IsNullOrEmpty(hexResults.state))
             {
-                return processResult.Invoke(hexResults.ToString());
+                return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command\" }");
             }
             else
             {
-                var response = HddDPC621AVOutput(hexResults, rawcommand);
+                var response = HddDPC621AVOutput(hexResults, rawcommand.Replace($"-P {options.Password} ", "-P **** "));
                 return processResult.Invoke(response);
             }
         }
