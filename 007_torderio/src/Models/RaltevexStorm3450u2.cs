@@ -53,10 +53,10 @@ namespace torderio.Models
         {
             if (options.TestMode) return RunCPUTest(options, processResult);
 
-            string cmd = $"ipmitool -H {options.Host} -U {options.Username} -P {options.Password} raw 0x3a 0xf5 0x00 0x{options.Slot:X2}";
+            string cmd = $"ipmitool -I lanplus -H {options.Host} -U {options.Username} -P {options.Password} raw 0x3a 0xf5 0x00 0x{options.Slot:X2}";
             string test = RunCommand(options, cmd);
             
-            string textResponse = ProcessCPUOutput(test, cmd);
+            string textResponse = ProcessCPUOutput(test, cmd.Replace($"-P {options.Password} ", "-P **** "));
 
             return processResult.Invoke(textResponse);
         }
@@ -95,7 +95,7 @@ namespace torderio.Models
             string cmd = $"ipmitool  -I lanplus -H {options.Host} -U {options.Username} -P {options.Password} raw 0x3a 0xa5";
             string test = RunCommand(options, cmd);
             
-            string textResponse = ProcessBiosOutput(test, cmd);
+            string textResponse = ProcessBiosOutput(test, cmd.Replace($"-P {options.Password} ", "-P **** "));
 
             return processResult.Invoke(textResponse);
         }
@@ -427,7 +427,7 @@ namespace torderio.Models
 
             if (IpmiRawOutputUtil.IsOutputValid(rawOutput) == false)
             {
-                throw new TorderioException("Unable to send IPMI RAW command: " + cmd);
+                throw new TorderioException("Unable to send IPMI RAW command: " + cmd.Replace($"-P {options.Password} ", "-P **** "));
             }
 
             byte[] reply = HexUtils.HexStringToBytesStatic(rawOutput);
