@@ -116,7 +116,7 @@ namespace torderio.RamDPC621AV
             string res = RunCommand(options, cmd);
             if (!IpmiRawOutputUtil.IsOutputValid(res))
             {
-                return processResult.Invoke( "{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace("\"", "\"\"") + "\" }");
+                return processResult.Invoke( "{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace($"-P {options.Password} ", "-P **** ").Replace("\"", "\"\"") + "\" }");
             }
 
             if (res.Contains("Error: Unable to establish IPMI v2 / RMCP+ session") ) {
@@ -142,7 +142,7 @@ namespace torderio.RamDPC621AV
             string res = RunCommand(options, cmd);
             if (!IpmiRawOutputUtil.IsOutputValid(res))
             {
-                return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace("\"", "\"\"") + "\" }");
+                return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace($"-P {options.Password} ", "-P **** ").Replace("\"", "\"\"") + "\" }");
             }
 
             HexUtils hexUtils = new HexUtils();
@@ -158,7 +158,7 @@ namespace torderio.RamDPC621AV
             ramHexResult.id = RunCommand(options, cmd);
             if (!IpmiRawOutputUtil.IsOutputValid(ramHexResult.id))
             {
-                return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace("\"", "\"\"") + "\" }");
+                return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace($"-P {options.Password} ", "-P **** ").Replace("\"", "\"\"") + "\" }");
             }
 
             if (ramHexResult.id.Contains("Error: Unable to establish IPMI v2 / RMCP+ session"))
@@ -206,7 +206,7 @@ namespace torderio.RamDPC621AV
             !IpmiRawOutputUtil.IsOutputValid(ramHexResult.type) ||
             !IpmiRawOutputUtil.IsOutputValid(ramHexResult.deviceLocator))
             {
-                return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace("\"", "\"\"") + "\" }");
+                return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace($"-P {options.Password} ", "-P **** ").Replace("\"", "\"\"") + "\" }");
             }
 
             string res = RamDPC621AVOutput(ramHexResult, cmd);
