@@ -27,9 +27,9 @@ namespace solnorio.Commands
             {
                 RestClient restClient = new RestClient(opts.Host, opts.Protocol, opts.Username, opts.Password, false);
 
-                // The credentials travel in the query string without URL encoding, so characters
-                // like '&' or '#' in them alter the request.
-                string loginUrl = $"api/arbf/session?username={opts.Username}&password={opts.Password}";
+                // The credentials travel in the query string and are URL encoded, so characters
+                // like '&' or '#' in them do not alter the request.
+                string loginUrl = $"api/arbf/session?username={Uri.EscapeDataString(opts.Username)}&password={Uri.EscapeDataString(opts.Password)}";
 
                 // The password is masked here so it does not reach the log.
                 _log.Debug($"Login url: api/arbf/session?username={opts.Username}&password=***");
