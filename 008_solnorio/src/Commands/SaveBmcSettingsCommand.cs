@@ -25,7 +25,7 @@ namespace solnorio.Commands
 
                 RestClient restClient = new RestClient(opts.Host, opts.Protocol, opts.Username, opts.Password, false);
 
-                string loginUrl = $"api/arbf/session?username={opts.Username}&password={opts.Password}";
+                string loginUrl = $"api/arbf/session?username={Uri.EscapeDataString(opts.Username)}&password={Uri.EscapeDataString(opts.Password)}";
 
                 _log.Debug($"Login url: api/arbf/session?username={opts.Username}&password=***, host:{opts.Host}, protocol:{opts.Protocol}");
 
