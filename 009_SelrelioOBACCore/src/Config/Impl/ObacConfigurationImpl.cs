@@ -189,6 +189,7 @@ namespace Selrelio.OBAC.Core.Config.Impl
         public async Task DeleteSubject(SubjectTypeEnum subjectType, int subjectId, bool force = false)
         {
             EnsureSubjectType(subjectType);
+            _cacheBackend.Invalidate(subjectId, null, null);
             await _store.DeleteUserSubject(subjectId);
         }
 
