@@ -119,6 +119,7 @@ namespace Vallalin.Common.HttpClients.AgentApi
 
                 if (response.StatusCode == HttpStatusCode.Forbidden)
                 {
+                    result ??= new HostBiosSettingsUpdateResponseModel();
                     if (hostBiosSettingsUpdateModel.Password == null)
                     {
                         result.RequirePassword = true;
