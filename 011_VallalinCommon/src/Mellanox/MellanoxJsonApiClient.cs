@@ -371,7 +371,7 @@ namespace Vallalin.Common.Mellanox
             ServicePointManager.Expect100Continue = false;
             var httpWebRequest = (HttpWebRequest)WebRequest.Create(uri);
             if (_protocol == "https")
-                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(delegate { return true; });
+                httpWebRequest.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(delegate { return true; });
             httpWebRequest.CookieContainer = _cookies;
             httpWebRequest.Method = "POST";
             httpWebRequest.ContentType = "application/x-www-form-urlencoded";
@@ -386,7 +386,7 @@ namespace Vallalin.Common.Mellanox
             ServicePointManager.Expect100Continue = false;
             var httpWebRequest = (HttpWebRequest)WebRequest.Create(uri);
             if (_protocol == "https")
-                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(delegate { return true; });
+                httpWebRequest.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(delegate { return true; });
             httpWebRequest.CookieContainer = _cookies;
             httpWebRequest.Method = "GET";
             return httpWebRequest;
@@ -400,7 +400,7 @@ namespace Vallalin.Common.Mellanox
 
             var httpWebRequest = (HttpWebRequest)WebRequest.Create(uri);
             if (_protocol == "https")
-                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(delegate { return true; });
+                httpWebRequest.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(delegate { return true; });
             httpWebRequest.CookieContainer = _cookies;
             httpWebRequest.Method = "POST";
             httpWebRequest.ContentType = "application/json";
@@ -415,7 +415,7 @@ namespace Vallalin.Common.Mellanox
 
             var httpWebRequest = (HttpWebRequest)WebRequest.Create(uri);
             if (_protocol == "https")
-                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(delegate { return true; });
+                httpWebRequest.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(delegate { return true; });
             httpWebRequest.CookieContainer = _cookies;
             httpWebRequest.Method = "POST";
             httpWebRequest.ContentType = "application/x-www-form-urlencoded";
