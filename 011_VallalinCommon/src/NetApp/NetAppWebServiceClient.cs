@@ -158,7 +158,7 @@ namespace Vallalin.Common.NetApp
             var request = (HttpWebRequest)WebRequest.Create(url);
             
             if(_protocol == "https")
-                ServicePointManager.ServerCertificateValidationCallback =
+                request.ServerCertificateValidationCallback =
                     (sender, cert, chain, sslPolicyErrors) => true;
             
             request.CookieContainer = _cookies;
@@ -191,6 +191,12 @@ namespace Vallalin.Common.NetApp
             }
             catch(WebException e)
             {
+                if((e.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Unauthorized)
+                {
+                    message = "not authorized for URL " + HidePassword(url);
+                    _log.Debug(message);
+                    throw new VallalinNotAuthorizedException(message);
+                }
                 message = $"Not connected for URL {HidePassword(url)}. {Environment.NewLine} {e.Message}";
                 _log.Debug(message);
                 throw new VallalinNotConnectedException(message);
@@ -202,7 +208,7 @@ namespace Vallalin.Common.NetApp
             var request = (HttpWebRequest)WebRequest.Create(url);
             
             if(_protocol == "https")
-                ServicePointManager.ServerCertificateValidationCallback =
+                request.ServerCertificateValidationCallback =
                     (sender, cert, chain, sslPolicyErrors) => true;
             
             request.CookieContainer = _cookies;
@@ -235,6 +241,12 @@ namespace Vallalin.Common.NetApp
             }
             catch(WebException e)
             {
+                if((e.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Unauthorized)
+                {
+                    message = "not authorized for URL " + HidePassword(url);
+                    _log.Debug(message);
+                    throw new VallalinNotAuthorizedException(message);
+                }
                 message = $"Not connected for URL {HidePassword(url)}. {Environment.NewLine} {e.Message}";
                 _log.Debug(message);
                 throw new VallalinNotConnectedException(message);
