@@ -21,10 +21,6 @@ namespace Vallalin.Common.NetAppFas
         public NetAppFasApiClient(string hostname, string protocol, string userName, string passwd, bool extendedLogging = false)
         {
             _protocol = !string.IsNullOrEmpty(protocol) ? protocol : System.Configuration.ConfigurationManager.AppSettings["NetAppFasProtocol"] ?? "http";
-            if(_protocol == "https")
-                ServicePointManager.ServerCertificateValidationCallback =
-                    (sender, cert, chain, sslPolicyErrors) => true;
-
             _hostname = hostname;
             _authHeader = CreateAutorizationHeader(userName, passwd);
             _extendedLogging = extendedLogging;
@@ -60,6 +56,8 @@ namespace Vallalin.Common.NetAppFas
             }
             catch (WebException e)
             {
+                if ((e.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Unauthorized)
+                    throw new VallalinNotAuthorizedException($"Не удалось выполнить аутентификацию {request.RequestUri}");
                 throw new VallalinNotConnectedException("Ошибка обработки запроса: " + e.Message);
             }
             
@@ -103,6 +101,8 @@ namespace Vallalin.Common.NetAppFas
             string requestUrl = $"{_protocol}://{_hostname}/{command}";
             ServicePointManager.Expect100Continue = false;
             var request = (HttpWebRequest)WebRequest.Create(requestUrl);
+            if (_protocol == "https")
+                request.ServerCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) => true;
             request.Headers.Add(HttpRequestHeader.Authorization, _authHeader);
             request.Method = "GET";
             return request;
