@@ -29,12 +29,14 @@ public static class Bash
         
         // Standard output is read to the end before WaitForExit so the process cannot block on a
         // full output pipe.
+        var errorTask = process.StandardError.ReadToEndAsync();
         var output = new BashOutput {Standard = process.StandardOutput.ReadToEnd()};
-        // Standard error is read only when stdout is empty, so Error stays null whenever there is
-        // any normal output.
+        var error = errorTask.Result;
+        // Standard error is drained alongside stdout but kept only when stdout is empty, so Error
+        // stays null whenever there is any normal output.
         if (string.IsNullOrEmpty(output.Standard))
         {
-            output.Error = process.StandardError.ReadToEnd();    
+            output.Error = error;    
         }
         process.WaitForExit();
         return output;
