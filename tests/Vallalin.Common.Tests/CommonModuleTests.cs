@@ -30,4 +30,16 @@ public class CommonModuleTests
         Assert.Equal("ok", container.Resolve<IProcessRunnerEx>().RunProcess("echo ok").Output.Trim());
         Assert.True(container.Resolve<Func<IVallalinScriptEngine>>()().Evaluate("x > 1", new Dictionary<string, object> { ["x"] = 2 }));
     }
+
+    /// <summary>
+    /// A child that writes more to stderr than a pipe holds before it prints its output still ends.
+    /// </summary>
+    [Fact]
+    public void ProcessRunnerReadsPastMuchStderr()
+    {
+        var run = Task.Run(() => new ProcessRunner().RunProcess("/bin/sh", "-c \"head -c 1000000 /dev/zero >&2; echo ok\""));
+
+        Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Equal("ok", run.Result.Output.Trim());
+    }
 }

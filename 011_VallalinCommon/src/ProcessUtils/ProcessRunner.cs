@@ -91,9 +91,11 @@ public class ProcessRunner : IProcessRunner
     /// </summary>
     protected virtual string GetOutput(Process process)
     {
+        var errorTask = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
+        var error = errorTask.Result;
         if (string.IsNullOrEmpty(output))
-            output = process.StandardError.ReadToEnd();
+            output = error;
         return output;
     }
 }
