@@ -56,12 +56,13 @@ namespace Vallalin.Common.Shell
         }
 
         /// <summary>
-        /// The normalized command text becomes the file name as is, so the file name keeps its
-        /// spaces and argument characters.
+        /// The normalized command text becomes the file name with directory separators replaced
+        /// by '_', so the file name keeps its spaces and other argument characters.
         /// </summary>
         private string MakeFilename(string folder, string command)
         {
-            return Path.Combine(folder, command + ".data");
+            var name = command.Replace(Path.DirectorySeparatorChar, '_').Replace(Path.AltDirectorySeparatorChar, '_');
+            return Path.Combine(folder, name + ".data");
         }
 
         /// <summary>
