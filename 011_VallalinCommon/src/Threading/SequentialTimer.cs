@@ -20,12 +20,14 @@ public class SequentialTimer : IDisposable
     private readonly Timer _timer;
     private ObjectHolder<TimeSpan> _timeout;
     private ObjectHolder<DateTime> _dateFromWhichExecutionIsAllowed;
+    private ObjectHolder<TimeSpan> _requestedTimeout;
     private readonly ILog _log = LogManager.GetLogger(typeof(SequentialTimer));
 
     public SequentialTimer()
     {
         // Starts disabled until ChangeTimeout sets an interval.
         _timeout = new ObjectHolder<TimeSpan>(Timeout.InfiniteTimeSpan);
+        _requestedTimeout = _timeout;
         _timer = new Timer(OnTimerCallback, null, _timeout.Obj, Timeout.InfiniteTimeSpan);
         _dateFromWhichExecutionIsAllowed = new ObjectHolder<DateTime>(DateTime.MinValue);
         LogErrors = true;
@@ -37,6 +39,7 @@ public class SequentialTimer : IDisposable
 
     public void ChangeTimeout(TimeSpan timeout)
     {
+        Interlocked.Exchange(ref _requestedTimeout, new ObjectHolder<TimeSpan>(timeout));
         UpdateTimeouts(timeout);
 
         ConfigureNextTick();
@@ -54,6 +57,8 @@ public class SequentialTimer : IDisposable
             // reached.
             if (now >= _dateFromWhichExecutionIsAllowed.Obj)
             {
+                // Restores the full requested interval after a shortened last chunk.
+                UpdateTimeouts(_requestedTimeout.Obj);
                 await AsyncEventRaiser.SafeRaiseSequentiallyAsync(Tick, this).ConfigureAwait(false);
             }
             else
