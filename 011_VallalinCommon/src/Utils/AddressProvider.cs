@@ -44,7 +44,7 @@ public static class AddressProvider
             return ipAll.FirstOrDefault();
         }
 
-        return GetLocalIPv4Address().ToString();
+        return GetLocalIPv4Address()?.ToString();
     }
 
     private static string[] TryGetIPsBash(string command)
