@@ -67,9 +67,8 @@ public class HexUtils
     
     public static string GetStringFromBytes(byte[] data, int index, int maxLength)
     {
-        // When the data is short, the limit is cut one below the remaining bytes, so the last byte
-        // is never read.
-        if (data.Length - index < maxLength) maxLength = data.Length - index - 1;
+        // When the data is short, the limit is cut to the remaining bytes.
+        if (data.Length - index < maxLength) maxLength = data.Length - index;
         int ind = Array.IndexOf(data, (byte)0x00, index, maxLength);
         // ind > 0 rather than ind >= 0, so a terminator at index 0 is not honoured.
         if (ind > 0) maxLength = ind - index;
