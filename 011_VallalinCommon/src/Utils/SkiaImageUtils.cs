@@ -62,7 +62,7 @@ public static class SkiaImageUtils
         var lines = text.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
         var lineHeight = paint.TextSize * 1.2f;
         var totalTextHeight = lines.Length * lineHeight;
-        var startY = (height - totalTextHeight) / 2;
+        var startY = ((height - totalTextHeight) / 2) - paint.FontMetrics.Ascent;
 
         foreach (var line in lines)
         {
