@@ -23,6 +23,7 @@ public class Nfs : INfs
         {
             var msg = $"'{nfsSource}' is already mounted to '{localPoint}'";
             _log.Warn(msg);
+            return;
         }
 
         try
@@ -164,10 +165,12 @@ public class Nfs : INfs
     
     private static string GetOutput(Process process)
     {
+        var errorTask = process.StandardError.ReadToEndAsync();
         string strOutput = process.StandardOutput.ReadToEnd();
+        var error = errorTask.Result;
 
         if (string.IsNullOrEmpty(strOutput))
-            strOutput = process.StandardError.ReadToEnd();
+            strOutput = error;
 
         return strOutput;
     }
