@@ -69,6 +69,8 @@ public class RaidixClient
         }
         catch (Exception e)
         {
+            if ((e as WebException)?.Response is HttpWebResponse { StatusCode: HttpStatusCode.Unauthorized })
+                throw new VallalinNotAuthorizedException("Ошибка авторизации");
             throw new VallalinNotConnectedException("Ошибка обработки авторизации: " + e.Message);
         }
     }
@@ -111,6 +113,8 @@ public class RaidixClient
         }
         catch (WebException ex)
         {
+            if ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Unauthorized)
+                throw new VallalinNotAuthorizedException("Ошибка авторизации");
             throw new VallalinNotConnectedException("Ошибка обработки авторизации: " + ex.Message);
         }
     }
