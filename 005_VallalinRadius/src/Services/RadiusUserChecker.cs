@@ -87,9 +87,11 @@ namespace Vallalin.Radius.Services
 
         private string GetOutput(Process process)
         {
+            var errorTask = process.StandardError.ReadToEndAsync();
             var output = process.StandardOutput.ReadToEnd();
+            var error = errorTask.Result;
             if (string.IsNullOrEmpty(output))
-                output = process.StandardError.ReadToEnd();
+                output = error;
             return output;
         }
     }

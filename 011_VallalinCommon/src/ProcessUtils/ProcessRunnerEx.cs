@@ -6,9 +6,10 @@ public class ProcessRunnerEx : ProcessRunner, IProcessRunnerEx
 {
     protected override string GetOutput(Process process)
     {
-        // Returns stdout followed by stderr; stdout is read fully first, so a child that writes a
-        // lot to stderr can block this read.
+        // Returns stdout followed by stderr; stderr is read alongside stdout, so a child that
+        // writes a lot to stderr cannot block this read.
+        var errorTask = process.StandardError.ReadToEndAsync();
         return process.StandardOutput.ReadToEnd()
-               + process.StandardError.ReadToEnd();
+               + errorTask.Result;
     }
 }
