@@ -547,10 +547,10 @@ namespace Vallalin.SharedLogic.Services
       var compiler = new FormatCompiler();
 
       string deviceTemplateText =
-        File.ReadAllText(Path.Combine(Directory.GetCurrentDirectory(), "Mustache", "Templates", "DeviceLogTemplate.txt"));
+        File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Mustache", "Templates", "DeviceLogTemplate.txt"));
       _deviceTextGenerator = compiler.Compile(deviceTemplateText);
 
-      string vallalinTemplateText = File.ReadAllText(Path.Combine(Directory.GetCurrentDirectory(), "Mustache", "Templates", "VallalinTemplate.txt"));
+      string vallalinTemplateText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Mustache", "Templates", "VallalinTemplate.txt"));
       _vallalinTextGenerator = compiler.Compile(vallalinTemplateText);
     }
   }

@@ -16,10 +16,10 @@ public class HostEventsTemplateRepository
     private const string HostEvents = "HostEvents";
     private const string Templates = "Templates";
     /// <summary>
-    /// Resolved once, when the class is first used, from the current directory rather than the
-    /// assembly location. Changing the working directory afterwards does not move it.
+    /// Resolved once, when the class is first used, from the application's base folder, so the
+    /// working directory does not move it.
     /// </summary>
-    private static readonly string FolderPath = Path.Combine(Directory.GetCurrentDirectory(), TextTemplates,
+    private static readonly string FolderPath = Path.Combine(AppContext.BaseDirectory, TextTemplates,
         HostEvents, Templates);
 
     public HostEventsTemplateRepository(IAppCache cache)

@@ -16,10 +16,10 @@ public class SystemEventTemplateRepository
     private const string Templates = nameof(Templates);
 
     /// <summary>
-    /// This is resolved once per process from the current working directory, not from the assembly
-    /// location. Starting the process from another directory makes every template read as empty.
+    /// This is resolved once per process from the application's base folder, so the templates are
+    /// found whatever the working directory.
     /// </summary>
-    private static readonly string FolderPath = Path.Combine(Directory.GetCurrentDirectory(),
+    private static readonly string FolderPath = Path.Combine(AppContext.BaseDirectory,
         TextTemplates, SystemEvents,Templates);
 
     private readonly IAppCache _cache;
