@@ -123,7 +123,7 @@ namespace torderio
                 return processResult.Invoke(ret);
             }
 
-            string output = Process3450A2Output(ret, cmd);
+            string output = Process3450A2Output(ret, cmd.Replace($"-P {options.Password} ", "-P **** "));
             return processResult.Invoke(output);
         }
     }
