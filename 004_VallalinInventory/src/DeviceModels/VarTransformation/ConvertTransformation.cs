@@ -78,7 +78,7 @@ namespace Vallalin.Inventory.DeviceModels.VarTransformation
             {
                 // In Status mode the parsed DateTime is written back as text using the current
                 // culture's default format.
-                clone.Status = newValue.ToString();
+                clone.Status = newValue?.ToString();
             }
 
             return new ValueTask<ReceivedData>(clone);
