@@ -87,7 +87,7 @@ namespace Vallalin.Dal.Repositories.Schedule
         }
 
         /// <summary>
-        /// Returns the stored row as it was before the merge, plus a diff against the new values;
+        /// Returns the stored row with the new values merged in, plus a diff against the old values;
         /// both are null/empty when no row has the id.
         /// </summary>
         public async Task<Tuple<ScheduleEntity, string>> Update(ScheduleEntity schedule, bool updateLastStartTime, bool updateFromEngine)
@@ -107,17 +107,18 @@ namespace Vallalin.Dal.Repositories.Schedule
                 // rejected.
                 if (target.GetState() != ScheduleState.Executing || updateFromEngine)
                 {
-                    // Times are normalised to UTC before diffing, otherwise identical instants in
-                    // different zones would show as changes.
-                    AdjustUtcTimeFormat(target);
-                    diff = target.GetDiff(schedule);
-                    
                     // Unless asked, the caller's last start time is replaced by the stored one so
-                    // ordinary edits cannot reset it.
+                    // ordinary edits cannot reset it. It is taken before the times are normalised,
+                    // as the stored value is already UTC.
                     if (!updateLastStartTime)
                     {
                         schedule.LastStartTime = target.LastStartTime;
                     }
+
+                    // Times are normalised to UTC before diffing, otherwise identical instants in
+                    // different zones would show as changes.
+                    AdjustUtcTimeFormat(target);
+                    diff = target.GetDiff(schedule);
 
                     target.SetState(schedule.State);
                     // MergeAsync copies the detached schedule onto the session's instance, so the
