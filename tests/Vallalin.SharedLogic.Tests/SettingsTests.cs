@@ -18,7 +18,7 @@ using Xunit;
 namespace Vallalin.SharedLogic.Tests;
 
 /// <summary>
-/// SMTP, warranty, licence and server-certificate settings as the host's container wires them (#21).
+/// SMTP, warranty, licence and server-certificate settings as the host's container wires them.
 /// </summary>
 [Collection(nameof(SharedLogicContainer))]
 public class SettingsTests

@@ -45,21 +45,20 @@ namespace Vallalin.SharedLogic.Services
 			// file name.
 			var (file, hasFiles) = await VallalinZip.CreateZipArchive(logsDir, $"logs_{date:yyyy_MM_dd}.zip", filter: path =>
 			{
-				var doExclude = false;
-				// Files that are already .zip are never excluded by this rule. Other files are
-				// excluded if last written before now minus LogsLifeTimeBeforeArchiveInDays; for
-				// example, with 7 days, a run on the 10th excludes files last written before the
-				// 3rd.
+				var doArchive = false;
+				// Files that are already .zip are never archived (and so never deleted). Other files
+				// are archived, then deleted, if last written before now minus
+				// LogsLifeTimeBeforeArchiveInDays; for example, with 7 days, a run on the 10th
+				// archives files last written before the 3rd.
 				if (Path.GetExtension(path) != ".zip")
 				{
 					var fileInfo = new FileInfo(path);
 					if (fileInfo.LastWriteTime < date.Subtract(TimeSpan.FromDays(LogsArchiveConfig.LogsLifeTimeBeforeArchiveInDays)))
 					{
-						doExclude
-							= true;
+						doArchive = true;
 					}
 				}
-				return doExclude;
+				return doArchive;
 			});
 
 			// The zip is written only if something went into it, so a pass with nothing to archive
