@@ -6,6 +6,7 @@ using log4net;
 using Newtonsoft.Json;
 using System;
 using System.Linq;
+using Vallalin.Common.Extensions;
 
 namespace torderio
 {
@@ -123,7 +124,7 @@ namespace torderio
                 return processResult.Invoke(ret);
             }
 
-            string output = Process3450A2Output(ret, cmd.Replace($"-P {options.Password} ", "-P **** "));
+            string output = Process3450A2Output(ret, cmd.HidePassword());
             return processResult.Invoke(output);
         }
     }

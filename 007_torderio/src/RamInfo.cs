@@ -2,6 +2,7 @@ using Vallalin.Common.Ipmi;
 using torderio.Options;
 using Newtonsoft.Json;
 using System;
+using Vallalin.Common.Extensions;
 
 namespace torderio {
     public class RamInfo : CommandBase {
@@ -82,7 +83,7 @@ namespace torderio {
             string cmd = $"ipmitool -I lanplus -H {options.Host} -U {options.Username} -P {options.Password} raw 0x32 0x5b 0x1 0x2 0x{options.Slot.ToString("X")}";
             string res = RunCommand(options, cmd);
             if (!IpmiRawOutputUtil.IsOutputValid(res)) {
-                return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace("-P " + options.Password, "-P ****").Replace("\"", "\"\"") + "\" }");
+                return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.HidePassword().Replace("\"", "\"\"") + "\" }");
             }
 
             Vallalin.Common.Ipmi.RamInfo ramInfo = new RamInfoParser().ParseRamInfo(res.Trim());

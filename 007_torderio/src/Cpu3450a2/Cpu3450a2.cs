@@ -3,6 +3,7 @@ using Vallalin.Common.Utils;
 using Vallalin.Common.Ipmi;
 using torderio.Options;
 using Newtonsoft.Json;
+using Vallalin.Common.Extensions;
 
 namespace torderio.Cpu3450a2
 {
@@ -91,8 +92,7 @@ namespace torderio.Cpu3450a2
 
             if (string.IsNullOrEmpty(cmdRes))
                 return processResult(cmdRes);
-            string json = Process3450A2Output(cmdRes,
-                $"ipmitool  -I lanplus -H {options.Host} -U {options.Username} -P ****** raw 0x32 0x5b 0x1 0x1 0x{options.Slot:X}");
+            string json = Process3450A2Output(cmdRes, cmd2.HidePassword());
 
             return processResult(json);
         }

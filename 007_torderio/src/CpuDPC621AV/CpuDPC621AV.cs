@@ -4,6 +4,7 @@ using Vallalin.Common.Ipmi;
 using torderio.Options;
 using torderio.Models;
 using Newtonsoft.Json;
+using Vallalin.Common.Extensions;
 
 namespace torderio.CpuDPC621AV
 {
@@ -138,7 +139,7 @@ namespace torderio.CpuDPC621AV
             hexRes.id = RunCommand(options, cmd);
             if (!IpmiRawOutputUtil.IsOutputValid(hexRes.id))
             {
-                return processResult("{ \"_error\": \"Unable to send IPMI RAW command: " + MaskPassword(cmd, options.Password).Replace("\"", "\"\"") + "\" }");
+                return processResult("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.HidePassword().Replace("\"", "\"\"") + "\" }");
             }
             else
             {
@@ -181,7 +182,7 @@ namespace torderio.CpuDPC621AV
                 || !IpmiRawOutputUtil.IsOutputValid(hexRes.totalCores)
                 || !IpmiRawOutputUtil.IsOutputValid(hexRes.states))
             {
-                return processResult("{ \"_error\": \"Unable to send IPMI RAW command: " + MaskPassword(cmd, options.Password).Replace("\"", "\"\"") + "\" }");
+                return processResult("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.HidePassword().Replace("\"", "\"\"") + "\" }");
             }
 
             string json = CpuDPC621AVOutput(hexRes, cmd);
@@ -199,7 +200,7 @@ namespace torderio.CpuDPC621AV
                 RunCommand(options, cmd);
             if (!IpmiRawOutputUtil.IsOutputValid(ccmdRes))
             {
-                return processResult("{ \"_error\": \"Unable to send IPMI RAW command: " + MaskPassword(cmd, options.Password).Replace("\"", "\"\"") + "\" }");
+                return processResult("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.HidePassword().Replace("\"", "\"\"") + "\" }");
             }
             HexUtils hex = new HexUtils();
             byte[] bytes = hex.HexStringToBytes(ccmdRes);
@@ -220,17 +221,12 @@ namespace torderio.CpuDPC621AV
             var ccmdRes =
                 RunCommand(options, cmd);
 
-            string json = ProcessCPUUtilizationOutput(ccmdRes, MaskPassword(cmd, options.Password));
+            string json = ProcessCPUUtilizationOutput(ccmdRes, cmd.HidePassword());
 
             return processResult(json);
         }
 
 
-
-        private static string MaskPassword(string cmd, string password)
-        {
-            return cmd.Replace("-P " + password + " ", "-P ****** ");
-        }
 
         public static string ProcessCPUUtilizationOutput(string text, string cmd)
         {

@@ -3,6 +3,7 @@ using torderio.Options;
 using Newtonsoft.Json;
 using Vallalin.Common.Ipmi;
 using Vallalin.Common.Utils;
+using Vallalin.Common.Extensions;
 
 
 namespace torderio.HddDPC621AV
@@ -77,7 +78,7 @@ namespace torderio.HddDPC621AV
             }
             else
             {
-                var response = HddDPC621AVOutput(hexResults, rawcommand.Replace($"-P {options.Password} ", "-P **** "));
+                var response = HddDPC621AVOutput(hexResults, rawcommand.HidePassword());
                 return processResult.Invoke(response);
             }
         }

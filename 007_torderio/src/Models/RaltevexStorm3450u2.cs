@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using Vallalin.Common.Ipmi;
 using Vallalin.Common.Utils;
 using torderio.Options;
+using Vallalin.Common.Extensions;
 
 namespace torderio.Models
 {
@@ -56,7 +57,7 @@ namespace torderio.Models
             string cmd = $"ipmitool -I lanplus -H {options.Host} -U {options.Username} -P {options.Password} raw 0x3a 0xf5 0x00 0x{options.Slot:X2}";
             string test = RunCommand(options, cmd);
             
-            string textResponse = ProcessCPUOutput(test, cmd.Replace($"-P {options.Password} ", "-P **** "));
+            string textResponse = ProcessCPUOutput(test, cmd.HidePassword());
 
             return processResult.Invoke(textResponse);
         }
@@ -95,7 +96,7 @@ namespace torderio.Models
             string cmd = $"ipmitool  -I lanplus -H {options.Host} -U {options.Username} -P {options.Password} raw 0x3a 0xa5";
             string test = RunCommand(options, cmd);
             
-            string textResponse = ProcessBiosOutput(test, cmd.Replace($"-P {options.Password} ", "-P **** "));
+            string textResponse = ProcessBiosOutput(test, cmd.HidePassword());
 
             return processResult.Invoke(textResponse);
         }
@@ -427,7 +428,7 @@ namespace torderio.Models
 
             if (IpmiRawOutputUtil.IsOutputValid(rawOutput) == false)
             {
-                throw new TorderioException("Unable to send IPMI RAW command: " + cmd.Replace($"-P {options.Password} ", "-P **** "));
+                throw new TorderioException("Unable to send IPMI RAW command: " + cmd.HidePassword());
             }
 
             byte[] reply = HexUtils.HexStringToBytesStatic(rawOutput);

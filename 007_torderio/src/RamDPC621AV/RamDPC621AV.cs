@@ -4,6 +4,7 @@ using Vallalin.Common.Utils;
 using torderio.Options;
 using Newtonsoft.Json;
 using System;
+using Vallalin.Common.Extensions;
 
 namespace torderio.RamDPC621AV
 {
@@ -116,7 +117,7 @@ namespace torderio.RamDPC621AV
             string res = RunCommand(options, cmd);
             if (!IpmiRawOutputUtil.IsOutputValid(res))
             {
-                return processResult.Invoke( "{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace($"-P {options.Password} ", "-P **** ").Replace("\"", "\"\"") + "\" }");
+                return processResult.Invoke( "{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.HidePassword().Replace("\"", "\"\"") + "\" }");
             }
 
             if (res.Contains("Error: Unable to establish IPMI v2 / RMCP+ session") ) {
@@ -142,7 +143,7 @@ namespace torderio.RamDPC621AV
             string res = RunCommand(options, cmd);
             if (!IpmiRawOutputUtil.IsOutputValid(res))
             {
-                return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace($"-P {options.Password} ", "-P **** ").Replace("\"", "\"\"") + "\" }");
+                return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.HidePassword().Replace("\"", "\"\"") + "\" }");
             }
 
             HexUtils hexUtils = new HexUtils();
@@ -158,7 +159,7 @@ namespace torderio.RamDPC621AV
             ramHexResult.id = RunCommand(options, cmd);
             if (!IpmiRawOutputUtil.IsOutputValid(ramHexResult.id))
             {
-                return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace($"-P {options.Password} ", "-P **** ").Replace("\"", "\"\"") + "\" }");
+                return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.HidePassword().Replace("\"", "\"\"") + "\" }");
             }
 
             if (ramHexResult.id.Contains("Error: Unable to establish IPMI v2 / RMCP+ session"))
@@ -206,7 +207,7 @@ namespace torderio.RamDPC621AV
             !IpmiRawOutputUtil.IsOutputValid(ramHexResult.type) ||
             !IpmiRawOutputUtil.IsOutputValid(ramHexResult.deviceLocator))
             {
-                return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.Replace($"-P {options.Password} ", "-P **** ").Replace("\"", "\"\"") + "\" }");
+                return processResult.Invoke("{ \"_error\": \"Unable to send IPMI RAW command: " + cmd.HidePassword().Replace("\"", "\"\"") + "\" }");
             }
 
             string res = RamDPC621AVOutput(ramHexResult, cmd);
