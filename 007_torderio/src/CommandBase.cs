@@ -1,6 +1,7 @@
 using Vallalin.Common.Stubs;
 using log4net;
 using System;
+using System.Linq;
 using System.Text;
 
 namespace torderio
@@ -37,7 +38,12 @@ namespace torderio
             }
             else
             {
-                retVal = new Vallalin.Common.ProcessUtils.ProcessRunner().RunProcess(command, null).Output;
+                // The host, login and password go to the process as whole arguments, whatever
+                // they hold, where the command names them as GetDataFileName masks them.
+                var args = command.Replace($"-H {options.Host} -U {options.Username} -P {options.Password}", "-H {IP} -U {LOGIN} -P {PASS}")
+                    .Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                    .Select(x => x == "{IP}" ? options.Host : x == "{LOGIN}" ? options.Username : x == "{PASS}" ? options.Password : x).ToList();
+                retVal = new Vallalin.Common.ProcessUtils.ProcessRunner().RunProcess(args[0], args.Skip(1)).Output;
             }
 
             // This runs after both branches, so in SAVE_TO_STUBS mode the live output just

@@ -145,6 +145,20 @@ public class TorderioTests
     }
 
     [Fact]
+    [System.Runtime.Versioning.SupportedOSPlatform("linux")]
+    public void RamInfo_HandsIpmitoolAPasswordWithASpaceAsOneArgument()
+    {
+        var bin = NewFolder(); // an ipmitool stand-in writing down the arguments it gets
+        File.WriteAllText(Path.Combine(bin, "ipmitool"), $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{bin}/args'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "ipmitool"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+
+        Torderio(bin + ":" + Environment.GetEnvironmentVariable("PATH"), "ramInfo", "-S", "1", "-H", "127.0.0.1", "-U", "admin", "-P", "pa ss");
+
+        Assert.Equal(new[] { "-I", "lanplus", "-H", "127.0.0.1", "-U", "admin", "-P", "pa ss", "raw", "0x32", "0x5b", "0x1", "0x2", "0x1" },
+            File.ReadAllLines(Path.Combine(bin, "args")));
+    }
+
+    [Fact]
     public void InfoRaidInfo_TestMode_ReadsTheRocTemperatureOfTheSample()
     {
         var raid = JArray.Parse(Torderio(null, "info", "-M", "RaltevexStorm3450U2", "-C", "RaidInfo", "-T", "-H", "127.0.0.1", "-U", "admin", "-P", "s3cret"));

@@ -86,6 +86,21 @@ public class ProcessRunner : IProcessRunner
     }
 
     /// <summary>
+    /// Runs filename with each item of argumentList as one whole argument, so a value holding
+    /// spaces or quotes can neither split nor add arguments.
+    /// </summary>
+    public ProcessRunResult RunProcess(string filename, IEnumerable<string> argumentList)
+    {
+        using var process = Process.Start(new ProcessStartInfo(filename, argumentList)
+        {
+            CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+        })!;
+        var output = GetOutput(process);
+        process.WaitForExit();
+        return new ProcessRunResult(output, process.ExitCode);
+    }
+
+    /// <summary>
     /// By default stderr is returned only when stdout is empty; subclasses can change how output is
     /// combined.
     /// </summary>
