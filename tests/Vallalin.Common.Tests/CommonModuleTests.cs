@@ -42,4 +42,21 @@ public class CommonModuleTests
         Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
         Assert.Equal("ok", run.Result.Output.Trim());
     }
+
+    private class Ping : Vallalin.Common.Events.IEvent { }
+
+    [Fact]
+    public async Task EventBusHandlerTakenOffGetsNoMoreEvents()
+    {
+        var bus = new Vallalin.Common.Events.EventBus();
+        var calls = 0;
+        Func<Ping, Task> handler = _ => { calls++; return Task.CompletedTask; };
+        bus.Subscribe(handler);
+        await bus.Publish(new Ping());
+
+        bus.Unsubscribe(handler);
+        await bus.Publish(new Ping());
+
+        Assert.Equal(1, calls);
+    }
 }

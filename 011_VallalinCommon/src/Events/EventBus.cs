@@ -41,7 +41,7 @@ namespace Vallalin.Common.Events
         }
 
         // to unsubscribe
-        public void Unsubscribe<TEvent>(Action<TEvent> handler) where TEvent : IEvent
+        public void Unsubscribe<TEvent>(Func<TEvent, Task> handler) where TEvent : IEvent
         {
             var type = typeof(TEvent);
             if (_subscribers.ContainsKey(type))
