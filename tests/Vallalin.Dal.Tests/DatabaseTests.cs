@@ -95,6 +95,11 @@ public class DatabaseTests
         Assert.Equal(HostTypeNames.SERVER, read.Model.HostType.Name);
         Assert.Equal(HostStatus.Ok, read.GetState());
         Assert.Equal("A1", Assert.Single(attributes).Value);
+
+        // a replacement whose insert fails (type is NOT NULL) keeps the attributes it would replace
+        await Assert.ThrowsAnyAsync<Exception>(() => _dal.Resolve<IHostAttributeRepository>().ReplaceProfileAttributesForHosts(
+            new HashSet<int> { host.Id }, new List<HostAttributeEntity> { new() { Host = host, Name = "rack", FromProfile = true } }));
+        Assert.Equal("A1", Assert.Single(await _dal.Resolve<HostAttributeRepository>().GetProfileAttributeByHostId(host.Id)).Value);
     }
 
     [Fact]

@@ -65,8 +65,8 @@ namespace Vallalin.Dal.Repositories.HostAttribute
 
         /// <summary>
         /// Removes every profile-derived attribute of the given hosts and then inserts the supplied
-        /// list. The two steps run in separate transactions, so if the insert fails the deletes are
-        /// still committed.
+        /// list. Both steps run in one transaction, so if the insert fails the deletes are rolled
+        /// back.
         /// </summary>
         public async Task ReplaceProfileAttributesForHosts(ISet<int> hostIds, List<HostAttributeEntity> hostAttributes)
         {
@@ -86,11 +86,6 @@ namespace Vallalin.Dal.Repositories.HostAttribute
                         .ConfigureAwait(false);
                 }
 
-                await transaction.CommitAsync().ConfigureAwait(false);
-            }
-            
-            using (var transaction = session.BeginTransaction())
-            {
                 foreach (var attributeToBeSaved in hostAttributes)
                 {
                     // SaveAsync always inserts, so the entities passed in must be new.
