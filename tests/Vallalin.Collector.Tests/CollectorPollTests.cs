@@ -150,7 +150,7 @@ public class CollectorPollTests : IClassFixture<CollectorFixture>
 
     public CollectorPollTests(CollectorFixture fixture) => _fixture = fixture;
 
-    private async Task<Vallalin.SharedLogic.Polling.CollectedHostResult> Poll(int hostId)
+    private async Task<Vallalin.SharedLogic.Polling.CollectedHostResult> Poll(int hostId, HostEntity? child = null)
     {
         var container = _fixture.Container;
         var host = (await container.Resolve<HostRepository>().GetHostsForCollector()).Single(h => h.Id == hostId);
@@ -158,7 +158,9 @@ public class CollectorPollTests : IClassFixture<CollectorFixture>
         // Collector's constructor sizes the shared semaphore before it builds its tasks.
         var semaphore = scope.Resolve<CollectorTaskSemaphore>();
         semaphore.Initialize(container.Resolve<ConfigService>().PollingProps.Threads.collector);
-        var task = scope.Resolve<CollectorTask>(new TypedParameter(typeof(HostEntity), host), new TypedParameter(typeof(CollectorTaskSemaphore), semaphore));
+        CollectorTask Task(HostEntity h) => scope.Resolve<CollectorTask>(new TypedParameter(typeof(HostEntity), h), new TypedParameter(typeof(CollectorTaskSemaphore), semaphore));
+        var task = Task(host);
+        if (child != null) task.AttachChildren(new[] { Task(child) });
         return await task.Run();
     }
 
@@ -276,6 +278,16 @@ public class CollectorPollTests : IClassFixture<CollectorFixture>
 
         Assert.Equal(HostStatus.MAINTENANCE, result.HostStatus);
         Assert.Null(result.Data);
+    }
+
+    [Fact]
+    public async Task ChildSkippedByItsMaintenanceWindowLeavesTheParentItsStatus()
+    {
+        var child = (await _fixture.Container.Resolve<HostRepository>().GetHostsForCollector()).Single(h => h.Id == _fixture.LiveHostId);
+        child.ParentHostId = _fixture.ServiceHostId;
+        (child.DoNotMonitorStart, child.DoNotMonitorDurationMins) = (DateTime.UtcNow, 60);
+
+        Assert.Equal(HostStatus.MAINTENANCE, (await Poll(_fixture.ServiceHostId, child)).HostStatus);
     }
 
     [Fact]

@@ -913,16 +913,17 @@ namespace Vallalin.Collector.Polling.CollectorTasks
                 foreach (var childResult in childResults)
                 {
                     // JBOD and software type take priority over the module form factor. Children
-                    // that match none of them are dropped.
-                    if (childResult.State.Device.HostType == HostTypeNames.JBOD)
+                    // that match none of them, or have no state (skipped, locked or failed), are
+                    // dropped.
+                    if (childResult.State?.Device.HostType == HostTypeNames.JBOD)
                     {
                         result.State.Jbods.Add(childResult.State);
                     }
-                    else if (childResult.State.Device.HostType == HostTypeNames.Software)
+                    else if (childResult.State?.Device.HostType == HostTypeNames.Software)
                     {
                         result.State.SoftwareList.Add(childResult.State);
                     }
-                    else if (childResult.State.Model.FormFactor == FormFactor.Module)
+                    else if (childResult.State?.Model.FormFactor == FormFactor.Module)
                     {
                         result.State.Modules.Add(childResult.State);
                     }
