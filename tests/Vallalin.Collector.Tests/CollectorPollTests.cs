@@ -48,6 +48,7 @@ public class CollectorFixture : IAsyncLifetime
     public int HostId { get; private set; }
     public int LiveHostId { get; private set; }
     public int ServiceHostId { get; private set; }
+    public int ListHostId { get; private set; }
 
     public async Task InitializeAsync()
     {
@@ -66,6 +67,7 @@ public class CollectorFixture : IAsyncLifetime
         HostId = await AddHost(modelId, DeviceModes.MONITORING);
         ServiceHostId = await AddHost(modelId, DeviceModes.SERVICE);
         LiveHostId = await AddHost(await Import("live-model.json", "live-profile.json"), DeviceModes.MONITORING);
+        ListHostId = await AddHost(await Import("list-model.json", "list-profile.json"), DeviceModes.MONITORING);
     }
 
     public Task DisposeAsync()
@@ -288,6 +290,21 @@ public class CollectorPollTests : IClassFixture<CollectorFixture>
         (child.DoNotMonitorStart, child.DoNotMonitorDurationMins) = (DateTime.UtcNow, 60);
 
         Assert.Equal(HostStatus.MAINTENANCE, (await Poll(_fixture.ServiceHostId, child)).HostStatus);
+    }
+
+    /// <summary>
+    /// A list-block slot stored without a string index (no reply for disk 2) that answers with one
+    /// on a later poll leaves the stored set, and that poll still ends without an error.
+    /// </summary>
+    [Fact]
+    public async Task ListSlotThatGainsAStringIndexIsPolledWithoutAnError()
+    {
+        Assert.False((await Poll(_fixture.ListHostId)).Exception);
+        File.WriteAllText(Path.Combine(_fixture.StubFolder, "server", "List server", "127.0.0.1", "shell", "disk {IP} 2.data"), "42");
+
+        var result = await Poll(_fixture.ListHostId);
+
+        Assert.False(result.Exception, result.Message);
     }
 
     [Fact]

@@ -674,9 +674,10 @@ namespace Vallalin.Collector.Polling.CollectorTasks
                         foreach (var missedIndex in diff.DbIdsNotExistsInJson)
                         {
                             // Look-ups here compare the raw stored string index. A synthetic key
-                            // built from a null string index finds no match, so indexInfo is then
-                            // the default (null) tuple.
+                            // built from a null string index finds no match: such a slot has no
+                            // row to mark by string index and no item to keep, so it is passed by.
                             var indexInfo = oldStringIndices.Where(x => x.Item1 == missedIndex).FirstOrDefault();
+                            if (indexInfo == null) continue;
                             // Only entries that were not already marked missed are queued for
                             // marking, so an index that stays absent is not written again on every
                             // poll.
