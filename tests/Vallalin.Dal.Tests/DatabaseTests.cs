@@ -181,4 +181,13 @@ public class DatabaseTests
         Assert.Null(await repository.GetBy(ActivationStatus.Active, null, "MSN-2", null, null));
         Assert.Equal(inactive.Id, (await repository.GetBy(ActivationStatus.Deactivated, null, "MSN-2", null, null)).Id);
     }
+
+    [Fact]
+    public void InventoryEntryOutlivesItsSaveUnderATimeoutOfSeconds()
+    {
+        var inventory = _dal.Resolve<Vallalin.Dal.Memory.Repositories.InventoryRepository>();
+        inventory.Save("inventory-of-host-1", "collected");
+
+        Assert.Equal("collected", inventory.Get<string>("inventory-of-host-1"));
+    }
 }

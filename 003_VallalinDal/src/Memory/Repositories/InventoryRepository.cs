@@ -27,12 +27,11 @@ namespace Vallalin.Dal.Memory.Repositories
     public static class InventoryTimeOut
     {
         /// <summary>
-        /// The setting is in seconds but truncated to whole minutes: 90 gives 1 minute, and
-        /// anything under 60 gives 0, expiring entries at once. Without the setting the default is
-        /// 5 minutes.
+        /// The setting is in seconds and kept to the second: 90 gives 1.5 minutes. Without the
+        /// setting the default is 5 minutes.
         /// </summary>
-        private static readonly int Minutes = ConfigurationManager.AppSettings["InventoryTimeOutInSeconds"] != null
-            ? int.Parse(ConfigurationManager.AppSettings["InventoryTimeOutInSeconds"]!) / 60
+        private static readonly double Minutes = ConfigurationManager.AppSettings["InventoryTimeOutInSeconds"] != null
+            ? int.Parse(ConfigurationManager.AppSettings["InventoryTimeOutInSeconds"]!) / 60.0
             : 5;
 
         /// <summary>
