@@ -90,6 +90,24 @@ public class RadiusModuleTests : IClassFixture<RadiusFixture>
     }
 
     [Fact]
+    public async Task LoadUser_WithAFurtherCheckRow_ReadsThePasswordRow()
+    {
+        var user = NewUser();
+        await _users.CreateUserAsync(user, RadiusFixture.Server, RadiusFixture.Secret);
+        var further = new Vallalin.Radius.Dal.DB.Entities.RadCheckEntity { UserName = user.UserName, Attribute = "Simultaneous-Use", Op = ":=", Value = "1" };
+        await _radCheck.SaveAsync(further);
+        try
+        {
+            Assert.Equal(user.Password, (await _users.LoadUserAsync(user.UserName)).Password);
+        }
+        finally
+        {
+            await _users.DeleteUserAsync(user.UserName);
+            await _radCheck.DeleteAsync(further);
+        }
+    }
+
+    [Fact]
     public async Task UpdateUser_RadtestAcceptsNewNameAndPassword_DeleteRemovesRow()
     {
         var user = NewUser();

@@ -46,7 +46,8 @@ namespace Vallalin.Radius.Dal.Repositories
             }
 
             using var session = _context.OpenSession();
-            return await session.Query<RadCheckEntity>().Where(x => x.UserName == username).SingleOrDefaultAsync(cancellationToken);
+            // A user may hold further check rows beside the password row that the users are kept in.
+            return await session.Query<RadCheckEntity>().Where(x => x.UserName == username && x.Attribute == "Cleartext-Password").SingleOrDefaultAsync(cancellationToken);
         }
 
         public async Task DeleteAsync(RadCheckEntity entity, CancellationToken cancellationToken = default)
