@@ -39,8 +39,8 @@ namespace torderio
             else
             {
                 // The host, login and password go to the process as whole arguments, whatever
-                // they hold, where the command names them as GetDataFileName masks them.
-                var args = command.Replace($"-H {options.Host} -U {options.Username} -P {options.Password}", "-H {IP} -U {LOGIN} -P {PASS}")
+                // they hold, where MaskCredentials finds them.
+                var args = MaskCredentials(options, command)
                     .Split(' ', StringSplitOptions.RemoveEmptyEntries)
                     .Select(x => x == "{IP}" ? options.Host : x == "{LOGIN}" ? options.Username : x == "{PASS}" ? options.Password : x).ToList();
                 retVal = new Vallalin.Common.ProcessUtils.ProcessRunner().RunProcess(args[0], args.Skip(1)).Output;
@@ -68,9 +68,12 @@ namespace torderio
 
             // The replacement only matches when the command uses exactly this "-H x -U y -P z"
             // spacing and order. Otherwise the real values stay in the file name.
-            var commandMasked = command.Replace($"-H {options.Host} -U {options.Username} -P {options.Password}", "-H {IP} -U {LOGIN} -P {PASS}");
+            var commandMasked = MaskCredentials(options, command);
             return Vallalin.Common.Stubs.StubService.MakeFilename(folder, commandMasked);
         }
+
+        private static string MaskCredentials(Options.OptionsBase options, string command) =>
+            command.Replace($"-H {options.Host} -U {options.Username} -P {options.Password}", "-H {IP} -U {LOGIN} -P {PASS}");
 
         /// <summary>
         /// The bytes are read as ASCII digit characters, not as a binary integer. For example,
