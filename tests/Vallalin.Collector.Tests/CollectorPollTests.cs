@@ -160,9 +160,9 @@ public class CollectorPollTests : IClassFixture<CollectorFixture>
         // Collector's constructor sizes the shared semaphore before it builds its tasks.
         var semaphore = scope.Resolve<CollectorTaskSemaphore>();
         semaphore.Initialize(container.Resolve<ConfigService>().PollingProps.Threads.collector);
-        CollectorTask Task(HostEntity h) => scope.Resolve<CollectorTask>(new TypedParameter(typeof(HostEntity), h), new TypedParameter(typeof(CollectorTaskSemaphore), semaphore));
-        var task = Task(host);
-        if (child != null) task.AttachChildren(new[] { Task(child) });
+        CollectorTask NewTask(HostEntity h) => scope.Resolve<CollectorTask>(new TypedParameter(typeof(HostEntity), h), new TypedParameter(typeof(CollectorTaskSemaphore), semaphore));
+        var task = NewTask(host);
+        if (child != null) task.AttachChildren(new[] { NewTask(child) });
         return await task.Run();
     }
 
